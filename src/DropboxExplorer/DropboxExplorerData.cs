@@ -1,0 +1,28 @@
+using System.IO;
+using System.Windows;
+using System.Windows.Controls;
+using Dropbox.Api;
+using Dropbox.Api.TeamLog;
+using Dropbox.Api.Files;
+
+namespace DropboxExplorer
+{
+    /// <summary>
+    /// Unset fields default to Folder, the zero value.
+    /// </summary>
+    public enum FileSystemObjectType
+    {
+        Folder,
+        File
+    }
+
+    /// <summary>
+    /// Unset fields default to File, the zero value.
+    /// </summary>
+    public enum OpenDialogType
+    {
+        File,
+        TeamShare,
+        PublicShare
+    }
+}

@@ -1,0 +1,259 @@
+using System;
+using Microsoft.Win32;
+using System.Runtime.InteropServices;
+
+
+namespace lanriNor
+{
+    internal class PDF2Image
+    {
+        private delegate int CreateAPIInstance(out IntPtr pinstance, IntPtr caller_handle);
+        private static CreateAPIInstance CreateAPIInstance1;
+
+        private delegate int InitAPI(IntPtr instance, int argc, IntPtr argv);
+        private static InitAPI InitAPI1;
+
+        private delegate int ExitAPI(IntPtr instance);
+        private static ExitAPI ExitAPI1;
+
+        private delegate void DeleteAPIInstance(IntPtr instance);
+        private static DeleteAPIInstance DeleteAPIInstance1;
+
+        private static string _dllPath;
+
+        [DllImport("kernel32.dll", EntryPoint = "LoadLibrary")]
+        static extern int LoadLibrary([MarshalAs(UnmanagedType.LPStr)] string lpLibFileName);
+
+        [DllImport("kernel32.dll", EntryPoint = "GetProcAddress")]
+        static extern int GetProcAddress(int hModule, [MarshalAs(UnmanagedType.LPStr)] string lpProcName);
+
+        [DllImport("kernel32.dll", EntryPoint = "FreeLibrary")]
+        static extern bool FreeLibrary(int hModule);
+
+        private static bool LoadLib(string libPath)
+        {
+            // Once all four entry points are bound, later calls return true without loading
+            // libPath, so a different path has no effect.
+            if (CreateAPIInstance1 != null && InitAPI1 != null && ExitAPI1 != null && DeleteAPIInstance1 != null)
+            {
+                return true;
+            }
+
+            var apiNameNewInstance = "gsapi_new_instance";
+            var apiNameInitWithArgs = "gsapi_init_with_args";
+            var apiNameExitAPI = "gsapi_exit";
+            var apiNameDeleteInstance = "gsapi_delete_instance";
+
+            var nLibHandle = LoadLibrary(libPath);
+
+            // Zero means the library could not be loaded.
+            if (nLibHandle == 0) return false;
+
+            var nApiPtrNewInstance = GetProcAddress(nLibHandle, apiNameNewInstance);
+            var nApiPtrInitWithArgs = GetProcAddress(nLibHandle, apiNameInitWithArgs);
+            var nApiPtrExitAPI = GetProcAddress(nLibHandle, apiNameExitAPI);
+            var nApiPtrDeleteInstance = GetProcAddress(nLibHandle, apiNameDeleteInstance);
+
+            if (nApiPtrNewInstance > 0)
+            {
+                CreateAPIInstance1 = Marshal.GetDelegateForFunctionPointer(new IntPtr(nApiPtrNewInstance), typeof(CreateAPIInstance)) as CreateAPIInstance;
+            }
+            if (nApiPtrInitWithArgs > 0)
+            {
+                InitAPI1 = Marshal.GetDelegateForFunctionPointer(new IntPtr(nApiPtrInitWithArgs), typeof(InitAPI)) as InitAPI;
+            }
+            if (nApiPtrExitAPI > 0)
+            {
+                ExitAPI1 = Marshal.GetDelegateForFunctionPointer(new IntPtr(nApiPtrExitAPI), typeof(ExitAPI)) as ExitAPI;
+            }
+            if (nApiPtrDeleteInstance > 0)
+            {
+                DeleteAPIInstance1 = Marshal.GetDelegateForFunctionPointer(new IntPtr(nApiPtrDeleteInstance), typeof(DeleteAPIInstance)) as DeleteAPIInstance;
+            }
+
+            // All four exports must resolve, or the conversion cannot run.
+            if (CreateAPIInstance1 == null || InitAPI1 == null || ExitAPI1 == null || DeleteAPIInstance1 == null) return false;
+
+            return true;
+        }
+
+        /// <summary>
+        /// Ghostscriptのパスを取得します。
+        /// </summary>
+        /// <returns></returns>
+        public static string GetPDFLib()
+        {
+            // The path is cached after the first successful lookup. If nothing is found it stays
+            // empty and the registry is searched again next call.
+            string path = _dllPath;
+            if (string.IsNullOrEmpty(path))
+            {
+                // Takes the first HKLM subkey whose name contains "Ghostscript", ignoring case,
+                // then the first GS_DLL value anywhere below it.
+                var gsroot = Search_For_Registry_Keys(Registry.LocalMachine, "Ghostscript");
+
+                if (!(gsroot is null))
+                {
+                    path = Search_For_Registry_Value(gsroot, "GS_DLL");
+                    _dllPath = path;
+                }
+            }
+            return path;
+        }
+        /// <summary>
+        /// registry value
+        /// </summary>
+        /// <param name="rk"></param>
+        /// <param name="search"></param>
+        /// <returns></returns>
+        private static string Search_For_Registry_Value(RegistryKey rk, string search)
+        {
+            // Culture-sensitive, case-sensitive name match. Values at this level win before any
+            // subkey is searched.
+            foreach (string valuename in rk.GetValueNames()) // value
+                if (valuename.CompareTo(search) == 0)
+                    return (string)rk.GetValue(valuename);
+
+            foreach (string subkeyname in rk.GetSubKeyNames()) // sub keys
+                try
+                {
+                    string ResultKey = Search_For_Registry_Value(rk.OpenSubKey(subkeyname), search);
+                    if (ResultKey != null) return ResultKey;
+                }
+                catch { } // Some subkeys get a security exemption
+            return null; // No result
+        }
+
+        /// <summary>
+        /// registry key
+        /// </summary>
+        /// <param name="rk"></param>
+        /// <param name="search"></param>
+        /// <returns></returns>
+        private static RegistryKey Search_For_Registry_Keys(RegistryKey rk, string search)
+        {
+            // All names at this level are checked before descending, so a shallower match beats a
+            // deeper one under an earlier sibling.
+            if (rk.SubKeyCount > 0) // sub keys exist
+            {
+                foreach (string subkeyname in rk.GetSubKeyNames()) // sub key names
+                {
+                    if (subkeyname.ToLower().Contains(search.ToLower())) // search string
+                        return rk.OpenSubKey(subkeyname);
+                }
+
+                foreach (string subkeyname in rk.GetSubKeyNames()) // sub key
+                    try
+                    {
+                        if (rk.OpenSubKey(subkeyname).SubKeyCount > 0) // down in the rabbit hole if the sub key has sub keys
+                        {
+                            RegistryKey ResultKey = Search_For_Registry_Keys(rk.OpenSubKey(subkeyname), search);
+                            if (ResultKey != null) return ResultKey;
+                        }
+                    }
+                    catch { } // Some subkeys get a security exemption
+            }
+            return null; // No result
+        }
+
+        /// <summary>
+        /// Ghostscript does the whole conversion inside the init call because -dBATCH is set. True
+        /// means the calls ran; their return codes are not checked.
+        /// </summary>
+        public static bool CreateImage(string inputPath, string outputPath, string imageFormat, int firstPage, int lastPage, int width, int height, string libpath)
+        {
+            var result = false;
+            try
+            {
+                if (!LoadLib(libpath))
+                {
+                    return result;
+                }
+
+                //arguments
+                var args = GetArgs(inputPath, outputPath, imageFormat, firstPage, lastPage, width, height);
+
+                //pin
+                var gcHandles = new GCHandle[args.Length];
+                var argList = new IntPtr[args.Length];
+
+                // Each argument and the argv array stay pinned so native code sees fixed
+                // addresses. They are freed only after init returns.
+                for (var i = 0; i < args.Length; i++)
+                {
+                    gcHandles[i] = GCHandle.Alloc(StringToAnsi(args[i]), GCHandleType.Pinned);
+                    argList[i] = gcHandles[i].AddrOfPinnedObject();
+                }
+                var gcIntPtr = GCHandle.Alloc(argList, GCHandleType.Pinned);
+
+
+                //processing
+                IntPtr gsInstance;
+                CreateAPIInstance1(out gsInstance, IntPtr.Zero);
+                InitAPI1(gsInstance, args.Length, gcIntPtr.AddrOfPinnedObject());
+
+                //unpin
+                for (var i = 0; i < gcHandles.Length; i++)
+                {
+                    gcHandles[i].Free();
+                }
+                gcIntPtr.Free();
+
+                // Ghostscript requires gsapi_exit before gsapi_delete_instance on the same
+                // instance.
+                ExitAPI1(gsInstance);
+                DeleteAPIInstance1(gsInstance);
+
+                result = true;
+            }
+            catch (Exception ex)
+            {
+                throw ex;
+            }
+
+            return result;
+        }
+
+        /// <summary>
+        /// Each char keeps only its low byte, and a NUL is appended. "abc" becomes 4 bytes: 61 62
+        /// 63 00.
+        /// </summary>
+        public static byte[] StringToAnsi(string original)
+        {
+            var bytes = new byte[original.Length + 1];
+            for (var i = 0; i < original.Length; i++)
+            {
+                bytes[i] = (byte)original[i];
+            }
+            bytes[original.Length] = 0;
+            return bytes;
+        }
+
+        private static string[] GetArgs(string inputPath, string outputPath, string imageformat, int firstPage, int lastPage, int width, int height)
+        {
+            // Ghostscript reads -r as horizontal x vertical resolution in dots per inch, so width
+            // and height are used as resolutions.
+            return new[] {
+                    "-q",
+                    "-dQUIET",
+                    "-dPARANOIDSAFER",
+                    "-dBATCH",
+                    "-dNOPAUSE",
+                    "-dNOPROMPT",
+                    "-dMaxBitmap=5000000",
+                    $"-dFirstPage={firstPage}",
+                    $"-dLastPage={lastPage}",
+                    "-dAlignToPixels=0",
+                    "-dGridFitTT=0",
+                    $"-sDEVICE={imageformat}",
+                    "-dTextAlphaBits=4",
+                    "-dGraphicsAlphaBits=4",
+                    $"-r{width}x{height}",
+                    $"-sOutputFile={outputPath}",
+                    inputPath
+            };
+        }
+
+    }
+
+}
