@@ -62,8 +62,9 @@ namespace lanriNor
             {
             }
 
-            // An unsupported system language, or a null from an empty file, falls back to English.
-            if (LangTable.ToList().IndexOf(lang) < 0)
+            // A saved culture name such as "fr-FR" is matched by its two-letter language code. An
+            // unsupported language, or a null from an empty file, falls back to English.
+            if (lang == null || LangTable.ToList().IndexOf(lang.Split('-')[0]) < 0)
             {
                 lang = "en";
             }

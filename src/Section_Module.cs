@@ -906,7 +906,7 @@ namespace lanriNor
                     waveOutDevice = new WaveOut();
                     // When playback reaches the end, Stop is called, which resets the flags and
                     // releases the device.
-                    waveOutDevice.PlaybackStopped += new EventHandler(waveOutDevice_PlaybackStopped);
+                    waveOutDevice.PlaybackStopped += new EventHandler<StoppedEventArgs>(waveOutDevice_PlaybackStopped);
                     waveOutDevice.Init(ws);
 
                     t_playtimer = new Timer(new TimerCallback(TimerProc));
@@ -942,7 +942,7 @@ namespace lanriNor
             }
         }
 
-        private void waveOutDevice_PlaybackStopped(object sender, EventArgs e)
+        private void waveOutDevice_PlaybackStopped(object sender, StoppedEventArgs e)
         {
             Stop();
         }

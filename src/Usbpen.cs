@@ -5,7 +5,6 @@ using System.Collections;
 using System.IO;
 using System.Windows.Forms;
 using iTuner;
-using MyUtility;
 
 namespace lanriNor
 {

@@ -1,7 +1,6 @@
 namespace lanriNor 
 {
 	using Dropbox.Api;
-	using Dropbox.Api.Files;
 	using Dropbox.Api.Users;
     using Ionic.Zip;
     using System;
@@ -671,6 +670,8 @@ namespace lanriNor
                 {
                     Directory.CreateDirectory(this.bookshelf_folder);
                 }
+                // The server's book and buddy lists are cached in the config folder.
+                Directory.CreateDirectory(this.config_folder);
                 this.m_bookshelfFile = this.bookshelf_folder + @"\mybookself.xml";
                 this.m_bs.m_Path = this.bookshelf_folder;
                 this.Books = this.m_bs.Books;
@@ -1342,13 +1343,12 @@ namespace lanriNor
                 LoginBox lb = new LoginBox(false);
                 lb.Owner = this;
                 // When already connected, the same button acts as logout after confirmation in
-                // LoginBox(false). connectedServer is cleared in finally, so it is cleared even if
-                // Logout throws.
+                // LoginBox(false): the open session is logged out. connectedServer is cleared in
+                // finally, so it is cleared even if Logout throws.
                 if (lb.ShowDialog().GetValueOrDefault())
                 {
                     try
                     {
-                        serProtocol = new Protocol();
                         serProtocol.Logout();
                     }
                     finally

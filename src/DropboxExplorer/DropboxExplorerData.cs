@@ -2,8 +2,6 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using Dropbox.Api;
-using Dropbox.Api.TeamLog;
-using Dropbox.Api.Files;
 
 namespace DropboxExplorer
 {

@@ -52,6 +52,42 @@ namespace lanriNor.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Close.
+        /// </summary>
+        public static string DLG_LVSELECT_BUT_CLOSE {
+            get {
+                return ResourceManager.GetString("DLG_LVSELECT_BUT_CLOSE", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Import.
+        /// </summary>
+        public static string DLG_LVSELECT_BUT_CONFIRM {
+            get {
+                return ResourceManager.GetString("DLG_LVSELECT_BUT_CONFIRM", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Select recordings.
+        /// </summary>
+        public static string DLG_LVSELECT_TITLE {
+            get {
+                return ResourceManager.GetString("DLG_LVSELECT_TITLE", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Please wait....
+        /// </summary>
+        public static string DLG_SOFTWARE_WARNING {
+            get {
+                return ResourceManager.GetString("DLG_SOFTWARE_WARNING", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to You have to accept the agreement first!.
         /// </summary>
         public static string ERR_ACCEPT {
@@ -2130,6 +2166,15 @@ namespace lanriNor.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Close.
+        /// </summary>
+        public static string TXT_CLOSE {
+            get {
+                return ResourceManager.GetString("TXT_CLOSE", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Process Completed..
         /// </summary>
         public static string TXT_COMPLETED {
@@ -2189,6 +2234,15 @@ namespace lanriNor.Properties {
         public static string TXT_ERROR {
             get {
                 return ResourceManager.GetString("TXT_ERROR", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Sending to device.
+        /// </summary>
+        public static string TXT_FILE_PROCESS {
+            get {
+                return ResourceManager.GetString("TXT_FILE_PROCESS", resourceCulture);
             }
         }
         
@@ -2285,6 +2339,15 @@ namespace lanriNor.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to OK.
+        /// </summary>
+        public static string TXT_OK {
+            get {
+                return ResourceManager.GetString("TXT_OK", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Password.
         /// </summary>
         public static string TXT_PASSWORD {
@@ -2371,6 +2434,24 @@ namespace lanriNor.Properties {
         public static string TXT_SEL_ITEMS {
             get {
                 return ResourceManager.GetString("TXT_SEL_ITEMS", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Recordings on the device.
+        /// </summary>
+        public static string TXT_RF_CAPTION {
+            get {
+                return ResourceManager.GetString("TXT_RF_CAPTION", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Tick the recordings to import into this book, then press Import..
+        /// </summary>
+        public static string TXT_RF_INFO {
+            get {
+                return ResourceManager.GetString("TXT_RF_INFO", resourceCulture);
             }
         }
         

@@ -36,29 +36,40 @@ namespace lanriNor.dropbox
             }
         }
 
+        private const string c_AppKey = "lanrinor";
+        private const string c_RedirectUri = "https://lanrinor.example/dropbox";
+
         private void GetAccessToken()
         {
+            Browser.Navigate(DropboxOAuth2Helper.GetAuthorizeUri(OAuthResponseType.Token, c_AppKey, new Uri(c_RedirectUri)));
         }
 
         /// <summary>
-        /// The finally block runs even after the catch returns, so every navigation is cancelled
-        /// and the window closes, whether or not the URI held a token fragment.
+        /// The saved token is taken as it is and the window closes.
+        /// </summary>
+        private void GetFiles()
+        {
+            AccesssToken = Properties.Settings.Default.DP_ACCESS_TOKEN;
+            this.Close();
+        }
+
+        /// <summary>
+        /// A navigation to an address holding the token fragment takes the token, is cancelled and
+        /// closes the window; every other navigation goes on.
         /// </summary>
         private void Browser_Navigating(object sender, NavigatingCancelEventArgs e)
         {
             try
             {
                 var token = DropboxOAuth2Helper.ParseTokenFragment(e.Uri);
+                AccesssToken = token.AccessToken;
             }
             catch (ArgumentException)
             {
                 return;
             }
-            finally
-            {
-                e.Cancel = true;
-                this.Close();
-            }
+            e.Cancel = true;
+            this.Close();
         }
 
         private void Browser_LoadCompleted(object sender, NavigationEventArgs e)
