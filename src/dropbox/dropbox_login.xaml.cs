@@ -12,8 +12,7 @@ namespace lanriNor.dropbox
     public partial class dropbox_login : Window
     {
         /// <summary>
-        /// Set just before the window closes; stays null if the window closes without finding the
-        /// code input.
+        /// Set just before the window closes; stays null if the window closes without a token.
         /// </summary>
         public string AccesssToken;
 
