@@ -40,7 +40,7 @@ namespace lanriNor
                 using (WaveFileReader reader = new WaveFileReader(file))
                 {
                     WaveFormatEncoding enc = reader.WaveFormat.Encoding;
-                    return enc == WaveFormatEncoding.Pcm || enc == WaveFormatEncoding.IeeeFloat || enc == WaveFormatEncoding.Extensible;
+                    return enc == WaveFormatEncoding.Pcm || enc == WaveFormatEncoding.IeeeFloat;
                 }
             }
             catch
