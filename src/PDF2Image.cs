@@ -22,13 +22,13 @@ namespace lanriNor
         private static string _dllPath;
 
         [DllImport("kernel32.dll", EntryPoint = "LoadLibrary")]
-        static extern int LoadLibrary([MarshalAs(UnmanagedType.LPStr)] string lpLibFileName);
+        static extern IntPtr LoadLibrary([MarshalAs(UnmanagedType.LPStr)] string lpLibFileName);
 
         [DllImport("kernel32.dll", EntryPoint = "GetProcAddress")]
-        static extern int GetProcAddress(int hModule, [MarshalAs(UnmanagedType.LPStr)] string lpProcName);
+        static extern IntPtr GetProcAddress(IntPtr hModule, [MarshalAs(UnmanagedType.LPStr)] string lpProcName);
 
         [DllImport("kernel32.dll", EntryPoint = "FreeLibrary")]
-        static extern bool FreeLibrary(int hModule);
+        static extern bool FreeLibrary(IntPtr hModule);
 
         private static bool LoadLib(string libPath)
         {
@@ -47,26 +47,26 @@ namespace lanriNor
             var nLibHandle = LoadLibrary(libPath);
 
             // Zero means the library could not be loaded.
-            if (nLibHandle == 0) return false;
+            if (nLibHandle == IntPtr.Zero) return false;
 
             var nApiPtrNewInstance = GetProcAddress(nLibHandle, apiNameNewInstance);
             var nApiPtrInitWithArgs = GetProcAddress(nLibHandle, apiNameInitWithArgs);
             var nApiPtrExitAPI = GetProcAddress(nLibHandle, apiNameExitAPI);
             var nApiPtrDeleteInstance = GetProcAddress(nLibHandle, apiNameDeleteInstance);
 
-            if (nApiPtrNewInstance > 0)
+            if (nApiPtrNewInstance != IntPtr.Zero)
             {
                 CreateAPIInstance1 = Marshal.GetDelegateForFunctionPointer(new IntPtr(nApiPtrNewInstance), typeof(CreateAPIInstance)) as CreateAPIInstance;
             }
-            if (nApiPtrInitWithArgs > 0)
+            if (nApiPtrInitWithArgs != IntPtr.Zero)
             {
                 InitAPI1 = Marshal.GetDelegateForFunctionPointer(new IntPtr(nApiPtrInitWithArgs), typeof(InitAPI)) as InitAPI;
             }
-            if (nApiPtrExitAPI > 0)
+            if (nApiPtrExitAPI != IntPtr.Zero)
             {
                 ExitAPI1 = Marshal.GetDelegateForFunctionPointer(new IntPtr(nApiPtrExitAPI), typeof(ExitAPI)) as ExitAPI;
             }
-            if (nApiPtrDeleteInstance > 0)
+            if (nApiPtrDeleteInstance != IntPtr.Zero)
             {
                 DeleteAPIInstance1 = Marshal.GetDelegateForFunctionPointer(new IntPtr(nApiPtrDeleteInstance), typeof(DeleteAPIInstance)) as DeleteAPIInstance;
             }

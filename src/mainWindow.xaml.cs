@@ -625,7 +625,7 @@ namespace lanriNor
                 }
 
                 //restart
-                Process.Start(Application.ResourceAssembly.Location);
+                Process.Start(Environment.ProcessPath);
                 // The new instance was started just above; this one shuts down so the saved
                 // language applies from the start.
                 Application.Current.Shutdown();
@@ -716,7 +716,7 @@ namespace lanriNor
                     string index = help_folder + "\\" + GlobalVar.HelpIndexFile;
                     if (File.Exists(index))
                     {
-                        Process.Start("iexplore.exe", index);
+                        Process.Start(new ProcessStartInfo("iexplore.exe", index) { UseShellExecute = true });
                         break;
                     }
                     else if (cc > 1)
@@ -1094,7 +1094,7 @@ namespace lanriNor
         {
             try
             {
-                Process.Start(GlobalVar.IE_EXE, GlobalVar.Twitter_URL);
+                Process.Start(new ProcessStartInfo(GlobalVar.IE_EXE, GlobalVar.Twitter_URL) { UseShellExecute = true });
             }
             catch (Exception ex)
             {
@@ -1107,7 +1107,7 @@ namespace lanriNor
         {
             try
             {
-                Process.Start(GlobalVar.IE_EXE, GlobalVar.FaceBook_URL);
+                Process.Start(new ProcessStartInfo(GlobalVar.IE_EXE, GlobalVar.FaceBook_URL) { UseShellExecute = true });
             }
             catch (Exception ex)
             {
@@ -1137,7 +1137,7 @@ namespace lanriNor
         {
             try
             {
-                Process.Start(GlobalVar.IE_EXE, GlobalVar.Syvanix_URL);
+                Process.Start(new ProcessStartInfo(GlobalVar.IE_EXE, GlobalVar.Syvanix_URL) { UseShellExecute = true });
             }
             catch (Exception ex)
             {
@@ -2449,7 +2449,7 @@ namespace lanriNor
 
         private void Hyperlink_RequestNavigate(object sender, RequestNavigateEventArgs e)
         {
-            ProcessStartInfo sInfo = new ProcessStartInfo(e.Uri.AbsoluteUri);
+            ProcessStartInfo sInfo = new ProcessStartInfo(e.Uri.AbsoluteUri) { UseShellExecute = true };
             Process.Start(sInfo);
             e.Handled = true;
         }

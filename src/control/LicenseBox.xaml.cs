@@ -37,8 +37,7 @@ namespace lanriNor.control
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            // Confirm appears only through AcceptedLic_Checked, and that checkbox is collapsed in
-            // the markup.
+            // Confirm appears only through AcceptedLic_Checked, once the user ticks the checkbox.
             Win_Confirm.Visibility = Visibility.Collapsed;
             this.AcceptedLic.IsChecked = false;
 

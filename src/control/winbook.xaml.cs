@@ -199,7 +199,7 @@ namespace lanriNor.control
                         if (String.IsNullOrEmpty(gsDIR) || !File.Exists(gsDIR))
                         {
                             if (MessageBox.Show(this, Properties.Resources.MSG_GHOSTSCRIPT, Properties.Resources.TXT_INFO, MessageBoxButton.YesNo, MessageBoxImage.Asterisk)==MessageBoxResult.Yes)
-                                 Process.Start(GlobalVar.IE_EXE, GlobalVar.GhostScript_URL);
+                                 Process.Start(new ProcessStartInfo(GlobalVar.IE_EXE, GlobalVar.GhostScript_URL) { UseShellExecute = true });
                             return;
                         }
 

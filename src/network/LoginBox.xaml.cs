@@ -130,7 +130,7 @@ namespace lanriNor.network
 		{
 			try
 			{
-                Process.Start("iexplore.exe", e.Uri.AbsoluteUri);
+                Process.Start(new ProcessStartInfo("iexplore.exe", e.Uri.AbsoluteUri) { UseShellExecute = true });
 			}
 			catch (Exception ex)
 			{

@@ -91,7 +91,7 @@ namespace lanriNor.network
                             Properties.Resources.TXT_INFO, MessageBoxButton.YesNo,
                         MessageBoxImage.Asterisk) == MessageBoxResult.Yes)
                         {
-                            Process.Start(GlobalVar.IE_EXE, GlobalVar.GhostScript_URL);
+                            Process.Start(new ProcessStartInfo(GlobalVar.IE_EXE, GlobalVar.GhostScript_URL) { UseShellExecute = true });
                         }
                         return;
                     }
