@@ -26,7 +26,7 @@ namespace lanriNor
 
         public string BuddyBooksInfo
         {
-            get { return String.Format("{0} {1}", BuddyBooks.Count, Properties.Resources.TB_NUM_BOOK); }
+            get { return String.Format(Properties.Resources.TB_NUM_BOOK, BuddyBooks.Count); }
         }
 
         public Buddy()

@@ -2355,7 +2355,7 @@ namespace lanriNor
                 }
                 else
                 {    
-                    string msg = String.Format(Properties.Resources.MSG_NAME_EMAIL.Replace("\\n", "\n"), myBuddy.BuddyDisplayName, myBuddy.BuddyEmail);
+                    string msg = String.Format(Properties.Resources.MSG_BUDDY_NAME_EMAIL.Replace("\\n", "\n"), myBuddy.BuddyDisplayName, myBuddy.BuddyEmail);
                     MessageBox.Show(this, msg, Properties.Resources.TXT_INFO, MessageBoxButton.OK, MessageBoxImage.Information);
                 }
             }

@@ -106,7 +106,8 @@ namespace lanriNor.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to The file can not be transferred with device or SD card error!.
+        ///   Looks up a localized string similar to The file can not be transferred with device or SD card error!
+        ///{0}.
         /// </summary>
         public static string ERR_CANNOT_TRANSFER {
             get {
@@ -162,7 +163,8 @@ namespace lanriNor.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Duplicated import but already in the same sticker number.
+        ///   Looks up a localized string similar to Duplicated import but already in the same sticker number
+        ///{0}.
         /// </summary>
         public static string ERR_DUPLICATE_IMPORT {
             get {
@@ -207,7 +209,8 @@ namespace lanriNor.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Only Letters,Digits,Space,Minus,Underscore,Parentheses and Fullstop are allowed in jaldeTia backup file name!.
+        ///   Looks up a localized string similar to Only Letters,Digits,Space,Minus,Underscore,Parentheses and Fullstop are allowed in jaldeTia backup file name!
+        ///{0}.
         /// </summary>
         public static string ERR_ILLEGAL_CHAR {
             get {
@@ -261,7 +264,7 @@ namespace lanriNor.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to No more quota, Please visit the website for purchasing jaldeTia stickers.
+        ///   Looks up a localized string similar to No more quota ({0}), Please visit the website for purchasing jaldeTia stickers.
         /// </summary>
         public static string ERR_NO_MORE_QUOTA {
             get {
@@ -297,7 +300,7 @@ namespace lanriNor.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to index out of range!.
+        ///   Looks up a localized string similar to index out of range! ({0} - {1}).
         /// </summary>
         public static string ERR_OUTOFRANGE {
             get {
@@ -334,7 +337,7 @@ namespace lanriNor.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to is out of range!.
+        ///   Looks up a localized string similar to is out of range! ({0} - {1}).
         /// </summary>
         public static string ERR_RANAGE {
             get {
@@ -580,7 +583,7 @@ namespace lanriNor.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Book information.
+        ///   Looks up a localized string similar to Book information\nPages:\t{0}\nLength:\t{1}\nLast edit:\t{2}\nMorphing:\t{3}.
         /// </summary>
         public static string MSG_BOOK_INFO {
             get {
@@ -594,6 +597,15 @@ namespace lanriNor.Properties {
         public static string MSG_BREAK_PROCESS {
             get {
                 return ResourceManager.GetString("MSG_BREAK_PROCESS", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Name: {0}\nE-mail: {1}.
+        /// </summary>
+        public static string MSG_BUDDY_NAME_EMAIL {
+            get {
+                return ResourceManager.GetString("MSG_BUDDY_NAME_EMAIL", resourceCulture);
             }
         }
         
@@ -616,7 +628,8 @@ namespace lanriNor.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to OK to remove the following items from the share server?.
+        ///   Looks up a localized string similar to OK to remove the following items from the share server?
+        ///{0}.
         /// </summary>
         public static string MSG_CONFIRM_REMOVE_BOOK {
             get {
@@ -625,7 +638,8 @@ namespace lanriNor.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Select OK for exiting the record and lost all the records in this page or change the recording status..
+        ///   Looks up a localized string similar to Select OK for exiting the record and lost all the records in this page or change the recording status.
+        ///{0}.
         /// </summary>
         public static string MSG_CONFIRM_REMOVE_REC {
             get {
@@ -634,7 +648,8 @@ namespace lanriNor.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to OK to remove the following items from the jaldeTia device?.
+        ///   Looks up a localized string similar to OK to remove the following items from the jaldeTia device?
+        ///{0}.
         /// </summary>
         public static string MSG_CONFIRM_TO_REMOVE {
             get {
@@ -652,7 +667,9 @@ namespace lanriNor.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to After deletion, paging doesn&apos;t have any fixed value. \nYou have to re-do the Page Numbering by dragging a page. After that, you may click oPress OK to confirm page deletion..
+        ///   Looks up a localized string similar to Pages: {0}
+        ///After deletion, paging doesn&apos;t have any fixed value. 
+        ///You have to re-do the Page Numbering by dragging a page. After that, you may click oPress OK to confirm page deletion..
         /// </summary>
         public static string MSG_DEL_PAGE_QUE {
             get {
@@ -697,7 +714,8 @@ namespace lanriNor.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Downloading from device.
+        ///   Looks up a localized string similar to Downloading from device
+        ///{0}.
         /// </summary>
         public static string MSG_DL_TO_PC {
             get {
@@ -742,7 +760,7 @@ namespace lanriNor.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Estimated time.
+        ///   Looks up a localized string similar to Estimated time: {0} sec.
         /// </summary>
         public static string MSG_EST_TIME {
             get {
@@ -941,7 +959,9 @@ namespace lanriNor.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to The following books seem already exist in your computer.\nWould you like to  overwrite them in computer?.
+        ///   Looks up a localized string similar to The following books seem already exist in your computer.
+        ///{0}
+        ///Would you like to  overwrite them in computer?.
         /// </summary>
         public static string MSG_OVERWRITE_IN_LOCAL {
             get {
@@ -950,7 +970,8 @@ namespace lanriNor.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to The following books seem already exist in your server record?.
+        ///   Looks up a localized string similar to The following books seem already exist in your server record?
+        ///{0}.
         /// </summary>
         public static string MSG_OVERWRITE_IN_SERV {
             get {
@@ -1013,7 +1034,7 @@ namespace lanriNor.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Page Re-arrangment - Drag to Page ....
+        ///   Looks up a localized string similar to Page Re-arrangment from {0} - Drag to Page ....
         /// </summary>
         public static string MSG_REARRANGE_FROM {
             get {
@@ -1085,7 +1106,7 @@ namespace lanriNor.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Serial Num.
+        ///   Looks up a localized string similar to Serial Num: {0}.
         /// </summary>
         public static string MSG_SERIAL_NUM {
             get {
@@ -1131,7 +1152,7 @@ namespace lanriNor.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Time updated!.
+        ///   Looks up a localized string similar to {0}\nTime updated! {1}.
         /// </summary>
         public static string MSG_TIME_UPDATED {
             get {
@@ -1285,7 +1306,7 @@ namespace lanriNor.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to books.
+        ///   Looks up a localized string similar to {0} books.
         /// </summary>
         public static string TB_NUM_BOOK {
             get {
