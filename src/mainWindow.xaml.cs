@@ -2977,8 +2977,8 @@ namespace lanriNor
             foreach (BookOnDevice ab in Downloaded_BookID)
             {
                 bBIMPORT = true;
-                // The cover path is the pen's drive name joined with BookImage.
-                m_bs.Add(ab.BookTitle, this.connectedUsbDevice.Name + ab.BookImage);
+                // The cover is read from the pen's root, where FileProcess wrote it.
+                m_bs.Add(ab.BookTitle, this.connectedUsbDevice.Name + @"\" + ab.BookImage);
                 if (string.IsNullOrEmpty(BookID))
                 {
                     BookID = ab.BookTitle;
@@ -3090,6 +3090,7 @@ namespace lanriNor
         }
         private void butPlayMyRec_Click(object sender, RoutedEventArgs e)
         {
+            this.MyA16RecordList.SelectedItem = (sender as FrameworkElement).DataContext;
             MyA16RecordList_MouseDoubleClick(sender, null);
         }
 

@@ -96,9 +96,9 @@ namespace lanriNor.control
 
                     //選取全部音檔或只選取部分音檔
                     if (optAll.IsChecked == true)
-                        zip.AddFiles(AllFileList);
+                        zip.AddFiles(AllFileList, "");
                     else
-                        zip.AddFiles(FileList);
+                        zip.AddFiles(FileList, "");
 
                     pbText.Text = "";
                     pbar.Value = 0.0;

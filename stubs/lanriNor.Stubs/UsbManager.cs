@@ -1,6 +1,6 @@
 // Stand-in for the iTuner USB disk watcher. The pen is a device and is not rebuilt: the folder
 // (or drive) named by the environment variable LANRINOR_PEN is reported as the pen, with the
-// pen's model DRP5100, while it exists.
+// pen's model DRP5100, while it exists. Its volume is the folder's name, or a drive root's label.
 using System;
 using System.Collections.ObjectModel;
 using System.IO;
@@ -75,7 +75,13 @@ namespace iTuner
                 return null;
             }
             string name = folder.TrimEnd('\\', '/');
-            return new UsbDisk() { Name = name, Model = c_Model, Volume = Path.GetFileName(name) };
+            string volume = Path.GetFileName(name);
+            if (volume.Length == 0)
+            {
+                // A drive root such as E: reports the drive's volume label, as the real pen does.
+                volume = new DriveInfo(name).VolumeLabel;
+            }
+            return new UsbDisk() { Name = name, Model = c_Model, Volume = volume };
         }
 
         private void Poll(object state)
