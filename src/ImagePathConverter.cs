@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.IO;
 using System.Windows.Data;
 using System.Windows.Media.Imaging;
 
@@ -7,8 +8,9 @@ namespace lanriNor
 {
     /// <summary>
     /// Turns an image path into an ImageSource: the program's own images ("res/flags/english.png",
-    /// "/res/dummy_book-01.png", "/lanriNor;component/...") come from the application resources,
-    /// file paths and URLs are read at once. An empty path gives null.
+    /// "/res/dummy_book-01.png", "WinBook\exit.png", "/lanriNor;component/...") come from the
+    /// application resources, file paths and URLs are read at once. An empty path, or a file that
+    /// does not exist, gives null.
     /// </summary>
     public class ImagePathConverter : IValueConverter
     {
@@ -22,7 +24,11 @@ namespace lanriNor
             Uri uri;
             if (path.StartsWith("/") || !Uri.TryCreate(path, UriKind.Absolute, out uri))
             {
-                uri = new Uri("pack://application:,,," + (path.StartsWith("/") ? "" : "/") + path);
+                uri = new Uri("pack://application:,,," + (path.StartsWith("/") ? "" : "/") + path.Replace('\\', '/'));
+            }
+            else if (uri.IsFile && !File.Exists(uri.LocalPath))
+            {
+                return null;
             }
             BitmapImage img = new BitmapImage();
             img.BeginInit();

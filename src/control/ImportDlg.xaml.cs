@@ -83,10 +83,10 @@ namespace lanriNor.control
             if (e.LeftButton == System.Windows.Input.MouseButtonState.Pressed) { DragMove(); }
         }
 
-        private void MyA16RecordList_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        private void MyA16RecordList_SelectionChanged(object sender, RoutedEventArgs e)
         {
-            // All records are rescanned on every change; Confirm shows if any one of them is
-            // checked.
+            // All records are rescanned on every change of selection or of a record's checkbox;
+            // Confirm shows if any one of them is checked.
             foreach (A16Record rec in A18Records)
             {
                 if (rec.MyRecordSelected == true)

@@ -919,11 +919,13 @@ namespace lanriNor.control
                             return;
                         }
 
-                        // Content is cleared only after the archive has been graded and the user
-                        // agrees. This acts on the copy, so Close still discards it.
+                        // Content (the book's files and its pages) is cleared only after the archive
+                        // has been graded and the user agrees. This acts on the copy, so Close still
+                        // discards it.
                         if (MessageBox.Show(this, Properties.Resources.MSG_IMPORT_REMOVE_ALLCONTENT, Properties.Resources.TXT_INFO, MessageBoxButton.YesNo, MessageBoxImage.Asterisk) == MessageBoxResult.Yes)
                             m_book.RemoveAllContent(false);
                         else return; 
+                        m_Pages.Clear();
 
                         // Path.GetTempPath ends with a separator, so tmpDir + entry.FileName below
                         // is the extracted file's path. Windows accepts the '/' separators inside
