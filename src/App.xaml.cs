@@ -13,7 +13,7 @@ namespace lanriNor
         public static string FIXURL = null;
         public static bool ISDEVURL = false;
 
-        public static string[] LangTable = new string[] { "it", "de", "nl", "es", "fr", "en" };
+        public static string[] LangTable = new string[] { "it", "de", "nl", "es", "fr", "en", "th", "zh", "ja" };
         public static int PRODUCT_CODE = 5100;
         public static bool IsTeacherVersion
         {
