@@ -219,7 +219,8 @@ namespace lanriNor.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Enter User Name and E-mail account.\nWhen done. Press &quot;Send&quot; to send invitation letter..
+        ///   Looks up a localized string similar to Enter User Name and E-mail account.
+        ///When done. Press &quot;Send&quot; to send invitation letter..
         /// </summary>
         public static string ERR_INVITE {
             get {
@@ -318,8 +319,8 @@ namespace lanriNor.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Error in converting PDF file to JPG.
-        ///{0}. Please select another PDF file..
+        ///   Looks up a localized string similar to Error in converting the PDF page to a picture.
+        ///Please select another PDF file or page..
         /// </summary>
         public static string ERR_PDF2JPG {
             get {
@@ -346,7 +347,7 @@ namespace lanriNor.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Sorry! Your account has reached JaldeTia device limitation ({0} books) !.
+        ///   Looks up a localized string similar to Sorry! The books on your computer have reached the limit of 200 books!.
         /// </summary>
         public static string ERR_REACH_MAX_BOOKS {
             get {
@@ -355,7 +356,7 @@ namespace lanriNor.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Pages must less than {0}.
+        ///   Looks up a localized string similar to A page holds at most 26 recordings. The remaining recordings are not imported..
         /// </summary>
         public static string ERR_REACH_MAX_PAGE {
             get {
@@ -438,7 +439,7 @@ namespace lanriNor.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Length of {0} is 0!.
+        ///   Looks up a localized string similar to The length of this recording is 0!.
         /// </summary>
         public static string ERR_ZERO_LEN {
             get {
@@ -474,7 +475,7 @@ namespace lanriNor.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to &apos;{0}&apos; must contain 1-255 characters..
+        ///   Looks up a localized string similar to The book title must contain 1-255 characters..
         /// </summary>
         public static string MSG_255_LETTERS {
             get {
@@ -564,7 +565,7 @@ namespace lanriNor.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Importing &apos;{0}&apos; to device....
+        ///   Looks up a localized string similar to Importing books from the device to your computer.
         /// </summary>
         public static string MSG_BOOK_IMPORT {
             get {
@@ -628,7 +629,7 @@ namespace lanriNor.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to OK to remove the following items from the share server?
+        ///   Looks up a localized string similar to OK to remove the following book from the jaldeTia device?
         ///{0}.
         /// </summary>
         public static string MSG_CONFIRM_REMOVE_BOOK {
@@ -638,7 +639,7 @@ namespace lanriNor.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Select OK for exiting the record and lost all the records in this page or change the recording status.
+        ///   Looks up a localized string similar to OK to delete the following recording from the jaldeTia device?
         ///{0}.
         /// </summary>
         public static string MSG_CONFIRM_REMOVE_REC {
@@ -648,7 +649,7 @@ namespace lanriNor.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to OK to remove the following items from the jaldeTia device?
+        ///   Looks up a localized string similar to OK to remove the following book?
         ///{0}.
         /// </summary>
         public static string MSG_CONFIRM_TO_REMOVE {
@@ -832,7 +833,9 @@ namespace lanriNor.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to All of the content in jaldeTia device will be deleted to place upgraded firmware. Please backup first!\n\nDo you still want to import firmware?.
+        ///   Looks up a localized string similar to All pages and recordings of this book will be replaced by the archive&apos;s content.
+        ///
+        ///Do you still want to import the archive?.
         /// </summary>
         public static string MSG_IMPORT_REMOVE_ALLCONTENT {
             get {
@@ -1206,7 +1209,7 @@ namespace lanriNor.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Only valid 6-digits number is allow to be use as a Sticker No.\r\n.
+        ///   Looks up a localized string similar to Only valid 6-digits number is allow to be use as a Sticker No..
         /// </summary>
         public static string MSG_VALID_STICKER_NUM {
             get {
@@ -1903,7 +1906,7 @@ namespace lanriNor.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Quit the program.\r\n.
+        ///   Looks up a localized string similar to Quit the program..
         /// </summary>
         public static string TP_MAIN_CLOSE_CONTENT {
             get {
@@ -2513,7 +2516,7 @@ namespace lanriNor.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Sticker No.
+        ///   Looks up a localized string similar to sticker.
         /// </summary>
         public static string TXT_STICKER {
             get {
@@ -2522,7 +2525,7 @@ namespace lanriNor.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Sticker No. {0}.
+        ///   Looks up a localized string similar to stickers.
         /// </summary>
         public static string TXT_STICKERS {
             get {
