@@ -237,7 +237,9 @@ public class Book : INotifyPropertyChanged
                         }
                     }
                 }
-                zip.AddFile(this.BookImage, "");
+                // A book without a cover has only the dummy resource path, so no image is added.
+                if (!IsEmptyImage)
+                    zip.AddFile(this.BookImage, "");
 
                 // The index XML is written into the book folder, then added under the settings'
                 // entry name that GetIndexFile reads.
@@ -487,8 +489,8 @@ public class Book : INotifyPropertyChanged
                 m_BookImage = System.IO.Path.GetFileName(value);
                 try
                 {
-                    System.Drawing.Image im = ImageResize.getResizedImage(value, 182, 268);
-                    im.Save(FullPath(m_BookImage));
+                    using (System.Drawing.Image im = ImageResize.getResizedImage(value, 182, 268))
+                        im.Save(FullPath(m_BookImage));
                 }
                 catch (Exception)
                 {

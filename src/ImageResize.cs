@@ -66,14 +66,16 @@ namespace lanriNor
                         NewWidth = TargetWidth;
                     }
 
-                    // Clamp so float rounding can never exceed the box.
-                    NewWidth = NewWidth > TargetWidth ? TargetWidth : NewWidth;
-                    NewHeight = NewHeight > TargetHeight ? TargetHeight : NewHeight;
+                    // Clamp so float rounding can never exceed the box, and a very thin image
+                    // keeps at least one pixel.
+                    NewWidth = NewWidth > TargetWidth ? TargetWidth : Math.Max(NewWidth, 1);
+                    NewHeight = NewHeight > TargetHeight ? TargetHeight : Math.Max(NewHeight, 1);
                 }
 
                 System.Drawing.Bitmap _bmpResize = new System.Drawing.Bitmap(NewWidth, NewHeight);
                 System.Drawing.Graphics loGraphicOriginal = System.Drawing.Graphics.FromImage(_bmpResize);
-                loGraphicOriginal.FillRectangle(new System.Drawing.SolidBrush(System.Drawing.Color.Transparent), new System.Drawing.Rectangle(0, 0, TargetWidth, TargetHeight));
+                using (System.Drawing.SolidBrush loBrush = new System.Drawing.SolidBrush(System.Drawing.Color.Transparent))
+                    loGraphicOriginal.FillRectangle(loBrush, new System.Drawing.Rectangle(0, 0, TargetWidth, TargetHeight));
 
                 loGraphicOriginal.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
                 loGraphicOriginal.DrawImage(loBmpOriginal, 0, 0, NewWidth, NewHeight);

@@ -19,6 +19,9 @@ namespace lanriNor
         private delegate void DeleteAPIInstance(IntPtr instance);
         private static DeleteAPIInstance DeleteAPIInstance1;
 
+        private delegate int SetArgEncoding(IntPtr instance, int encoding);
+        private static SetArgEncoding SetArgEncoding1;
+
         private static string _dllPath;
 
         [DllImport("kernel32.dll", EntryPoint = "LoadLibrary")]
@@ -53,6 +56,7 @@ namespace lanriNor
             var nApiPtrInitWithArgs = GetProcAddress(nLibHandle, apiNameInitWithArgs);
             var nApiPtrExitAPI = GetProcAddress(nLibHandle, apiNameExitAPI);
             var nApiPtrDeleteInstance = GetProcAddress(nLibHandle, apiNameDeleteInstance);
+            var nApiPtrSetArgEncoding = GetProcAddress(nLibHandle, "gsapi_set_arg_encoding");
 
             if (nApiPtrNewInstance != IntPtr.Zero)
             {
@@ -69,6 +73,11 @@ namespace lanriNor
             if (nApiPtrDeleteInstance != IntPtr.Zero)
             {
                 DeleteAPIInstance1 = Marshal.GetDelegateForFunctionPointer(new IntPtr(nApiPtrDeleteInstance), typeof(DeleteAPIInstance)) as DeleteAPIInstance;
+            }
+            // Optional: a library without it reads the arguments in the system code page.
+            if (nApiPtrSetArgEncoding != IntPtr.Zero)
+            {
+                SetArgEncoding1 = Marshal.GetDelegateForFunctionPointer(nApiPtrSetArgEncoding, typeof(SetArgEncoding)) as SetArgEncoding;
             }
 
             // All four exports must resolve, or the conversion cannot run.
@@ -117,8 +126,11 @@ namespace lanriNor
             foreach (string subkeyname in rk.GetSubKeyNames()) // sub keys
                 try
                 {
-                    string ResultKey = Search_For_Registry_Value(rk.OpenSubKey(subkeyname), search);
-                    if (ResultKey != null) return ResultKey;
+                    using (RegistryKey subkey = rk.OpenSubKey(subkeyname))
+                    {
+                        string ResultKey = Search_For_Registry_Value(subkey, search);
+                        if (ResultKey != null) return ResultKey;
+                    }
                 }
                 catch { } // Some subkeys get a security exemption
             return null; // No result
@@ -145,9 +157,10 @@ namespace lanriNor
                 foreach (string subkeyname in rk.GetSubKeyNames()) // sub key
                     try
                     {
-                        if (rk.OpenSubKey(subkeyname).SubKeyCount > 0) // down in the rabbit hole if the sub key has sub keys
+                        using (RegistryKey subkey = rk.OpenSubKey(subkeyname))
+                        if (subkey.SubKeyCount > 0) // down in the rabbit hole if the sub key has sub keys
                         {
-                            RegistryKey ResultKey = Search_For_Registry_Keys(rk.OpenSubKey(subkeyname), search);
+                            RegistryKey ResultKey = Search_For_Registry_Keys(subkey, search);
                             if (ResultKey != null) return ResultKey;
                         }
                     }
@@ -190,6 +203,9 @@ namespace lanriNor
                 //processing
                 IntPtr gsInstance;
                 CreateAPIInstance1(out gsInstance, IntPtr.Zero);
+                // The arguments are UTF-8 (GS_ARG_ENCODING_UTF8 is 1), so paths keep every character.
+                if (SetArgEncoding1 != null)
+                    SetArgEncoding1(gsInstance, 1);
                 InitAPI1(gsInstance, args.Length, gcIntPtr.AddrOfPinnedObject());
 
                 //unpin
@@ -215,18 +231,12 @@ namespace lanriNor
         }
 
         /// <summary>
-        /// Each char keeps only its low byte, and a NUL is appended. "abc" becomes 4 bytes: 61 62
-        /// 63 00.
+        /// The string in UTF-8, the encoding CreateImage sets for the arguments, and a NUL is
+        /// appended. "abc" becomes 4 bytes: 61 62 63 00.
         /// </summary>
         public static byte[] StringToAnsi(string original)
         {
-            var bytes = new byte[original.Length + 1];
-            for (var i = 0; i < original.Length; i++)
-            {
-                bytes[i] = (byte)original[i];
-            }
-            bytes[original.Length] = 0;
-            return bytes;
+            return System.Text.Encoding.UTF8.GetBytes(original + "\0");
         }
 
         private static string[] GetArgs(string inputPath, string outputPath, string imageformat, int firstPage, int lastPage, int width, int height)

@@ -86,10 +86,11 @@ namespace lanriNor
 
         /// <summary>
         /// Fills only sections that have no sticker yet, starting at the section lettered
-        /// SectionFrom and going on to the last. A number that StickerNumber.Add refuses is skipped
-        /// by adding one and trying again. When GetErrorNum reports 1, the method stops and returns
-        /// how many were assigned so far. Example: from 100000 with sections a, b, c where b
-        /// already has a sticker, a gets 100000 and c gets 100001 if both are accepted.
+        /// SectionFrom and going on to the last. A number that StickerNumber.Add refuses as taken is
+        /// skipped by adding one and trying again. When GetErrorNum reports a range error (standard
+        /// or publisher), the method stops and returns how many were assigned so far. Example: from
+        /// 100000 with sections a, b, c where b already has a sticker, a gets 100000 and c gets
+        /// 100001 if both are accepted.
         /// </summary>
         public int AutoAssignSticker(uint stickerNum, string SectionFrom="a", bool isPublisher = false)
         {
@@ -101,7 +102,7 @@ namespace lanriNor
                 {
                     while(StickerNumber.Add(stickerNum, isPublisher) == false)
                     {
-                        if(StickerNumber.GetErrorNum()==1)
+                        if(StickerNumber.GetErrorNum()!=(int)Caller.STICKER_ERR_NUM.ERR_DUP_STICKER)
                             return numAssigned;
                         stickerNum+=1;
                     }
@@ -416,6 +417,10 @@ namespace lanriNor
         // Record
         private WaveIn waveInStream;
         private WaveStream ws = null;
+        /// <summary>
+        /// Held while TimerProc reads ws and while Stop closes it.
+        /// </summary>
+        private readonly object c_PlayLock = new object();
         private WaveFileWriter writer;
 
         // Playback
@@ -475,21 +480,29 @@ namespace lanriNor
                 return A18Player.GetFileLength(strFile);
             }
 
-            ws = new WaveFileReader(strFile);
-            if (ws.WaveFormat.Encoding != WaveFormatEncoding.Pcm)
+            // A stream of its own, so the playback stream that TimerProc reads is left alone. It
+            // is closed also when a conversion throws.
+            WaveStream ws = new WaveFileReader(strFile);
+            try
             {
-                ws = WaveFormatConversionStream.CreatePcmStream(ws);
-                ws = new BlockAlignReductionStream(ws);
-            }
-            if (ws.WaveFormat.BitsPerSample != 16)
-            {
-                var format = new WaveFormat(ws.WaveFormat.SampleRate,
-                                            16, ws.WaveFormat.Channels);
-                ws = new WaveFormatConversionStream(format, ws);
-            }
+                if (ws.WaveFormat.Encoding != WaveFormatEncoding.Pcm)
+                {
+                    ws = WaveFormatConversionStream.CreatePcmStream(ws);
+                    ws = new BlockAlignReductionStream(ws);
+                }
+                if (ws.WaveFormat.BitsPerSample != 16)
+                {
+                    var format = new WaveFormat(ws.WaveFormat.SampleRate,
+                                                16, ws.WaveFormat.Channels);
+                    ws = new WaveFormatConversionStream(format, ws);
+                }
 
-            nLength = (int)Math.Round(ws.TotalTime.TotalSeconds, 0, MidpointRounding.AwayFromZero);
-            ws.Close();
+                nLength = (int)Math.Round(ws.TotalTime.TotalSeconds, 0, MidpointRounding.AwayFromZero);
+            }
+            finally
+            {
+                ws.Close();
+            }
 
             return nLength;
         }
@@ -560,13 +573,13 @@ namespace lanriNor
         public void SetWavFile(string audioFile, bool bRamdon = false)
         {
             // The extension match is case-sensitive, and any other extension leaves the section
-            // unchanged. With bRamdon, only the name of the generated temp file is used.
+            // unchanged. With bRamdon, the file gets a random name, and no temp file is made.
             string strFileExt = System.IO.Path.GetExtension(audioFile);
             if (strFileExt == ".wav")
             {
                 m_VoiceFilePath = (bRamdon==false)? 
                                     Path.GetFileName(audioFile):
-                                    Path.GetFileNameWithoutExtension(Path.GetTempFileName()) + Path.GetExtension(audioFile);
+                                    Path.GetFileNameWithoutExtension(Path.GetRandomFileName()) + Path.GetExtension(audioFile);
                 // A negative result clears the name, so the section counts as having no voice.
                 if (A16Convertor.Resample2Wav(audioFile, c_basepath + "\\" + m_VoiceFilePath) < 0)
                     m_VoiceFilePath = "";//error
@@ -575,14 +588,14 @@ namespace lanriNor
             {
                 m_VoiceFilePath = (bRamdon == false) ?
                                     Path.GetFileName(audioFile) :
-                                    Path.GetFileNameWithoutExtension(Path.GetTempFileName()) + ".wav";
+                                    Path.GetFileNameWithoutExtension(Path.GetRandomFileName()) + ".wav";
                 A16Convertor.ResampleMp3ToWav(audioFile, c_basepath + "\\" + m_VoiceFilePath);
             }
             else if (strFileExt == ".a18")
             {
                 m_VoiceFilePath = (bRamdon == false) ?
                                     Path.GetFileName(audioFile) :
-                                    Path.GetFileNameWithoutExtension(Path.GetTempFileName()) + Path.GetExtension(audioFile);
+                                    Path.GetFileNameWithoutExtension(Path.GetRandomFileName()) + Path.GetExtension(audioFile);
                 // File.Copy throws if a file of that name already exists in the base folder.
                 File.Copy(audioFile, c_basepath + "\\" + m_VoiceFilePath);
             }
@@ -927,18 +940,22 @@ namespace lanriNor
 
         /// <summary>
         /// Runs on a thread-pool thread from System.Threading.Timer. For WAV the position is read
-        /// from the stream; for A18 the ticks are counted.
+        /// from the stream; for A18 the ticks are counted. A tick that comes while Stop closes the
+        /// stream waits for it and then finds ws null.
         /// </summary>
         private void TimerProc(object state)
         {
-            if (ws != null)
+            lock (c_PlayLock)
             {
-                c_RunningInSec = (int)ws.CurrentTime.TotalSeconds;
-                OnPropertyChanged("Progress");
-            } else if (bA18Playing)
-            {
-                c_RunningInSec++;
-                OnPropertyChanged("Progress");
+                if (ws != null)
+                {
+                    c_RunningInSec = (int)ws.CurrentTime.TotalSeconds;
+                    OnPropertyChanged("Progress");
+                } else if (bA18Playing)
+                {
+                    c_RunningInSec++;
+                    OnPropertyChanged("Progress");
+                }
             }
         }
 
@@ -971,7 +988,7 @@ namespace lanriNor
                 }
 
                 if (String.IsNullOrEmpty(m_VoiceFilePath))
-                    m_VoiceFilePath = Path.GetFileNameWithoutExtension(Path.GetTempFileName()) + ".wav";
+                    m_VoiceFilePath = Path.GetFileNameWithoutExtension(Path.GetRandomFileName()) + ".wav";
 
                 string voiceFile = c_basepath + "\\" + m_VoiceFilePath;
 
@@ -979,7 +996,7 @@ namespace lanriNor
                 if (File.Exists(voiceFile))
                 {
                     File.Delete(voiceFile);
-                    m_VoiceFilePath = Path.GetFileNameWithoutExtension(Path.GetTempFileName()) + ".wav";
+                    m_VoiceFilePath = Path.GetFileNameWithoutExtension(Path.GetRandomFileName()) + ".wav";
                     voiceFile = c_basepath + "\\" + m_VoiceFilePath;
                 }
 
@@ -997,6 +1014,10 @@ namespace lanriNor
                 }
                 catch (System.Exception)
                 {
+                    writer.Close();
+                    writer = null;
+                    waveInStream.Dispose();
+                    waveInStream = null;
                     return false;
                 }
             }
@@ -1097,13 +1118,16 @@ namespace lanriNor
                     // The device is stopped before the streams it reads from are closed.
                     waveOutDevice.Stop();
                     waveOutDevice.Dispose();
-                    channelStream.Close();
-                    c_IsPause = c_IsPlaying = false;
-                    t_playtimer.Dispose();
-                    if (ws != null)
+                    lock (c_PlayLock)
                     {
-                        ws.Close();
-                        ws = null;
+                        channelStream.Close();
+                        c_IsPause = c_IsPlaying = false;
+                        t_playtimer.Dispose();
+                        if (ws != null)
+                        {
+                            ws.Close();
+                            ws = null;
+                        }
                     }
                 }
             }

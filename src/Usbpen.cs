@@ -142,8 +142,9 @@ namespace lanriNor
                     char[] _Sep = new char[1] { '|' };
                     string[] splitword = sr.ReadLine().Split(_Sep, 2, StringSplitOptions.RemoveEmptyEntries);
                     // The split limit of 2 keeps any later '|' inside the title; a repeated
-                    // sticker key makes Add throw.
-                    fpl.ht.Add(splitword[0], splitword[1]);
+                    // sticker key makes Add throw. A blank line or one without a '|' is skipped.
+                    if (splitword.Length == 2)
+                        fpl.ht.Add(splitword[0], splitword[1]);
                 }
             }
             return fpl;

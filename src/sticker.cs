@@ -135,7 +135,7 @@ namespace lanriNor
                 // Both bounds are inclusive.
                 if (uiSticker > Publisher_Max || uiSticker < Publisher_Min)
                 {
-                    LastError = 1;
+                    LastError = (int)Caller.STICKER_ERR_NUM.ERR_PUBLISHER_OUTOFRANGE;
                     return false;
                 }
             }
@@ -167,7 +167,7 @@ namespace lanriNor
             {
                 if (uiSticker > Publisher_Max || uiSticker < Publisher_Min)
                 {
-                    LastError = 1;
+                    LastError = (int)Caller.STICKER_ERR_NUM.ERR_PUBLISHER_OUTOFRANGE;
                     return false;
                 }
             }

@@ -93,6 +93,35 @@ namespace lanriNor.Tests
         }
 
         [Fact]
+        public void BookWithoutCoverPacksWithItsIndex()
+        {
+            BookShelf bs = new BookShelf();
+            bs.m_Path = m_Files.Path2("shelf");
+            Book book = MakeBook(bs, "Cats", "100013");
+            Assert.True(book.IsEmptyImage);
+            string zipfile = m_Files.Path2("cats.zip");
+
+            Assert.Equal(zipfile, book.Pack2Zip(zipfile));
+            using (Ionic.Zip.ZipFile zip = Ionic.Zip.ZipFile.Read(zipfile))
+            {
+                // The voice and the index, and no cover.
+                Assert.Equal("Cats", zip.Comment);
+                Assert.Equal(2, zip.Count);
+                Assert.EndsWith(Properties.Settings.Default.ZIP_BOOK_IDX, System.Linq.Enumerable.Last(zip.EntryFileNames));
+            }
+        }
+
+        [Fact]
+        public void PdfArgumentsKeepNonLatinPaths()
+        {
+            // The WinBook cover from a PDF hands its paths to Ghostscript through these bytes.
+            string path = "C:\\絵本\\表紙.pdf";
+            byte[] bytes = PDF2Image.StringToAnsi(path);
+            Assert.Equal(0, bytes[bytes.Length - 1]);
+            Assert.Equal(path, System.Text.Encoding.UTF8.GetString(bytes, 0, bytes.Length - 1));
+        }
+
+        [Fact]
         public void PageStopsAtTwentySixSections()
         {
             Page p = new Page(m_Files.Folder);

@@ -109,10 +109,11 @@ namespace lanriNor.control
             string beginStr = "<DIV class=hidden title=lastupdate>";
             int begin = everything.IndexOf(beginStr);
             // end is counted from after the marker, so it is the text length: marker at 10, 35
-            // characters long, "abcd" then "</DIV>" gives Substring(45, 4).
-            int end = everything.Substring(begin + beginStr.Length).IndexOf("</DIV>");
+            // characters long, "abcd" then "</DIV>" gives Substring(45, 4). Without the marker or
+            // its closing tag the title is left as it is.
+            int end = (begin >= 0) ? everything.Substring(begin + beginStr.Length).IndexOf("</DIV>") : -1;
 
-            if (begin >= 0)
+            if (begin >= 0 && end >= 0)
             {
                 string temp = everything.Substring(begin + beginStr.Length, end);
                 this.Title = temp;

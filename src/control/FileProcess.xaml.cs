@@ -120,9 +120,12 @@ namespace lanriNor.control
                 foreach(Page sPage in sBook.Pages)
                     foreach (Section sSection in sPage.Sections)
                     {
-                        // Returning here still raises RunWorkerCompleted.
+                        // Returning here still raises RunWorkerCompleted, marked as cancelled.
                         if (bg_worker.CancellationPending)
+                        {
+                            e.Cancel = true;
                             return;
+                        }
 
                         // Sections that are not completed are skipped and never count toward
                         // progress.
@@ -139,10 +142,10 @@ namespace lanriNor.control
                             /// Wav to Temp to A16 File
                             String sTmp = System.IO.Path.GetTempPath();
                             // When encrypted, the conversion goes to the temp folder first. The
-                            // destination path is the same path with the temp folder part replaced
-                            // by DestFolder, so the file name is kept.
+                            // destination is the same file name in DestFolder, joined with a
+                            // backslash as for the cover.
                             sA16 = A16Convertor.Wav2A18(sWav, sSection.StickerNumber, sTmp, 16000, sBook.CanMorphing);
-                            String sTA16 = sA16.Replace(sTmp, DestFolder);
+                            String sTA16 = DestFolder + @"\" + System.IO.Path.GetFileName(sA16);
                             /// Temp Encrypt to A16                           
                             if (A16Convertor.DRMFile(sA16, sTA16, DestFolder + @"\sn.txt") == 0)
                             {
@@ -201,7 +204,13 @@ namespace lanriNor.control
         /// <param name="e"></param>
         private void bg_worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            MessageBox.Show(Properties.Resources.TXT_COMPLETED, "Send to device", MessageBoxButton.OK, MessageBoxImage.Information);
+            // A failure or a cancel is reported as such; the files sent before it stay listed.
+            if (e.Error != null)
+                MessageBox.Show(e.Error.Message, Properties.Resources.TXT_ERROR, MessageBoxButton.OK, MessageBoxImage.Hand);
+            else if (e.Cancelled)
+                MessageBox.Show(Properties.Resources.TXT_USER_BREAK, "Send to device", MessageBoxButton.OK, MessageBoxImage.Information);
+            else
+                MessageBox.Show(Properties.Resources.TXT_COMPLETED, "Send to device", MessageBoxButton.OK, MessageBoxImage.Information);
             // The user closes the window with OK once DoWork has ended.
             butOK.Visibility = Visibility.Visible;
             butClose.Visibility = Visibility.Hidden;

@@ -82,7 +82,8 @@ namespace lanriNor.control
             {
                 m_TargetFilename = sf.FileName;
 
-                using (zip = new ZipFile())
+                // The archive stays open for the worker; RunWorkerCompleted disposes it.
+                zip = new ZipFile();
                 {
                     // Buttons stay disabled until RunWorkerCompleted, so only one operation uses
                     // the shared zip and worker at a time.
@@ -135,7 +136,7 @@ namespace lanriNor.control
             {
                 // Opening the archive reads its directory here on the UI thread, before the worker
                 // starts.
-                using (zip = new ZipFile(openFileDialog.FileName))
+                zip = new ZipFile(openFileDialog.FileName);
                 {
                     BackupButton.IsEnabled = RestoreButton.IsEnabled = false;
 
@@ -198,6 +199,8 @@ namespace lanriNor.control
         void bg_worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             BackupButton.IsEnabled = RestoreButton.IsEnabled = true;
+            if (e.Error != null)
+                MessageBox.Show(this, e.Error.Message, Properties.Resources.TXT_ERROR, MessageBoxButton.OK, MessageBoxImage.Error);
 
             zip.Dispose();
             zip = null;
@@ -210,8 +213,9 @@ namespace lanriNor.control
         /// <param name="e"></param>
         void zip_ZipError(object sender, ZipErrorEventArgs e)
         {
-            // Raised during Save; setting Cancel ends the save after the message is shown.
-            MessageBox.Show(this, e.Exception.ToString(), Properties.Resources.TXT_ERROR, MessageBoxButton.OK, MessageBoxImage.Error);
+            // Raised during Save on the worker thread, so the message is shown through the
+            // window's dispatcher; setting Cancel ends the save after the message is shown.
+            Dispatcher.Invoke(new Action(() => MessageBox.Show(this, e.Exception.ToString(), Properties.Resources.TXT_ERROR, MessageBoxButton.OK, MessageBoxImage.Error)));
 
             e.Cancel = true;
         }

@@ -191,9 +191,9 @@ namespace lanriNor.control
                 var dlg = new Microsoft.Win32.OpenFileDialog {Filter = ImageResize.SUPPORTED_FILE_FILTER};
                 if (dlg.ShowDialog() == true)
                 {
-                    // Only a path containing ".pdf" in lowercase is sent through the PDF-to-image
+                    // Only a path containing ".pdf", in any case, is sent through the PDF-to-image
                     // route.
-                    if (dlg.FileName.Contains(".pdf"))
+                    if (dlg.FileName.ToLower().Contains(".pdf"))
                     {
                         var gsDIR = PDF2Image.GetPDFLib();
                         if (String.IsNullOrEmpty(gsDIR) || !File.Exists(gsDIR))
@@ -203,7 +203,7 @@ namespace lanriNor.control
                             return;
                         }
 
-                        var tmp = Path.GetTempFileName();
+                        var tmp = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
                         tmp = Path.ChangeExtension(tmp, "jpg");
                         // A cancelled or non-numeric InputBox makes Convert.ToInt32 throw. The
                         // outer catch reports this, and the cover stays unchanged.
@@ -557,11 +557,12 @@ namespace lanriNor.control
             {
                 MessageBoxResult res = MessageBox.Show(string.Format(Properties.Resources.MSG_REARRANGE_FROM, edAutoStickerNumberFrom.Text), Properties.Resources.TXT_WARNING, MessageBoxButton.YesNoCancel, MessageBoxImage.Warning, MessageBoxResult.No);
                 // Cancel stays on the cover step. No unchecks the box, which also stops
-                // RunAutoSticker from then on, yet this one pass still runs.
+                // RunAutoSticker from then on, and leaves the numbers as they are.
                 if (res == MessageBoxResult.Cancel) return;
                 if (res == MessageBoxResult.No)
                     ckAutoSticker.IsChecked = false;
-                m_book.AutoStickerNumber(null, null, 0, ckColorSound.IsChecked.Value);
+                else
+                    m_book.AutoStickerNumber(null, null, 0, ckColorSound.IsChecked.Value);
             }
             SetOpenBookWindow();
         }
