@@ -75,7 +75,7 @@ namespace lanriNor
 
         protected override void OnStartup(StartupEventArgs theArgs)
         {
-            int iTimeout = 3;
+            int iTimeout = 4;
             SplashScreen splashScreen;
             if (IsStandardVersion)
             {
@@ -88,14 +88,15 @@ namespace lanriNor
             // With true, the splash closes by itself once the main window has loaded.
             splashScreen.Show(true);
 
-            // Checks at most three times, two seconds apart, so a previous copy has up to about
-            // six seconds to exit. The count includes this process, so a count of 1 means no other
-            // copy is running.
+            // Checks at most four times, two seconds apart, so a previous copy has up to about
+            // six seconds to exit; there is no wait after the last check. The count includes this
+            // process, so a count of 1 means no other copy is running.
             do
             {
                 if (Process.GetProcessesByName(Application.ResourceAssembly.GetName().Name).Length <= 1) break;
                 iTimeout--;
-                Thread.Sleep(2000);
+                if (iTimeout > 0)
+                    Thread.Sleep(2000);
             } while (iTimeout > 0);
 
             // Terminate when more instances than 1 are open

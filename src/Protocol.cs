@@ -43,7 +43,7 @@ namespace lanriNor
 
         private string lastResult;
         private string url;
-        private string _tmpfile = System.IO.Path.GetTempFileName();
+        private string _tmpfile = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetRandomFileName());
         private List<string> urlist = new List<string>();
 
         public CookieContainer MyCookie
@@ -139,7 +139,7 @@ namespace lanriNor
         public bool NewCustomer(string username, string password, string email)
         { 
             string md5pwd = GetMd5Hash(MD5.Create(), password);
-            string param = String.Format("action=NEWREG&username={0}&password={1}&email={2}", username, md5pwd, email);
+            string param = String.Format("action=NEWREG&username={0}&password={1}&email={2}", WebUtility.UrlEncode(username), md5pwd, WebUtility.UrlEncode(email));
             byte[] bytes = System.Text.Encoding.ASCII.GetBytes(param);
             
             string strResult = PostMessage(param);
@@ -166,7 +166,7 @@ namespace lanriNor
         {
             string param = String.Format("action=UPDATECUS");
 
-            param += String.Format("&dispname={0}", DisplayName);
+            param += String.Format("&dispname={0}", WebUtility.UrlEncode(DisplayName));
 
             byte[] bytes = System.Text.Encoding.ASCII.GetBytes(param);
             string strResult = PostMessage(param);
@@ -277,7 +277,7 @@ namespace lanriNor
                 m_CliVersion = sClientVersion;
             }
 
-            string param = String.Format("action=LOGIN&username={0}&password={1}&ver={2}", username, md5pwd, sClientVersion);
+            string param = String.Format("action=LOGIN&username={0}&password={1}&ver={2}", WebUtility.UrlEncode(username), md5pwd, sClientVersion);
             byte[] bytes = System.Text.Encoding.ASCII.GetBytes(param);
             m_Username = "";
             m_Password = "";
@@ -317,6 +317,9 @@ namespace lanriNor
                     if (strResult.IndexOf("success") > 0)
                     {
                         IsLogin = true;
+                        // A logon while logged in replaces the relogin timer of the last one.
+                        if (m_Sessiontimer != null)
+                            m_Sessiontimer.Dispose();
                         m_Sessiontimer = new Timer(Timer4Relogin);
                         RefreshSessionTimer();
                         m_Username = username;
@@ -378,7 +381,7 @@ namespace lanriNor
 
             if(!bLock && !string.IsNullOrEmpty(Msg))
             {
-                param += String.Format("&msg={0}", Msg);
+                param += String.Format("&msg={0}", WebUtility.UrlEncode(Msg));
             }else if(!bLock && Msg != null && Msg == "")//歸零
             {
                 param +="&msg=";
@@ -417,7 +420,7 @@ namespace lanriNor
 
             string param = String.Format("action=ADDBOOK");
 
-            param += String.Format("&booktitle={0}", bookTitle);
+            param += String.Format("&booktitle={0}", WebUtility.UrlEncode(bookTitle));
 
             string strResult = PostMessage(param);
 
@@ -463,7 +466,7 @@ namespace lanriNor
 
             string param = String.Format("action=UPDATEBOOKTITLE");
             param += String.Format("&bookid={0}", bookid);
-            param += String.Format("&booktitle={0}", bookTitle);
+            param += String.Format("&booktitle={0}", WebUtility.UrlEncode(bookTitle));
 
             string strResult = PostMessage(param);
 
@@ -585,7 +588,7 @@ namespace lanriNor
                 return null;
             }
 
-            string param = String.Format("action=FINDBUDDIES&email={0}", username);
+            string param = String.Format("action=FINDBUDDIES&email={0}", WebUtility.UrlEncode(username));
 
             string strResult = PostMessage(param);
 
@@ -617,7 +620,7 @@ namespace lanriNor
                 return null;
             }
 
-            string param = String.Format("action=REMOVEBUDDY&name={0}", username);
+            string param = String.Format("action=REMOVEBUDDY&name={0}", WebUtility.UrlEncode(username));
 
             string strResult = PostMessage(param);
 
@@ -635,7 +638,7 @@ namespace lanriNor
 
             string param = String.Format("action=ADDSHARE&bookid={0}", strBookID);
 
-            param += String.Format("&shareuser={0}", username);
+            param += String.Format("&shareuser={0}", WebUtility.UrlEncode(username));
 
             string strResult = PostMessage(param);
 
@@ -653,7 +656,7 @@ namespace lanriNor
 
             string param = String.Format("action=REMOVESHARE&bookid={0}", strBookID);
 
-            param += String.Format("&shareuser={0}", username);
+            param += String.Format("&shareuser={0}", WebUtility.UrlEncode(username));
 
             string strResult = PostMessage(param);
 
@@ -684,8 +687,8 @@ namespace lanriNor
                 lastResult = "Connect first";
                 return false;
             }
-            string param = String.Format("action=INVITEREG&name={0}", stName);
-            param += String.Format("&email={0}", stEmail);
+            string param = String.Format("action=INVITEREG&name={0}", WebUtility.UrlEncode(stName));
+            param += String.Format("&email={0}", WebUtility.UrlEncode(stEmail));
 
 
             string strResult = PostMessage(param);

@@ -23,13 +23,13 @@ namespace lanriNor
                 XPathDocument doc = new XPathDocument(xmlfile);
                 XPathNavigator nav = doc.CreateNavigator();
 
-                String xpath = "/GETBOOKLST/MYSELF/BOOK[TITLE=" + ToXPathLiteral(BookTitle) + "]/*/VOICE";
+                String xpath = "/GETBOOKLST/" + owner + "/BOOK[TITLE=" + ToXPathLiteral(BookTitle) + "]/*/VOICE";
 
                 XPathNodeIterator nodesiter = nav.Select(xpath);
                 while (nodesiter.MoveNext())
                 {
                     var node = nodesiter.Current.SelectSingleNode("@id");
-                    var v = node.Value;
+                    var v = (node == null) ? null : node.Value;
                     if (v != null)
                     {
                         ids.Add(Convert.ToInt32(v));

@@ -91,6 +91,10 @@ namespace lanriNor
         private DlgProgress dlgPro;
         private WinBook m_MyWinBook;
         private int m_numFileUploaded;
+        /// <summary>
+        /// Set when a voice upload fails; the queue then stops without the completed message.
+        /// </summary>
+        private bool m_UploadFailed;
 
         List<string> m_UploadFiles = new List<string>();
         /// <summary>
@@ -968,6 +972,10 @@ namespace lanriNor
                     if (null != del_book)
                     {
                         DeviceBList.DeleteBook(del_book, connectedUsbDevice.Name);
+                        // Rewritten at once, so the playlists don't name the deleted book when
+                        // nothing is sent below.
+                        DeviceBList.WriteToPlaylist(this.connectedUsbDevice.Name + PLAYLIST_FILE, false);
+                        DeviceBList.WriteToPlaylist(this.connectedUsbDevice.Name + CUS_PLAYLIST_FILE, true);
                     }
                 }
             }
@@ -1372,6 +1380,8 @@ namespace lanriNor
                 if (serProtocol.IsSessionTimeOut)
                 {
                     MessageBox.Show(serProtocol.ErrorMessage, Properties.Resources.TXT_ERROR, MessageBoxButton.OK, MessageBoxImage.Hand);
+                    // The session is gone, so the login button logs in again.
+                    connectedServer = false;
                     this.butServerLogin_Click(null, null);
                     return false;
                 }
@@ -1498,6 +1508,7 @@ namespace lanriNor
                                 if (!this.serProtocol.RemoveBook(bookInfo.BookID.ToString()))
                                 {
                                     MessageBox.Show(this.serProtocol.ErrorMessage, Properties.Resources.TXT_ERROR, MessageBoxButton.OK, MessageBoxImage.Hand);
+                                    connectedServer = false;
                                     this.butServerLogin_Click(null, null);
                                     return;
                                 }
@@ -1920,8 +1931,14 @@ namespace lanriNor
             // Every upload run starts with an empty queue and a zero count. UploadingBook uses the
             // count as the index of the next entry.
             m_numFileUploaded = 0;
+            m_UploadFailed = false;
 
             Book[] books = this.GetMyComputerSel();
+            if (null == books)
+            {
+                MessageBox.Show(Properties.Resources.MSG_SEL_UL_BOOK, Properties.Resources.TXT_INFO, MessageBoxButton.OK, MessageBoxImage.Information);
+                return;
+            }
             try
             {
                 Mouse.OverrideCursor = Cursors.Wait;
@@ -1978,6 +1995,7 @@ namespace lanriNor
                         else if (serProtocol.IsSessionTimeOut)
                         {
                             MessageBox.Show(serProtocol.ErrorMessage, Properties.Resources.TXT_ERROR, MessageBoxButton.OK, MessageBoxImage.Hand);
+                            connectedServer = false;
                             this.butServerLogin_Click(null, null);
                         }
                         else
@@ -2088,7 +2106,10 @@ namespace lanriNor
                         this.IsEnabled = true;
                         dlgPro = null;
                     }
-                    MessageBox.Show(Properties.Resources.MSG_UL_BOOK, Properties.Resources.TXT_COMPLETED, MessageBoxButton.OK, MessageBoxImage.Information);
+                    if (!m_UploadFailed)
+                    {
+                        MessageBox.Show(Properties.Resources.MSG_UL_BOOK, Properties.Resources.TXT_COMPLETED, MessageBoxButton.OK, MessageBoxImage.Information);
+                    }
                     this.butServerRefresh_Click(null, null);
                 }
                 return;
@@ -2137,6 +2158,14 @@ namespace lanriNor
         }
         private void serProtocol_MyUploadDataCompleted(object sender, UploadDataCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                // The failed voice is reported and the rest of the queue is dropped, so the run
+                // ends here: the book is unlocked and the dialog closed.
+                m_UploadFailed = true;
+                MessageBox.Show(String.Format(Properties.Resources.ERR_UPLOAD_FILE, m_UploadFiles[m_numFileUploaded].Split('|')[0], e.Error.Message), Properties.Resources.TXT_ERROR, MessageBoxButton.OK, MessageBoxImage.Hand);
+                m_UploadFiles.RemoveRange(m_numFileUploaded + 1, m_UploadFiles.Count - m_numFileUploaded - 1);
+            }
             m_numFileUploaded++;
             UploadingBook();
         }
@@ -2322,9 +2351,10 @@ namespace lanriNor
                     uInfo.Owner = this;
                     if (uInfo.ShowDialog().GetValueOrDefault())
                     {
-                        bool bUpdated = false;
-                        // bUpdated holds the result of the last update call made; each later call
-                        // overwrites it.
+                        bool bUpdated = true;
+                        // bUpdated stays true until an update call fails; the later updates are
+                        // then skipped, so the error shown is that call's reply. With no change
+                        // the lists are only refreshed.
                         if (!String.IsNullOrEmpty(uInfo.Password))
                         {
                             bUpdated = serProtocol.UpdateCustomerPassword(uInfo.Password);
@@ -2332,14 +2362,15 @@ namespace lanriNor
                         if (!bUpdated && serProtocol.IsSessionTimeOut)
                         {
                             MessageBox.Show(serProtocol.ErrorMessage, Properties.Resources.TXT_ERROR, MessageBoxButton.OK, MessageBoxImage.Hand);
+                            connectedServer = false;
                             this.butServerLogin_Click(null, null);
                             return;
                         }
-                        if (myBuddy.BuddyDisplayName.CompareTo(uInfo.Displayname) != 0)
+                        if (bUpdated && myBuddy.BuddyDisplayName.CompareTo(uInfo.Displayname) != 0)
                         {
                             bUpdated = serProtocol.UpdateCustomerDisplayName(uInfo.Displayname);
                         }
-                        if (myBuddy.BuddyImage.CompareTo(uInfo.Himg) != 0)
+                        if (bUpdated && myBuddy.BuddyImage.CompareTo(uInfo.Himg) != 0)
                         {
                             bUpdated = serProtocol.UploadCustomerHeadImage(uInfo.Himg);
                         }
@@ -2511,7 +2542,7 @@ namespace lanriNor
                        
                         BuddyBook[] myBooks = GetServerSelectedListBox();
                         string MyBookID = "";
-                        foreach (BuddyBook ab in myBooks)
+                        foreach (BuddyBook ab in myBooks ?? new BuddyBook[0])
                         {
                             MyBookID += ab.BookTitle;
                             MyBookID += "\n";
@@ -2550,7 +2581,7 @@ namespace lanriNor
                     {
                         string BookID = "";
                         BookOnDevice[] myBooks = GetMyDeviceSel();
-                        foreach (BookOnDevice ab in myBooks)
+                        foreach (BookOnDevice ab in myBooks ?? new BookOnDevice[0])
                         {
                             BookID += ab.BookTitle + "\n";
                         }
@@ -2659,7 +2690,7 @@ namespace lanriNor
                     {
                         Book[] myBooks = GetMyComputerSel();
                         string MyBookID = "";
-                        foreach (Book ab in myBooks)
+                        foreach (Book ab in myBooks ?? new Book[0])
                         {
                             MyBookID += ab.BookTitle + "\n";
                         }
@@ -2746,7 +2777,7 @@ namespace lanriNor
                     {
                         Book[] myBooks = GetMyComputerSel();
                         string MyBookID = "";
-                        foreach (Book ab in myBooks)
+                        foreach (Book ab in myBooks ?? new Book[0])
                         {
                             MyBookID += ab.BookTitle + "\n";
                         }

@@ -185,9 +185,9 @@ namespace lanriNor.Tests
         {
             Protocol p = Logon("alice", "secret");
             string id = AddBook(p, "Animals");
-            AddBook(p, "Birds");
+            AddBook(p, "Birds & Bees");
             Assert.True(p.RemoveBook(id));
-            Assert.Equal("Birds", Assert.Single(BookList(p)[0].BuddyBooks).BookTitle);
+            Assert.Equal("Birds & Bees", Assert.Single(BookList(p)[0].BuddyBooks).BookTitle);
         }
 
         [Fact]

@@ -76,8 +76,16 @@ namespace lanriNor.dropbox
             var codeInput = (mshtml.HTMLInputElement)(Browser.Document as mshtml.HTMLDocument).getElementById("auth-code-input");
             if (codeInput != null)
             {
-                var token = DropboxOAuth2Helper.ParseTokenFragment(e.Uri);
-                AccesssToken = token.AccessToken;
+                // The code page's address may hold no token fragment; the code input's value is
+                // taken in any case.
+                try
+                {
+                    var token = DropboxOAuth2Helper.ParseTokenFragment(e.Uri);
+                    AccesssToken = token.AccessToken;
+                }
+                catch (ArgumentException)
+                {
+                }
                 AccesssToken = codeInput.value;
 
                 this.Close();

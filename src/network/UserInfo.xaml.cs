@@ -81,11 +81,11 @@ namespace lanriNor.network
 
             if (ofd.ShowDialog() == true)
             {
-                if (ofd.FileName.Contains(".pdf"))
+                if (ofd.FileName.ToLower().Contains(".pdf"))
                 { // Convert to Page 1
                     String gs_path = PDF2Image.GetPDFLib();
 
-                    if (String.IsNullOrEmpty(gs_path) && (!File.Exists(gs_path)))
+                    if (String.IsNullOrEmpty(gs_path) || (!File.Exists(gs_path)))
                     {
                         if (MessageBox.Show(this, Properties.Resources.MSG_GHOSTSCRIPT,
                             Properties.Resources.TXT_INFO, MessageBoxButton.YesNo,
@@ -96,7 +96,7 @@ namespace lanriNor.network
                         return;
                     }
 
-                    String jpg_file = System.IO.Path.GetTempFileName();
+                    String jpg_file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetRandomFileName());
                     jpg_file = System.IO.Path.ChangeExtension(jpg_file, "jpg");
 
                     int page_no;
@@ -125,10 +125,11 @@ namespace lanriNor.network
                 {
                     System.Drawing.Bitmap bmp = ImageResize.getResizedImage(Himg, 182, 268);
                     // Save as temp file
-                    String temp_img = System.IO.Path.GetTempFileName();
+                    String temp_img = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetRandomFileName());
                     temp_img = System.IO.Path.ChangeExtension(temp_img, "jpg");
 
                     bmp.Save(temp_img, System.Drawing.Imaging.ImageFormat.Jpeg);
+                    bmp.Dispose();
 
                     Himg = temp_img;
 

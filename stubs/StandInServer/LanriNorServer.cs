@@ -168,7 +168,7 @@ namespace StandInServer
                     {
                         string[] kv = pair.Split(new char[] { '=' }, 2);
                         if (kv[0].Length > 0)
-                            form[kv[0]] = kv.Length > 1 ? kv[1] : "";
+                            form[WebUtility.UrlDecode(kv[0])] = kv.Length > 1 ? WebUtility.UrlDecode(kv[1]) : "";
                     }
                 }
 
