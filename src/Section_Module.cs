@@ -95,7 +95,7 @@ namespace lanriNor
         public int AutoAssignSticker(uint stickerNum, string SectionFrom="a", bool isPublisher = false)
         {
             int numAssigned = 0;
-            int i = ("abcdefghijklmnopqrstuvwxyz-").IndexOf(SectionFrom);
+            int i = SECTION_NAME.SNAME.IndexOf(SectionFrom);
             for (; i < Sections.Count; i++)
             {
                 if (String.IsNullOrEmpty(Sections[i].StickerNumber))
@@ -239,7 +239,7 @@ namespace lanriNor
             if (Sections.Count() < MAXSECTION)
             {
                 Sections.Add(in_section);
-                string sectionNumber = @"abcdefghijklmnopqrstuvwxyz-".Substring(Sections.Count-1, 1);
+                string sectionNumber = SECTION_NAME.SNAME.Substring(Sections.Count-1, 1);
                 Sections[Sections.Count-1].SectionNumber = sectionNumber;
             }
             return Sections.Count();

@@ -141,7 +141,7 @@ namespace lanriNor
             }
             else if (uiSticker > Max || uiSticker < Min)
             {
-                LastError = 1;
+                LastError = (int)Caller.STICKER_ERR_NUM.ERR_OUTOFRANGE;
                 return false;
             };
 
@@ -173,11 +173,11 @@ namespace lanriNor
             }
             else if (uiSticker > Max || uiSticker < Min)
             {
-                LastError = 1;
+                LastError = (int)Caller.STICKER_ERR_NUM.ERR_OUTOFRANGE;
                 return false;
             };
 
-            LastError = 0;
+            LastError = (int)Caller.STICKER_ERR_NUM.ERR_NO_ERROR;
             return true;
         }
 

@@ -351,7 +351,7 @@ namespace lanriNor.control
                         else
                         {
                             
-                            MessageBox.Show( StickerNumber.GetError(2), Properties.Resources.TXT_ERROR, MessageBoxButton.OK, MessageBoxImage.Hand);                        
+                            MessageBox.Show( StickerNumber.GetError((int)Caller.STICKER_ERR_NUM.ERR_DUP_STICKER), Properties.Resources.TXT_ERROR, MessageBoxButton.OK, MessageBoxImage.Hand);                        
                             return;
                         }
                     }
@@ -769,7 +769,7 @@ namespace lanriNor.control
                     {
                         // A page holds at most 26 sections. Remaining selected records are
                         // dropped.
-                        if (m_selPage.Sections.Count() >= 26)
+                        if (m_selPage.Sections.Count() >= Page.MAXSECTION)
                         {
                             MessageBox.Show(Properties.Resources.ERR_REACH_MAX_PAGE, Properties.Resources.TXT_ERROR, MessageBoxButton.OK, MessageBoxImage.Hand);
                             break;
