@@ -14,12 +14,12 @@ namespace lanriNor
         private string m_a16file;
 
         public event PropertyChangedEventHandler PropertyChanged;
-        private bool? m_MyRcordSelected = false;
+        private bool? m_MyRecordSelected = false;
 
         public bool? MyRecordSelected
         {
-            get { return m_MyRcordSelected; }
-            set { m_MyRcordSelected = value; 
+            get { return m_MyRecordSelected; }
+            set { m_MyRecordSelected = value; 
                 OnPropertyChanged("MyRecordSelected"); 
             }
         }
@@ -62,7 +62,7 @@ namespace lanriNor
         }
 
         // total length in XX:XX:XX format
-        public String MyRecordFileLenghtToString
+        public String MyRecordFileLengthToString
         {
             get
             {

@@ -171,7 +171,7 @@ public class Book : INotifyPropertyChanged
 {
     #region datafields
     public string ServerBookID;
-    private const string m_dummayBook = "/res/dummy_book-01.png";
+    private const string m_dummyBook = "/res/dummy_book-01.png";
     private String m_BookTitle;
     private String m_BookImage;
     private String m_BookFolder;
@@ -474,7 +474,7 @@ public class Book : INotifyPropertyChanged
         {
             // With no image the dummy resource path is returned, not a file in the book folder.
             if (String.IsNullOrEmpty(m_BookImage))
-                return m_dummayBook;
+                return m_dummyBook;
             return FullPath(m_BookImage);
         }
         // The old image file is deleted first, even if the new value is rejected. A new image is
@@ -607,14 +607,14 @@ public class Book : INotifyPropertyChanged
             return size;
         }
     }
-    public long TotalVoiceLenght
+    public long TotalVoiceLength
     {
         get
         {
             long lng = 0;
             foreach (Page p in Pages)
             {
-                lng += p.GetAllVoiceLenght();
+                lng += p.GetAllVoiceLength();
             }
             return lng;
         }
@@ -623,7 +623,7 @@ public class Book : INotifyPropertyChanged
     {
         get
         {
-            return A16Convertor.Time2String(TotalVoiceLenght);
+            return A16Convertor.Time2String(TotalVoiceLength);
         }
     }
 

@@ -44,9 +44,9 @@ public class BookShelfOnDevice
         }
         try
         {
-            foreach (A16Info FileInfo in BkOd.A16Files)
+            foreach (A16Info fi in BkOd.A16Files)
             {
-                string FilePath = A16Convertor.FullPath(FileInfo.Name);
+                string FilePath = A16Convertor.FullPath(fi.Name);
                 File.Delete(drive + FilePath);
             }
             BooksOnDevice.Remove(BkOd);

@@ -73,15 +73,15 @@ namespace lanriNor
                 }
 
                 System.Drawing.Bitmap _bmpResize = new System.Drawing.Bitmap(NewWidth, NewHeight);
-                System.Drawing.Graphics loGraphicOriginal = System.Drawing.Graphics.FromImage(_bmpResize);
+                System.Drawing.Graphics loGraphic = System.Drawing.Graphics.FromImage(_bmpResize);
                 using (System.Drawing.SolidBrush loBrush = new System.Drawing.SolidBrush(System.Drawing.Color.Transparent))
-                    loGraphicOriginal.FillRectangle(loBrush, new System.Drawing.Rectangle(0, 0, TargetWidth, TargetHeight));
+                    loGraphic.FillRectangle(loBrush, new System.Drawing.Rectangle(0, 0, TargetWidth, TargetHeight));
 
-                loGraphicOriginal.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
-                loGraphicOriginal.DrawImage(loBmpOriginal, 0, 0, NewWidth, NewHeight);
+                loGraphic.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+                loGraphic.DrawImage(loBmpOriginal, 0, 0, NewWidth, NewHeight);
 
-                if (loGraphicOriginal != null)
-                    loGraphicOriginal.Dispose();
+                if (loGraphic != null)
+                    loGraphic.Dispose();
 
                 // A Bitmap built from a path keeps the file locked until it is disposed.
                 if (loBmpOriginal != null)

@@ -194,7 +194,7 @@ namespace lanriNor
                 // addresses. They are freed only after init returns.
                 for (var i = 0; i < args.Length; i++)
                 {
-                    gcHandles[i] = GCHandle.Alloc(StringToAnsi(args[i]), GCHandleType.Pinned);
+                    gcHandles[i] = GCHandle.Alloc(StringToUtf8(args[i]), GCHandleType.Pinned);
                     argList[i] = gcHandles[i].AddrOfPinnedObject();
                 }
                 var gcIntPtr = GCHandle.Alloc(argList, GCHandleType.Pinned);
@@ -234,7 +234,7 @@ namespace lanriNor
         /// The string in UTF-8, the encoding CreateImage sets for the arguments, and a NUL is
         /// appended. "abc" becomes 4 bytes: 61 62 63 00.
         /// </summary>
-        public static byte[] StringToAnsi(string original)
+        public static byte[] StringToUtf8(string original)
         {
             return System.Text.Encoding.UTF8.GetBytes(original + "\0");
         }

@@ -57,7 +57,7 @@ namespace lanriNor
             return Sections[Sections.Count - 1];
         }
 
-        public long GetAllVoiceLenght()
+        public long GetAllVoiceLength()
         {
             long totalLength = 0;
             foreach (Section section in Sections)
@@ -446,7 +446,7 @@ namespace lanriNor
         public event PropertyChangedEventHandler PropertyChanged;
 
         // Set
-        public int SetVoiceLenght
+        public int SetVoiceLength
         {
             // Zero or a negative value measures the file instead.
             set
@@ -454,7 +454,7 @@ namespace lanriNor
                 if (value > 0)
                     m_VoiceLength = value;
                 else
-                    m_VoiceLength = CheckVoiceLenght();
+                    m_VoiceLength = CheckVoiceLength();
             }
         }
 
@@ -463,7 +463,7 @@ namespace lanriNor
         /// is measured by A18Player. Other files are read as WAV and brought to 16-bit PCM, and the
         /// length is rounded half away from zero, so 2.5 s gives 3.
         /// </summary>
-        public int CheckVoiceLenght()
+        public int CheckVoiceLength()
         {
             int nLength = 0;
 
@@ -569,15 +569,15 @@ namespace lanriNor
         }
 
         // set wav file
-        // if bRamdon is false, then keep original file name
-        public void SetWavFile(string audioFile, bool bRamdon = false)
+        // if bRandom is false, then keep original file name
+        public void SetWavFile(string audioFile, bool bRandom = false)
         {
             // The extension match is case-sensitive, and any other extension leaves the section
-            // unchanged. With bRamdon, the file gets a random name, and no temp file is made.
+            // unchanged. With bRandom, the file gets a random name, and no temp file is made.
             string strFileExt = System.IO.Path.GetExtension(audioFile);
             if (strFileExt == ".wav")
             {
-                m_VoiceFilePath = (bRamdon==false)? 
+                m_VoiceFilePath = (bRandom==false)? 
                                     Path.GetFileName(audioFile):
                                     Path.GetFileNameWithoutExtension(Path.GetRandomFileName()) + Path.GetExtension(audioFile);
                 // A negative result clears the name, so the section counts as having no voice.
@@ -586,14 +586,14 @@ namespace lanriNor
             }
             else if (strFileExt == ".mp3")
             {
-                m_VoiceFilePath = (bRamdon == false) ?
+                m_VoiceFilePath = (bRandom == false) ?
                                     Path.GetFileName(audioFile) :
                                     Path.GetFileNameWithoutExtension(Path.GetRandomFileName()) + ".wav";
                 A16Convertor.ResampleMp3ToWav(audioFile, c_basepath + "\\" + m_VoiceFilePath);
             }
             else if (strFileExt == ".a18")
             {
-                m_VoiceFilePath = (bRamdon == false) ?
+                m_VoiceFilePath = (bRandom == false) ?
                                     Path.GetFileName(audioFile) :
                                     Path.GetFileNameWithoutExtension(Path.GetRandomFileName()) + Path.GetExtension(audioFile);
                 // File.Copy throws if a file of that name already exists in the base folder.
@@ -607,7 +607,7 @@ namespace lanriNor
             return c_basepath + "\\" + m_VoiceFilePath;
         }
 
-        private bool m_IsEmpty
+        private bool IsEmpty
         {
             get
             {
@@ -658,9 +658,9 @@ namespace lanriNor
             Stop(); // To avoid next problems: switch to Voice and go to Playback with Space key, Record play start. Swich to sticker and back to voice => play stop
             c_Editmode = eMode;
 
-            OnPropertyChanged("VoiceActionVisibe");
-            OnPropertyChanged("StickerActionVisibe");
-            OnPropertyChanged("SectionInfoVisibe");
+            OnPropertyChanged("VoiceActionVisible");
+            OnPropertyChanged("StickerActionVisible");
+            OnPropertyChanged("SectionInfoVisible");
         }
 
         //  Status
@@ -778,19 +778,19 @@ namespace lanriNor
         }
         
         // UI Controller
-        public Object StickerActionVisibe
+        public Object StickerActionVisible
         {
             // Visible only in edit mode 2; SetEditMode raises the change for all three visibility
             // properties.
             get { if (c_Editmode == 2) return System.Windows.Visibility.Visible; return System.Windows.Visibility.Collapsed; }
         }
 
-        public Object VoiceActionVisibe
+        public Object VoiceActionVisible
         {
             get { if (c_Editmode == 1) return System.Windows.Visibility.Visible; return System.Windows.Visibility.Collapsed; }
         }
 
-        public Object SectionInfoVisibe
+        public Object SectionInfoVisible
         {
             get { if (c_Editmode == 0) return System.Windows.Visibility.Visible; return System.Windows.Visibility.Collapsed; }
         }
@@ -1189,18 +1189,18 @@ namespace lanriNor
         // if wav, estimate a180 size
         public long GetA180FileSize()
         {
-            if (m_IsEmpty)
+            if (IsEmpty)
                 return 0;
 
             try
             {
-                string fsize = c_basepath + "\\" + m_VoiceFilePath;
-                FileInfo finfo = new FileInfo(fsize);
+                string strFile = c_basepath + "\\" + m_VoiceFilePath;
+                FileInfo finfo = new FileInfo(strFile);
                 if (finfo.Exists)
                 {
                     // Example: a 500000-byte WAV is reported as 50000 bytes. Other files report
                     // their real size, and any error gives 0.
-                    if  (Path.GetExtension(fsize) == ".wav")
+                    if  (Path.GetExtension(strFile) == ".wav")
                         return (long)(finfo.Length * 0.1); // suppose 10 to 1 compression ration
                     else
                         return finfo.Length;
@@ -1216,13 +1216,13 @@ namespace lanriNor
 
         public long GetFileSize()
         {
-            if (m_IsEmpty)
+            if (IsEmpty)
                 return 0;
 
             try
             {
-                string fsize = c_basepath + "\\" + m_VoiceFilePath;
-                FileInfo finfo = new FileInfo(fsize);
+                string strFile = c_basepath + "\\" + m_VoiceFilePath;
+                FileInfo finfo = new FileInfo(strFile);
                 if (finfo.Exists)
                 {
                     return finfo.Length;

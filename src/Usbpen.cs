@@ -49,46 +49,46 @@ namespace lanriNor
             if (!Directory.Exists(sPath))
                 return ret;
 
-            String[] f = Directory.GetFiles(sPath, "*.a18", SearchOption.AllDirectories);
-            foreach (String g in f)
+            String[] files = Directory.GetFiles(sPath, "*.a18", SearchOption.AllDirectories);
+            foreach (String file in files)
             {
                 try//錄音檔
                 {
-                    FileInfo i = new FileInfo(g);
-                    if (i.LastWriteTime.ToShortDateString().CompareTo(fixRecordDate) == 0)
+                    FileInfo fi = new FileInfo(file);
+                    if (fi.LastWriteTime.ToShortDateString().CompareTo(fixRecordDate) == 0)
                     {
                         // The first six characters of the name must parse as an integer, e.g.
                         // "123456ab.a18" gives 123456; a shorter or non-numeric name throws and
                         // the file is left out of both lists and totals.
-                        Int64 atest = Convert.ToInt32(i.Name.Substring(0, 6));
+                        Int64 stickerNum = Convert.ToInt32(fi.Name.Substring(0, 6));
                         if (App.IsTeacherVersion)
                         {
                             // The teacher version keeps PC_5100_MIN as the lower bound but uses
                             // PC_5110_MAX as the upper one.
-                            if (!(atest <= Properties.Settings.Default.PC_5110_MAX && atest >= Properties.Settings.Default.PC_5100_MIN))
+                            if (!(stickerNum <= Properties.Settings.Default.PC_5110_MAX && stickerNum >= Properties.Settings.Default.PC_5100_MIN))
                             {
-                                m_BookA16file.Add(g);
-                                m_BookA16Size += (UInt64)i.Length;
+                                m_BookA16file.Add(file);
+                                m_BookA16Size += (UInt64)fi.Length;
                                 continue;
                             }
                         }
                         else
                         {
-                            if (atest > Properties.Settings.Default.PC_5100_MAX || atest < Properties.Settings.Default.PC_5100_MIN)
+                            if (stickerNum > Properties.Settings.Default.PC_5100_MAX || stickerNum < Properties.Settings.Default.PC_5100_MIN)
                             {
-                                m_BookA16file.Add(g);
-                                m_BookA16Size += (UInt64)i.Length;
+                                m_BookA16file.Add(file);
+                                m_BookA16Size += (UInt64)fi.Length;
                                 continue;
                             }
                         }
-                        a16Rec.Add(new A16Record(g));
-                        m_RecordA16file.Add(g);
-                        m_RecordA16Size += (UInt64)i.Length;
+                        a16Rec.Add(new A16Record(file));
+                        m_RecordA16file.Add(file);
+                        m_RecordA16Size += (UInt64)fi.Length;
                     }
                     else//A18或其他時間戳
                     {
-                        m_BookA16file.Add(g);
-                        m_BookA16Size += (UInt64)i.Length;
+                        m_BookA16file.Add(file);
+                        m_BookA16Size += (UInt64)fi.Length;
                     }
                 }
                 catch (Exception)
@@ -97,7 +97,7 @@ namespace lanriNor
             }
 
             // Counts every .a18 file found, including those skipped by an exception.
-            return f.Length;
+            return files.Length;
         }
     }
 

@@ -623,9 +623,9 @@ namespace lanriNor
                     sw.Close();
                 }
                 
-                if (!string.IsNullOrEmpty(lic.GetLang))
+                if (!string.IsNullOrEmpty(lic.Lang))
                 {
-                    App.SaveLanguage(lic.GetLang);
+                    App.SaveLanguage(lic.Lang);
                 }
 
                 //restart
@@ -1050,7 +1050,7 @@ namespace lanriNor
             }
             fp.DestFolder = connectedUsbDevice.Name;
             fp.BSOnDevice = this.DeviceBList;
-            fp.IsEncypted = bContainTeachingBook;
+            fp.IsEncrypted = bContainTeachingBook;
             this.GrayWindows(true);
             fp.Owner = this;
             fp.ShowDialog();
@@ -1881,7 +1881,7 @@ namespace lanriNor
                             if (System.IO.File.Exists(cachedFolder + a18FileName))
                             {
                                 myBook.Pages[idxPALLDND].Sections[idxSALLDND].SetWavFile(cachedFolder + a18FileName, false);
-                                myBook.Pages[idxPALLDND].Sections[idxSALLDND].SetVoiceLenght = xPN4.ValueAsInt;
+                                myBook.Pages[idxPALLDND].Sections[idxSALLDND].SetVoiceLength = xPN4.ValueAsInt;
                                 myBook.Pages[idxPALLDND].Sections[idxSALLDND].SetLastUpdate = tmstamp;
                                 if (null != xPN7)
                                 {
@@ -2998,7 +2998,7 @@ namespace lanriNor
             dlgBImport.SetIcon(Properties.JaldeTiaREM.IMPORTICON);
             dlgBImport.SetProgress(0);
             dlgBImport.SetTitle("");
-            dlgBImport.SetCaptain(Properties.Resources.TXT_IMPORTING);
+            dlgBImport.SetCaption(Properties.Resources.TXT_IMPORTING);
             dlgBImport.Show();
 
             int jj = 0;
@@ -3043,7 +3043,7 @@ namespace lanriNor
                         if (System.IO.File.Exists(OldFileName))
                         {
                             myBook.Pages[P].Sections[S].SetWavFile(OldFileName, false);
-                            myBook.Pages[P].Sections[S].SetVoiceLenght = A18Player.GetFileLength(OldFileName);
+                            myBook.Pages[P].Sections[S].SetVoiceLength = A18Player.GetFileLength(OldFileName);
                             myBook.Pages[P].Sections[S].SetLastUpdate = DateTime.Now;
                             string stnum = System.IO.Path.GetFileNameWithoutExtension(ain.Name);
                             // Sticker number is the file name without its extension and without

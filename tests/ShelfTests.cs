@@ -29,7 +29,7 @@ namespace lanriNor.Tests
             p.Add();
             p.Add();
             p.Sections[0].SetWavFile(m_Files.Wav(title + ".wav", 2), true);
-            p.Sections[0].SetVoiceLenght = -1;
+            p.Sections[0].SetVoiceLength = -1;
             p.Sections[0].StickerNumber = sticker;
             return book;
         }
@@ -116,7 +116,7 @@ namespace lanriNor.Tests
         {
             // The WinBook cover from a PDF hands its paths to Ghostscript through these bytes.
             string path = "C:\\絵本\\表紙.pdf";
-            byte[] bytes = PDF2Image.StringToAnsi(path);
+            byte[] bytes = PDF2Image.StringToUtf8(path);
             Assert.Equal(0, bytes[bytes.Length - 1]);
             Assert.Equal(path, System.Text.Encoding.UTF8.GetString(bytes, 0, bytes.Length - 1));
         }

@@ -91,7 +91,7 @@ namespace lanriNor.control
             txtTitle.Text=sTitle;
         }
 
-        public void SetCaptain(String sCap)
+        public void SetCaption(String sCap)
         {
             txtCap.Text = sCap;
         }

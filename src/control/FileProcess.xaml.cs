@@ -19,7 +19,7 @@ namespace lanriNor.control
         public List<Book> Books = new List<Book>();
         public BookShelfOnDevice BSOnDevice = null;
         public String DestFolder = null;
-        public Boolean IsEncypted = false;
+        public Boolean IsEncrypted = false;
         private BackgroundWorker bg_worker = null;
 
         public FileProcess()
@@ -135,7 +135,7 @@ namespace lanriNor.control
                         String sWav = sSection.GetWavFullPath();
                         String sA16 = null;
                         /// Wav to A16 File
-                        if (!IsEncypted)
+                        if (!IsEncrypted)
                             sA16 = A16Convertor.Wav2A18(sWav, sSection.StickerNumber, DestFolder, 16000, sBook.CanMorphing);
                         else
                         {
@@ -174,7 +174,7 @@ namespace lanriNor.control
                                 FileInfo fInfo = new FileInfo(sA16);
                                 bDevice.AddA16File(fInfo.Name, fInfo.Length, sPage.PageNumber, sSection.SectionNumber);
                                 // IsTeacher follows the encryption flag.
-                                bDevice.IsTeacher = IsEncypted;
+                                bDevice.IsTeacher = IsEncrypted;
                             }
                             catch { }
                         }

@@ -16,7 +16,7 @@ namespace lanriNor.control
         /// <summary>
         /// Culture name of the last flag clicked; it stays "" if none was clicked.
         /// </summary>
-        public String GetLang = "";
+        public String Lang = "";
         public LicenseBox()
         {
             InitializeComponent();            
@@ -98,7 +98,7 @@ namespace lanriNor.control
                 TIPOK1.Text = Properties.Resources.TP_MAIN_CONFIRM_CONTENT;
                 TIPClose.Text = Properties.Resources.TP_MAIN_CLOSE_HEADER;
                 TIPClose1.Text = Properties.Resources.TP_MAIN_CLOSE_CONTENT;              
-                GetLang = lang;
+                Lang = lang;
 
             }
             // Marking the click handled stops it from also starting the window drag.

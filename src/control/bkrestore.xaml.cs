@@ -24,7 +24,7 @@ namespace lanriNor.control
         /// <summary>
         /// Chooses what DoWork does (extract or save) and which title the cancel prompt shows.
         /// </summary>
-        private bool isRetore;
+        private bool isRestore;
         /// <summary>
         /// Set on the UI thread by the close button and read in the progress handlers, which set
         /// e.Cancel to stop DotNetZip at its next progress event.
@@ -76,7 +76,7 @@ namespace lanriNor.control
             sf.Title = Properties.Resources.MSG_ABC_BACKUP;
 
             // Both flags are reset on every click so an earlier cancel cannot stop this run.
-            isRetore = false;
+            isRestore = false;
             isUserBreak = false;
             if (sf.ShowDialog() == true)
             {
@@ -129,7 +129,7 @@ namespace lanriNor.control
             // Show open file dialog box
             bool? result = openFileDialog.ShowDialog();
 
-            isRetore = true;
+            isRestore = true;
             isUserBreak = false;
             // Process open file dialog box results
             if (result == true)
@@ -186,7 +186,7 @@ namespace lanriNor.control
             ZipFile zip = e.Argument as ZipFile;
             // Runs on the worker thread; the progress handlers below fire on that thread during
             // these calls.
-            if (isRetore)
+            if (isRestore)
                 zip.ExtractAll(this.Device_Path, ExtractExistingFileAction.OverwriteSilently);
             else
                 zip.Save(m_TargetFilename);
@@ -292,7 +292,7 @@ namespace lanriNor.control
             {
                 // Confirming only sets the flag; the next progress event stops the work, and the
                 // window stays open until a later click finds zip null.
-                var str = isRetore ? Properties.Resources.MSG_ABC_RESTORE : Properties.Resources.MSG_ABC_BACKUP;
+                var str = isRestore ? Properties.Resources.MSG_ABC_RESTORE : Properties.Resources.MSG_ABC_BACKUP;
                 if (MessageBox.Show(this, Properties.Resources.MSG_BREAK_PROCESS, str, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
                 {
                     isUserBreak = true;

@@ -41,7 +41,7 @@ namespace lanriNor.control
         private bool m_Cancelled=true;
         private bool m_bSaved = false;
 
-        private string m_orgStricker;
+        private string m_orgSticker;
         private uint m_oldSticker;
 
         // Global 
@@ -195,8 +195,8 @@ namespace lanriNor.control
                     // route.
                     if (dlg.FileName.ToLower().Contains(".pdf"))
                     {
-                        var gsDIR = PDF2Image.GetPDFLib();
-                        if (String.IsNullOrEmpty(gsDIR) || !File.Exists(gsDIR))
+                        var gsDll = PDF2Image.GetPDFLib();
+                        if (String.IsNullOrEmpty(gsDll) || !File.Exists(gsDll))
                         {
                             if (MessageBox.Show(this, Properties.Resources.MSG_GHOSTSCRIPT, Properties.Resources.TXT_INFO, MessageBoxButton.YesNo, MessageBoxImage.Asterisk)==MessageBoxResult.Yes)
                                  Process.Start(new ProcessStartInfo(GlobalVar.IE_EXE, GlobalVar.GhostScript_URL) { UseShellExecute = true });
@@ -207,11 +207,11 @@ namespace lanriNor.control
                         tmp = Path.ChangeExtension(tmp, "jpg");
                         // A cancelled or non-numeric InputBox makes Convert.ToInt32 throw. The
                         // outer catch reports this, and the cover stays unchanged.
-                        int num = Convert.ToInt32(Interaction.InputBox(Properties.Resources.MSG_PAGE_NUMBER, Properties.Resources.MSG_PDF_TO_JPEG, "1"));
+                        int pageNum = Convert.ToInt32(Interaction.InputBox(Properties.Resources.MSG_PAGE_NUMBER, Properties.Resources.MSG_PDF_TO_JPEG, "1"));
                         bool bRet;
-                        // Renders the single page num..num at 96 dpi. Output under 100 bytes is
+                        // Renders page pageNum alone at 96 dpi. Output under 100 bytes is
                         // treated as a failed conversion.
-                        if (!(bRet = PDF2Image.CreateImage(dlg.FileName, tmp, "jpeg", num, num, 96, 96, gsDIR)) || misc.GetFileLength(tmp)<100)
+                        if (!(bRet = PDF2Image.CreateImage(dlg.FileName, tmp, "jpeg", pageNum, pageNum, 96, 96, gsDll)) || misc.GetFileLength(tmp)<100)
                         {                            
                             MessageBox.Show(this, Properties.Resources.ERR_PDF2JPG, Properties.Resources.TXT_ERROR, MessageBoxButton.OK, MessageBoxImage.Hand);
                             if (File.Exists(tmp))
@@ -225,16 +225,16 @@ namespace lanriNor.control
                     else
                         m_book.BookImage = dlg.FileName;
 
-                    var txtBook = new BitmapImage();
-                    txtBook.BeginInit();
-                    txtBook.CacheOption = BitmapCacheOption.OnLoad;
-                    txtBook.UriSource = new Uri(m_book.BookImage, UriKind.RelativeOrAbsolute);
-                    txtBook.EndInit();
+                    var coverImage = new BitmapImage();
+                    coverImage.BeginInit();
+                    coverImage.CacheOption = BitmapCacheOption.OnLoad;
+                    coverImage.UriSource = new Uri(m_book.BookImage, UriKind.RelativeOrAbsolute);
+                    coverImage.EndInit();
                     UserBookCover.Stretch = System.Windows.Media.Stretch.Uniform;
-                    UserBookCover.Source = txtBook;
+                    UserBookCover.Source = coverImage;
 
                     SmallCoverImage.Stretch = System.Windows.Media.Stretch.Uniform;
-                    SmallCoverImage.Source = txtBook;
+                    SmallCoverImage.Source = coverImage;
 
                 }
             }
@@ -294,7 +294,7 @@ namespace lanriNor.control
         
         /// <summary>
         /// Leaving the row ends edit mode. StickerNumber keeps its current text, because only
-        /// Cancel and Confirm put m_orgStricker back.
+        /// Cancel and Confirm put m_orgSticker back.
         /// </summary>
         private void SectionListBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
@@ -386,7 +386,7 @@ namespace lanriNor.control
                 return;
             if (m_curEditItem >= 0)
             {
-                m_Sections[m_curEditItem].StickerNumber = m_orgStricker;
+                m_Sections[m_curEditItem].StickerNumber = m_orgSticker;
                 m_Sections[m_curEditItem].SetEditMode(0);
                 m_curEditItem = -1;
             }
@@ -575,7 +575,7 @@ namespace lanriNor.control
         {
             if (m_curEditItem >= 0)
             {
-                m_Sections[m_curEditItem].StickerNumber = m_orgStricker;
+                m_Sections[m_curEditItem].StickerNumber = m_orgSticker;
                 m_Sections[m_curEditItem].SetEditMode(0);
                 m_curEditItem = -1;
             }
@@ -678,7 +678,7 @@ namespace lanriNor.control
         }
 
         /// <summary>
-        /// Starts sticker edit on the selected row. m_orgStricker is kept for Cancel and Confirm.
+        /// Starts sticker edit on the selected row. m_orgSticker is kept for Cancel and Confirm.
         /// </summary>
         private void StickerEditorBut_Click(object sender, RoutedEventArgs e)
         {
@@ -688,11 +688,11 @@ namespace lanriNor.control
             m_curEditItem = SectionListBox.SelectedIndex;
             if (m_curEditItem >= 0)
             {
-                m_orgStricker = m_Sections[m_curEditItem].StickerNumber;
+                m_orgSticker = m_Sections[m_curEditItem].StickerNumber;
 
                 try
                 {
-                    m_oldSticker = System.Convert.ToUInt32(m_orgStricker);
+                    m_oldSticker = System.Convert.ToUInt32(m_orgSticker);
                 }
                 catch (Exception )
                 {
@@ -737,7 +737,7 @@ namespace lanriNor.control
                 int n = m_selPage.Sections.Count() - 1;
                 m_selPage.NumSection = m_selPage.Sections.Count().ToString();                  
                 m_selPage.Sections[n].SetWavFile(dlg.FileName, true);
-                m_selPage.Sections[n].SetVoiceLenght = -1;              // update voice length
+                m_selPage.Sections[n].SetVoiceLength = -1;              // update voice length
                 m_selPage.Sections[n].SetLastUpdate = DateTime.Now;
                 SectionListBox.Items.Refresh();
                 SectionListBox.ScrollIntoView(m_Sections[m_Sections.Count - 1]);
@@ -782,7 +782,7 @@ namespace lanriNor.control
                         if (File.Exists(fp))
                         {
                             m_selPage.Sections[n].SetWavFile(fp, true);
-                            m_selPage.Sections[n].SetVoiceLenght = -1;              // update voice length
+                            m_selPage.Sections[n].SetVoiceLength = -1;              // update voice length
                             m_selPage.Sections[n].SetLastUpdate = DateTime.Now;
                             string st = Path.GetFileNameWithoutExtension(fp);
                             // The sticker is the file name without its last character, for example
@@ -873,11 +873,11 @@ namespace lanriNor.control
                 // page.
                 if (book_page > 0)
                 {
-                    string[] fn = entry.FileName.Split('/');
+                    string[] pathParts = entry.FileName.Split('/');
 
-                    if (fn.Length > 1)
+                    if (pathParts.Length > 1)
                     {
-                        if (book_page.ToString().CompareTo(fn[0])!=0)
+                        if (book_page.ToString().CompareTo(pathParts[0])!=0)
                             ret = false;//필드내의 Page 번호가 폴더명과 동일하지 않으면, XXX 패턴이 없는 것이다.
                     }
                     else
@@ -954,8 +954,8 @@ namespace lanriNor.control
                                 // Pages above MAXPAGES are skipped without a message.
                                 if (book_page > 0 && m_book.MAXPAGES >= book_page)
                                 {
-                                    string[] fileInfo = entry.FileName.Split('/');
-                                    if (fileInfo.Length > 1 && book_page.ToString().CompareTo(fileInfo[0]) == 0 && IsInsideFolder(tmpDir, entry.FileName))
+                                    string[] pathParts = entry.FileName.Split('/');
+                                    if (pathParts.Length > 1 && book_page.ToString().CompareTo(pathParts[0]) == 0 && IsInsideFolder(tmpDir, entry.FileName))
                                     {
                                         entry.Extract(tmpDir, ExtractExistingFileAction.OverwriteSilently);
                                         string curPATH = tmpDir + entry.FileName;
@@ -975,11 +975,11 @@ namespace lanriNor.control
                                         if (tmpSection!=null)
                                         {
                                             tmpSection.SetWavFile(curPATH, true);
-                                            tmpSection.SetVoiceLenght = -1;              // update voice length
+                                            tmpSection.SetVoiceLength = -1;              // update voice length
                                             tmpSection.SetLastUpdate = System.DateTime.Now;
                                             // Only the second path segment is kept, so in a deeper
                                             // path the rest of the name is dropped.
-                                            tmpSection.Desc = fileInfo[1]; //Device  Desc에 파일명을 넣어둠 
+                                            tmpSection.Desc = pathParts[1]; //Device  Desc에 파일명을 넣어둠 
                                         
                                             SectionListBox.Items.Refresh();
                                             SectionListBox.ScrollIntoView(tmpSection);
@@ -1024,7 +1024,7 @@ namespace lanriNor.control
                                     // Sections[0] is taken to be the section added just above on
                                     // the new page.
                                     tmpPage.Sections[0].SetWavFile(curPATH, true);
-                                    tmpPage.Sections[0].SetVoiceLenght = -1;              // update voice length
+                                    tmpPage.Sections[0].SetVoiceLength = -1;              // update voice length
                                     tmpPage.Sections[0].SetLastUpdate = System.DateTime.Now;
                                     // The whole entry name, folder included, goes into Desc here.
                                     tmpPage.Sections[0].Desc = entry.FileName;//Device Error로 Desc에 파일명을 넣어둠 
