@@ -723,8 +723,7 @@ public class Book : INotifyPropertyChanged
             m_BookFolder = xtr.ReadElementString("BookFolder");
             if (xtr.IsStartElement("Morphing"))
             {
-                String readParag = xtr.ReadElementString("Morphing");
-                m_CanMorphic = (readParag == "yes") ? true : false;
+                m_CanMorphic = xtr.ReadElementString("Morphing") == "yes";
             }
             else
             {
@@ -752,8 +751,7 @@ public class Book : INotifyPropertyChanged
             }
             if (xtr.IsStartElement("Publisher"))
             {
-                String pls = xtr.ReadElementString("Publisher");
-                c_IsPublisher = (pls == "yes") ? true : false;
+                c_IsPublisher = xtr.ReadElementString("Publisher") == "yes";
             }
             else
             {

@@ -37,45 +37,42 @@ namespace lanriNor
                 int OriginalWidth = loBmpOriginal.Width;
                 int OriginalHeight = loBmpOriginal.Height;
 
-                int TargetWidth = Convert.ToInt32(piTargetWidth);
-                int TargetHeight = Convert.ToInt32(piTargetHeight);
-
                 int NewWidth;
                 int NewHeight;
 
-                if (OriginalHeight <= TargetHeight && OriginalWidth <= TargetWidth)
+                if (OriginalHeight <= piTargetHeight && OriginalWidth <= piTargetWidth)
                 {
                     NewHeight = OriginalHeight;
                     NewWidth = OriginalWidth;
                 }
                 else
                 {
-                    float TargetRatio = (float)TargetWidth / TargetHeight;
+                    float TargetRatio = (float)piTargetWidth / piTargetHeight;
                     float OriginalRatio = (float)OriginalWidth / OriginalHeight;
                     // A wider box than the image means height is the limit. Example: 2000x1000
                     // into 800x600 gives ratios 1.33 and 2.0, so width 800 and height
                     // floor(800/2.0) = 400.
                     if (TargetRatio > OriginalRatio)
                     {
-                        NewHeight = TargetHeight;
-                        NewWidth = (int)Math.Floor((double)(OriginalRatio * TargetHeight));
+                        NewHeight = piTargetHeight;
+                        NewWidth = (int)Math.Floor(OriginalRatio * piTargetHeight);
                     }
                     else
                     {
-                        NewHeight = (int)Math.Floor((double)(TargetWidth / OriginalRatio));
-                        NewWidth = TargetWidth;
+                        NewHeight = (int)Math.Floor(piTargetWidth / OriginalRatio);
+                        NewWidth = piTargetWidth;
                     }
 
                     // Clamp so float rounding can never exceed the box, and a very thin image
                     // keeps at least one pixel.
-                    NewWidth = NewWidth > TargetWidth ? TargetWidth : Math.Max(NewWidth, 1);
-                    NewHeight = NewHeight > TargetHeight ? TargetHeight : Math.Max(NewHeight, 1);
+                    NewWidth = NewWidth > piTargetWidth ? piTargetWidth : Math.Max(NewWidth, 1);
+                    NewHeight = NewHeight > piTargetHeight ? piTargetHeight : Math.Max(NewHeight, 1);
                 }
 
                 System.Drawing.Bitmap _bmpResize = new System.Drawing.Bitmap(NewWidth, NewHeight);
                 System.Drawing.Graphics loGraphic = System.Drawing.Graphics.FromImage(_bmpResize);
                 using (System.Drawing.SolidBrush loBrush = new System.Drawing.SolidBrush(System.Drawing.Color.Transparent))
-                    loGraphic.FillRectangle(loBrush, new System.Drawing.Rectangle(0, 0, TargetWidth, TargetHeight));
+                    loGraphic.FillRectangle(loBrush, new System.Drawing.Rectangle(0, 0, piTargetWidth, piTargetHeight));
 
                 loGraphic.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
                 loGraphic.DrawImage(loBmpOriginal, 0, 0, NewWidth, NewHeight);

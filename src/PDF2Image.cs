@@ -60,19 +60,19 @@ namespace lanriNor
 
             if (nApiPtrNewInstance != IntPtr.Zero)
             {
-                CreateAPIInstance1 = Marshal.GetDelegateForFunctionPointer(new IntPtr(nApiPtrNewInstance), typeof(CreateAPIInstance)) as CreateAPIInstance;
+                CreateAPIInstance1 = Marshal.GetDelegateForFunctionPointer(nApiPtrNewInstance, typeof(CreateAPIInstance)) as CreateAPIInstance;
             }
             if (nApiPtrInitWithArgs != IntPtr.Zero)
             {
-                InitAPI1 = Marshal.GetDelegateForFunctionPointer(new IntPtr(nApiPtrInitWithArgs), typeof(InitAPI)) as InitAPI;
+                InitAPI1 = Marshal.GetDelegateForFunctionPointer(nApiPtrInitWithArgs, typeof(InitAPI)) as InitAPI;
             }
             if (nApiPtrExitAPI != IntPtr.Zero)
             {
-                ExitAPI1 = Marshal.GetDelegateForFunctionPointer(new IntPtr(nApiPtrExitAPI), typeof(ExitAPI)) as ExitAPI;
+                ExitAPI1 = Marshal.GetDelegateForFunctionPointer(nApiPtrExitAPI, typeof(ExitAPI)) as ExitAPI;
             }
             if (nApiPtrDeleteInstance != IntPtr.Zero)
             {
-                DeleteAPIInstance1 = Marshal.GetDelegateForFunctionPointer(new IntPtr(nApiPtrDeleteInstance), typeof(DeleteAPIInstance)) as DeleteAPIInstance;
+                DeleteAPIInstance1 = Marshal.GetDelegateForFunctionPointer(nApiPtrDeleteInstance, typeof(DeleteAPIInstance)) as DeleteAPIInstance;
             }
             // Optional: a library without it reads the arguments in the system code page.
             if (nApiPtrSetArgEncoding != IntPtr.Zero)

@@ -110,11 +110,10 @@ namespace lanriNor
         /// </summary>
         public string FindBook(String sticker)
         {
-            String Title = null;
             if (ht.ContainsKey(sticker))
                 return ht[sticker].ToString();
 
-            return Title;
+            return null;
         }
 
         public String[] FindStickers(string bookTitle)
@@ -139,8 +138,7 @@ namespace lanriNor
             {
                 while (!sr.EndOfStream)
                 {
-                    char[] _Sep = new char[1] { '|' };
-                    string[] splitword = sr.ReadLine().Split(_Sep, 2, StringSplitOptions.RemoveEmptyEntries);
+                    string[] splitword = sr.ReadLine().Split(new char[] { '|' }, 2, StringSplitOptions.RemoveEmptyEntries);
                     // The split limit of 2 keeps any later '|' inside the title; a repeated
                     // sticker key makes Add throw. A blank line or one without a '|' is skipped.
                     if (splitword.Length == 2)

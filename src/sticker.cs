@@ -96,7 +96,7 @@ namespace lanriNor
             foreach(var s in stickerList)
             {
                 list.Add(Convert.ToUInt32(s));
-            };
+            }
         }
 
         public static void OpenFile(String sFilePath)
@@ -143,7 +143,7 @@ namespace lanriNor
             {
                 LastError = (int)Caller.STICKER_ERR_NUM.ERR_OUTOFRANGE;
                 return false;
-            };
+            }
 
             //重複
             if (list.Exists(element => { return (element == uiSticker); }))
@@ -175,7 +175,7 @@ namespace lanriNor
             {
                 LastError = (int)Caller.STICKER_ERR_NUM.ERR_OUTOFRANGE;
                 return false;
-            };
+            }
 
             LastError = (int)Caller.STICKER_ERR_NUM.ERR_NO_ERROR;
             return true;

@@ -84,8 +84,7 @@ namespace lanriNor.control
                     {
                         // Keeps everything from the marker to the end of the page, not just the
                         // comment.
-                        string temp = strResult.Substring(index);
-                        this.Title = temp;
+                        this.Title = strResult.Substring(index);
                     }
                 }
             }
@@ -115,8 +114,7 @@ namespace lanriNor.control
 
             if (begin >= 0 && end >= 0)
             {
-                string temp = everything.Substring(begin + beginStr.Length, end);
-                this.Title = temp;
+                this.Title = everything.Substring(begin + beginStr.Length, end);
             }
         }
 

@@ -40,8 +40,6 @@ namespace lanriNor.control
             // Confirm appears only through AcceptedLic_Checked, once the user ticks the checkbox.
             Win_Confirm.Visibility = Visibility.Collapsed;
             this.AcceptedLic.IsChecked = false;
-
-            FlowDocument flow = new FlowDocument();
         }
         /// <summary>
         /// Returns false on any failure to open or load the file, and true otherwise. The RTF is

@@ -84,46 +84,44 @@ namespace lanriNor.control
 
                 // The archive stays open for the worker; RunWorkerCompleted disposes it.
                 zip = new ZipFile();
-                {
-                    // Buttons stay disabled until RunWorkerCompleted, so only one operation uses
-                    // the shared zip and worker at a time.
-                    BackupButton.IsEnabled = RestoreButton.IsEnabled = false;                   //按鈕一律不能按
+                // Buttons stay disabled until RunWorkerCompleted, so only one operation uses
+                // the shared zip and worker at a time.
+                BackupButton.IsEnabled = RestoreButton.IsEnabled = false;                   //按鈕一律不能按
 
-                    zip.SaveProgress += zip_SaveProgress;
-                    zip.ZipError += zip_ZipError;
-                    // Save writes to a temporary file in this folder before moving it to the
-                    // chosen target.
-                    zip.TempFileFolder = Path.GetTempPath();    //將臨時檔案放到C:\Users\User\AppData\Local\Temp\\
+                zip.SaveProgress += zip_SaveProgress;
+                zip.ZipError += zip_ZipError;
+                // Save writes to a temporary file in this folder before moving it to the
+                // chosen target.
+                zip.TempFileFolder = Path.GetTempPath();    //將臨時檔案放到C:\Users\User\AppData\Local\Temp\\
 
-                    //選取全部音檔或只選取部分音檔
-                    if (optAll.IsChecked == true)
-                        zip.AddFiles(AllFileList, "");
-                    else
-                        zip.AddFiles(FileList, "");
+                //選取全部音檔或只選取部分音檔
+                if (optAll.IsChecked == true)
+                    zip.AddFiles(AllFileList, "");
+                else
+                    zip.AddFiles(FileList, "");
 
-                    pbText.Text = "";
-                    pbar.Value = 0.0;
-                    lbStatus.Items.Clear();
-                    lbStatus.Items.Add(string.Format("{0}: {1}", Properties.Resources.MSG_BACKUP_START, sf.FileName));
+                pbText.Text = "";
+                pbar.Value = 0.0;
+                lbStatus.Items.Clear();
+                lbStatus.Items.Add(string.Format("{0}: {1}", Properties.Resources.MSG_BACKUP_START, sf.FileName));
 
-                    //執行壓縮程序
-                    bg_worker = new BackgroundWorker();
-                    bg_worker.WorkerReportsProgress = true;
-                    bg_worker.WorkerSupportsCancellation = true;
-                    bg_worker.RunWorkerCompleted += bg_worker_RunWorkerCompleted;
-                    bg_worker.ProgressChanged += bg_worker_ProgressChanged;
-                    bg_worker.DoWork += bg_worker_DoWork;
-                    // The archive goes to DoWork as the worker argument; DoWork reads it from
-                    // e.Argument, not the field.
-                    bg_worker.RunWorkerAsync(zip);
-                }
+                //執行壓縮程序
+                bg_worker = new BackgroundWorker();
+                bg_worker.WorkerReportsProgress = true;
+                bg_worker.WorkerSupportsCancellation = true;
+                bg_worker.RunWorkerCompleted += bg_worker_RunWorkerCompleted;
+                bg_worker.ProgressChanged += bg_worker_ProgressChanged;
+                bg_worker.DoWork += bg_worker_DoWork;
+                // The archive goes to DoWork as the worker argument; DoWork reads it from
+                // e.Argument, not the field.
+                bg_worker.RunWorkerAsync(zip);
             }
         }
 
         private void RestoreButton_Click(object sender, RoutedEventArgs e)
         {
             OpenFileDialog openFileDialog = new OpenFileDialog();
-            openFileDialog.Filter = openFileDialog.Filter = Properties.Resources.TXT_BACKUPFILE + " (*.abc)|*.abc";
+            openFileDialog.Filter = Properties.Resources.TXT_BACKUPFILE + " (*.abc)|*.abc";
             openFileDialog.Title = Properties.Resources.MSG_ABC_RESTORE;
 
             // Show open file dialog box
@@ -137,25 +135,23 @@ namespace lanriNor.control
                 // Opening the archive reads its directory here on the UI thread, before the worker
                 // starts.
                 zip = new ZipFile(openFileDialog.FileName);
-                {
-                    BackupButton.IsEnabled = RestoreButton.IsEnabled = false;
+                BackupButton.IsEnabled = RestoreButton.IsEnabled = false;
 
-                    pbText.Text = "";
-                    pbar.Value = 0.0;
-                    lbStatus.Items.Clear();
-                    lbStatus.Items.Add(string.Format("{0}: {1}", Properties.Resources.MSG_RESTORE_START, openFileDialog.FileName));
+                pbText.Text = "";
+                pbar.Value = 0.0;
+                lbStatus.Items.Clear();
+                lbStatus.Items.Add(string.Format("{0}: {1}", Properties.Resources.MSG_RESTORE_START, openFileDialog.FileName));
 
-                    zip.ExtractProgress += zip_ExtractProgress;
-                    zip.TempFileFolder = Path.GetTempPath();
+                zip.ExtractProgress += zip_ExtractProgress;
+                zip.TempFileFolder = Path.GetTempPath();
 
-                    bg_worker = new BackgroundWorker();
-                    bg_worker.WorkerReportsProgress = true;
-                    bg_worker.WorkerSupportsCancellation = true;
-                    bg_worker.ProgressChanged += bg_worker_ProgressChanged;
-                    bg_worker.RunWorkerCompleted += bg_worker_RunWorkerCompleted;
-                    bg_worker.DoWork += bg_worker_DoWork;
-                    bg_worker.RunWorkerAsync(zip);
-                }
+                bg_worker = new BackgroundWorker();
+                bg_worker.WorkerReportsProgress = true;
+                bg_worker.WorkerSupportsCancellation = true;
+                bg_worker.ProgressChanged += bg_worker_ProgressChanged;
+                bg_worker.RunWorkerCompleted += bg_worker_RunWorkerCompleted;
+                bg_worker.DoWork += bg_worker_DoWork;
+                bg_worker.RunWorkerAsync(zip);
             }
         }
 

@@ -162,13 +162,10 @@ namespace lanriNor.control
 
         private void UpdateButtonOnSection()
         {
-            Button addBtn = this.Win_AddSecBut;
-            Button delBtn = this.Win_DelSecBut;
-
             // With no pages there is nothing to attach sections to, so the section and import
             // buttons are hidden. Hidden keeps their space.
             this.Win_ImportPenBut.Visibility = this.Win_ImportWavBut.Visibility = (m_Pages.Count == 0 ? Visibility.Hidden : Visibility.Visible);
-            delBtn.Visibility = addBtn.Visibility = this.Win_ImportPenBut.Visibility;
+            this.Win_DelSecBut.Visibility = this.Win_AddSecBut.Visibility = this.Win_ImportPenBut.Visibility;
 
         }
 
@@ -208,10 +205,9 @@ namespace lanriNor.control
                         // A cancelled or non-numeric InputBox makes Convert.ToInt32 throw. The
                         // outer catch reports this, and the cover stays unchanged.
                         int pageNum = Convert.ToInt32(Interaction.InputBox(Properties.Resources.MSG_PAGE_NUMBER, Properties.Resources.MSG_PDF_TO_JPEG, "1"));
-                        bool bRet;
                         // Renders page pageNum alone at 96 dpi. Output under 100 bytes is
                         // treated as a failed conversion.
-                        if (!(bRet = PDF2Image.CreateImage(dlg.FileName, tmp, "jpeg", pageNum, pageNum, 96, 96, gsDll)) || misc.GetFileLength(tmp)<100)
+                        if (!PDF2Image.CreateImage(dlg.FileName, tmp, "jpeg", pageNum, pageNum, 96, 96, gsDll) || misc.GetFileLength(tmp)<100)
                         {                            
                             MessageBox.Show(this, Properties.Resources.ERR_PDF2JPG, Properties.Resources.TXT_ERROR, MessageBoxButton.OK, MessageBoxImage.Hand);
                             if (File.Exists(tmp))
@@ -597,7 +593,7 @@ namespace lanriNor.control
         /// </summary>
         private void Win_AddSecBut_Click(object sender, RoutedEventArgs e)
         {
-            e.Handled = true; ;
+            e.Handled = true;
             if (m_curEditItem >= 0) return;
             if (m_selPage != null)
             {
@@ -625,7 +621,7 @@ namespace lanriNor.control
         /// </summary>
         private void Win_DelSecBut_Click(object sender, RoutedEventArgs e)
         {
-            e.Handled = true;;
+            e.Handled = true;
             if (m_curEditItem >= 0) return;
             if (m_selPage != null && m_selPage.Sections.Count > 0)
             {
@@ -645,7 +641,7 @@ namespace lanriNor.control
 
         private void Win_AddPageBut_Click(object sender, RoutedEventArgs e)
         {
-            e.Handled = true;;
+            e.Handled = true;
             if (m_curEditItem >= 0) return;
             m_book.AddPage();
             PageListBox.Items.Refresh();
@@ -659,7 +655,7 @@ namespace lanriNor.control
         /// </summary>
         private void Win_DelPageBut_Click(object sender, RoutedEventArgs e)
         {
-            e.Handled = true;;
+            e.Handled = true;
             if (m_curEditItem >= 0) return;
 
             if (m_Pages.Count() == 0) return;
@@ -707,7 +703,7 @@ namespace lanriNor.control
 
         private void VoiceRecordBut_Click(object sender, RoutedEventArgs e)
         {
-            e.Handled = true;;
+            e.Handled = true;
             if (m_curEditItem >= 0) return;
 
             m_curEditItem = SectionListBox.SelectedIndex;
@@ -901,7 +897,7 @@ namespace lanriNor.control
         private void butImport_Click(object sender, RoutedEventArgs e)
         {
             OpenFileDialog dlg = new OpenFileDialog();
-            dlg.Filter = dlg.Filter = Properties.Resources.TXT_BACKUPFILE + " (*.zip)|*.zip";
+            dlg.Filter = Properties.Resources.TXT_BACKUPFILE + " (*.zip)|*.zip";
             dlg.Title = Properties.Resources.MSG_ABC_RESTORE;//파일 복구
 
             // Show open file dialog box
