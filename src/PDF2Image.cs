@@ -8,19 +8,19 @@ namespace lanriNor
     internal class PDF2Image
     {
         private delegate int CreateAPIInstance(out IntPtr pinstance, IntPtr caller_handle);
-        private static CreateAPIInstance CreateAPIInstance1;
+        private static CreateAPIInstance gsapi_new_instance;
 
         private delegate int InitAPI(IntPtr instance, int argc, IntPtr argv);
-        private static InitAPI InitAPI1;
+        private static InitAPI gsapi_init_with_args;
 
         private delegate int ExitAPI(IntPtr instance);
-        private static ExitAPI ExitAPI1;
+        private static ExitAPI gsapi_exit;
 
         private delegate void DeleteAPIInstance(IntPtr instance);
-        private static DeleteAPIInstance DeleteAPIInstance1;
+        private static DeleteAPIInstance gsapi_delete_instance;
 
         private delegate int SetArgEncoding(IntPtr instance, int encoding);
-        private static SetArgEncoding SetArgEncoding1;
+        private static SetArgEncoding gsapi_set_arg_encoding;
 
         private static string _dllPath;
 
@@ -37,7 +37,7 @@ namespace lanriNor
         {
             // Once all four entry points are bound, later calls return true without loading
             // libPath, so a different path has no effect.
-            if (CreateAPIInstance1 != null && InitAPI1 != null && ExitAPI1 != null && DeleteAPIInstance1 != null)
+            if (gsapi_new_instance != null && gsapi_init_with_args != null && gsapi_exit != null && gsapi_delete_instance != null)
             {
                 return true;
             }
@@ -60,28 +60,28 @@ namespace lanriNor
 
             if (nApiPtrNewInstance != IntPtr.Zero)
             {
-                CreateAPIInstance1 = Marshal.GetDelegateForFunctionPointer(nApiPtrNewInstance, typeof(CreateAPIInstance)) as CreateAPIInstance;
+                gsapi_new_instance = Marshal.GetDelegateForFunctionPointer(nApiPtrNewInstance, typeof(CreateAPIInstance)) as CreateAPIInstance;
             }
             if (nApiPtrInitWithArgs != IntPtr.Zero)
             {
-                InitAPI1 = Marshal.GetDelegateForFunctionPointer(nApiPtrInitWithArgs, typeof(InitAPI)) as InitAPI;
+                gsapi_init_with_args = Marshal.GetDelegateForFunctionPointer(nApiPtrInitWithArgs, typeof(InitAPI)) as InitAPI;
             }
             if (nApiPtrExitAPI != IntPtr.Zero)
             {
-                ExitAPI1 = Marshal.GetDelegateForFunctionPointer(nApiPtrExitAPI, typeof(ExitAPI)) as ExitAPI;
+                gsapi_exit = Marshal.GetDelegateForFunctionPointer(nApiPtrExitAPI, typeof(ExitAPI)) as ExitAPI;
             }
             if (nApiPtrDeleteInstance != IntPtr.Zero)
             {
-                DeleteAPIInstance1 = Marshal.GetDelegateForFunctionPointer(nApiPtrDeleteInstance, typeof(DeleteAPIInstance)) as DeleteAPIInstance;
+                gsapi_delete_instance = Marshal.GetDelegateForFunctionPointer(nApiPtrDeleteInstance, typeof(DeleteAPIInstance)) as DeleteAPIInstance;
             }
             // Optional: a library without it reads the arguments in the system code page.
             if (nApiPtrSetArgEncoding != IntPtr.Zero)
             {
-                SetArgEncoding1 = Marshal.GetDelegateForFunctionPointer(nApiPtrSetArgEncoding, typeof(SetArgEncoding)) as SetArgEncoding;
+                gsapi_set_arg_encoding = Marshal.GetDelegateForFunctionPointer(nApiPtrSetArgEncoding, typeof(SetArgEncoding)) as SetArgEncoding;
             }
 
             // All four exports must resolve, or the conversion cannot run.
-            if (CreateAPIInstance1 == null || InitAPI1 == null || ExitAPI1 == null || DeleteAPIInstance1 == null) return false;
+            if (gsapi_new_instance == null || gsapi_init_with_args == null || gsapi_exit == null || gsapi_delete_instance == null) return false;
 
             return true;
         }
@@ -202,11 +202,11 @@ namespace lanriNor
 
                 //processing
                 IntPtr gsInstance;
-                CreateAPIInstance1(out gsInstance, IntPtr.Zero);
+                gsapi_new_instance(out gsInstance, IntPtr.Zero);
                 // The arguments are UTF-8 (GS_ARG_ENCODING_UTF8 is 1), so paths keep every character.
-                if (SetArgEncoding1 != null)
-                    SetArgEncoding1(gsInstance, 1);
-                InitAPI1(gsInstance, args.Length, gcIntPtr.AddrOfPinnedObject());
+                if (gsapi_set_arg_encoding != null)
+                    gsapi_set_arg_encoding(gsInstance, 1);
+                gsapi_init_with_args(gsInstance, args.Length, gcIntPtr.AddrOfPinnedObject());
 
                 //unpin
                 for (var i = 0; i < gcHandles.Length; i++)
@@ -217,8 +217,8 @@ namespace lanriNor
 
                 // Ghostscript requires gsapi_exit before gsapi_delete_instance on the same
                 // instance.
-                ExitAPI1(gsInstance);
-                DeleteAPIInstance1(gsInstance);
+                gsapi_exit(gsInstance);
+                gsapi_delete_instance(gsInstance);
 
                 result = true;
             }

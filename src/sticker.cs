@@ -4,7 +4,6 @@ using System.IO;
 using System.Windows.Controls;
 using System.Windows;
 using System.Windows.Documents;
-using T = lanriNor.Properties.Settings;
 
 namespace lanriNor
 {
