@@ -49,12 +49,12 @@ namespace lanriNor
             // Any read error is ignored and the system language is kept.
             try
             {
-                FileInfo __SelLanguageInfo = new FileInfo(SelLanguage_file);
-                if (__SelLanguageInfo.Exists)
+                FileInfo langInfo = new FileInfo(SelLanguage_file);
+                if (langInfo.Exists)
                 {
-                    using (System.IO.StreamReader __SelLanguageFile = new System.IO.StreamReader(__SelLanguageInfo.OpenRead()))
+                    using (System.IO.StreamReader langReader = new System.IO.StreamReader(langInfo.OpenRead()))
                     {
-                        lang = __SelLanguageFile.ReadLine();
+                        lang = langReader.ReadLine();
                     }
                 }
             }

@@ -83,7 +83,7 @@ namespace lanriNor
         public string BookTitle { get; set; }
         public string BookCover { get; set; }
         public bool BookChecked { get; set; }
-        public Buddy BookOwer { get; set; }
+        public Buddy BookOwner { get; set; }
         public DateTime LastDatetime { get; set; }
         public long TotalLength { get; set; }
         public List<int> SharedBuddyList { get; set; }
@@ -96,7 +96,7 @@ namespace lanriNor
         public static BuddyBook FromXML(XPathNavigator book, Buddy owner)
         {
             BuddyBook bb = new BuddyBook();
-            bb.BookOwer = owner;
+            bb.BookOwner = owner;
             bb.BookID = Convert.ToInt32(book.GetAttribute("id", ""));
             bb.LastDatetime = book.SelectSingleNode("@lastUpdate").ValueAsDateTime;
             bb.BookTitle = book.SelectSingleNode("TITLE").Value;

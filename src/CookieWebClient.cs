@@ -5,7 +5,7 @@ using System.Windows;
 
 namespace lanriNor
 {
-    #region Telnet
+    #region Cookie-keeping web client
     /// <summary>
     /// WebClient makes a new request for every call. Attaching one shared container keeps cookies
     /// across calls. Null leaves each request without it.

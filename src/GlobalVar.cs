@@ -34,7 +34,7 @@ namespace lanriNor
         /// <summary>
         /// FAT volume label, at most 11 characters.
         /// </summary>
-        public const string DefaultVolumnName = "JALDETIA";
+        public const string DefaultVolumeName = "JALDETIA";
         /// <summary>
         /// Bytes a second copied from the pen, for the estimated time of an import.
         /// </summary>

@@ -543,7 +543,7 @@ namespace lanriNor
                 nvc.Add("sticker", sticker);
             }
 
-            long datalength = HttpUploadFile2(url, fileName, "file", "audio/wav", nvc);
+            long datalength = HttpUploadFileAsync(url, fileName, "file", "audio/wav", nvc);
             return datalength;
         }
 
@@ -734,7 +734,7 @@ namespace lanriNor
         }
 
 
-        public long HttpUploadFile2(string url, string file, string paramName, string contentType, NameValueCollection nvc)
+        public long HttpUploadFileAsync(string url, string file, string paramName, string contentType, NameValueCollection nvc)
         {
             MyWebClient = new CookieWebClient();
             MyWebClient.UploadProgressChanged += new System.Net.UploadProgressChangedEventHandler(MyWebClient_UploadProgressChanged);
@@ -875,12 +875,12 @@ namespace lanriNor
             string boundary = "----------------------------" + DateTime.Now.Ticks.ToString("x");
 
 
-            HttpWebRequest httpWebRequest2 = (HttpWebRequest)WebRequest.Create(url);
-            httpWebRequest2.ContentType = "multipart/form-data; boundary=" +
+            HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(url);
+            httpWebRequest.ContentType = "multipart/form-data; boundary=" +
             boundary;
-            httpWebRequest2.Method = "POST";
-            httpWebRequest2.KeepAlive = true;
-            httpWebRequest2.Credentials =
+            httpWebRequest.Method = "POST";
+            httpWebRequest.KeepAlive = true;
+            httpWebRequest.Credentials =
             System.Net.CredentialCache.DefaultCredentials;
             Stream memStream = new System.IO.MemoryStream();
             byte[] boundarybytes = System.Text.Encoding.ASCII.GetBytes("\r\n--" +
@@ -912,9 +912,9 @@ namespace lanriNor
                 fileStream.Close();
             }
 
-            httpWebRequest2.ContentLength = memStream.Length;
+            httpWebRequest.ContentLength = memStream.Length;
             
-            Stream requestStream = httpWebRequest2.GetRequestStream();
+            Stream requestStream = httpWebRequest.GetRequestStream();
 
             memStream.Position = 0;
             byte[] tempBuffer = new byte[memStream.Length];
@@ -923,10 +923,10 @@ namespace lanriNor
             requestStream.Write(tempBuffer, 0, tempBuffer.Length);
             requestStream.Close();
 
-            WebResponse webResponse2 = httpWebRequest2.GetResponse();
-            string result = new StreamReader(webResponse2.GetResponseStream()).ReadToEnd();
-            webResponse2.Close();
-            httpWebRequest2 = null;
+            WebResponse webResponse = httpWebRequest.GetResponse();
+            string result = new StreamReader(webResponse.GetResponseStream()).ReadToEnd();
+            webResponse.Close();
+            httpWebRequest = null;
         }
 
         public static string GetMd5Hash(MD5 md5Hash, string input)

@@ -54,7 +54,7 @@ namespace lanriNor
         string help_folder;
         string version_file;
         string licenseEnable_file;
-        string registed_file;
+        string registered_file;
         string sticker_file;
         string m_bookshelfFile;
 
@@ -107,7 +107,7 @@ namespace lanriNor
         private string xmltempfile = @"\_abcserv.xml";
         private string xmlBuddiesfile = @"\_abcbuddy.xml";
 
-		public string dropbox_troken;
+		public string dropbox_token;
 		public DropboxClientConfig dropbox_config;
 		public DropboxClient dropbox_client;
 
@@ -155,7 +155,7 @@ namespace lanriNor
         {
             version_file = config_folder + "version.txt";
             licenseEnable_file = config_folder + "license.txt";
-            registed_file = config_folder + "registered.key";
+            registered_file = config_folder + "registered.key";
             help_folder = config_folder + "\\help";
             xmltempfile = config_folder + xmltempfile;
             xmlBuddiesfile = config_folder + xmlBuddiesfile;
@@ -306,7 +306,7 @@ namespace lanriNor
             Thread.Sleep(2000);
             Extract_helpfile();
             Collection<iTuner.UsbDisk> cs = this.usbman.GetAvailableDisks();
-            foreach (iTuner.UsbDisk di1 in cs)
+            foreach (iTuner.UsbDisk disk in cs)
             {
                 if (e.Cancel)
                 {
@@ -318,14 +318,14 @@ namespace lanriNor
 				// below, so IsWebReady stays false.
 				foreach (string cd in USB_FACTORY_CODE)
 				{
-					if (di1.Model.Contains(cd))
+					if (disk.Model.Contains(cd))
 					{
-						this.connectedUsbDevice = di1;
-						// A pen with no volume label gets GlobalVar.DefaultVolumnName.
-						if (string.IsNullOrEmpty(di1.Volume))
+						this.connectedUsbDevice = disk;
+						// A pen with no volume label gets GlobalVar.DefaultVolumeName.
+						if (string.IsNullOrEmpty(disk.Volume))
 						{
-							DriveInfo di2 = new DriveInfo(this.connectedUsbDevice.Name);
-							di2.VolumeLabel = GlobalVar.DefaultVolumnName;
+							DriveInfo drive = new DriveInfo(this.connectedUsbDevice.Name);
+							drive.VolumeLabel = GlobalVar.DefaultVolumeName;
 						}
 						return;
 					}
@@ -518,7 +518,7 @@ namespace lanriNor
                 if (string.IsNullOrEmpty(connectedUsbDevice.Volume))
                 {
                     DriveInfo tmpDevice = new DriveInfo(this.connectedUsbDevice.Name);
-                    tmpDevice.VolumeLabel = GlobalVar.DefaultVolumnName;
+                    tmpDevice.VolumeLabel = GlobalVar.DefaultVolumeName;
                 }
 
                 this.UpdateUsbPenStatus(e.Disk.Name);
@@ -1582,7 +1582,7 @@ namespace lanriNor
 			dial.ShowDialog();
 		
 			// Check Auth Success?
-			if(dial.AccesssToken == null)
+			if(dial.AccessToken == null)
 			{
 				// A null token means the login dialog ended without authorising.
 				System.Windows.Forms.MessageBox.Show("Token nothing");
@@ -1591,14 +1591,14 @@ namespace lanriNor
 
 			// The account request completes asynchronously. Its callback waits three seconds and
 			// then shows the account email.
-			dropbox_troken = dial.AccesssToken;
+			dropbox_token = dial.AccessToken;
 	
 	
 		   // Create Dropbox API Config instance, Set Dropbox API Name。
 		   dropbox_config = new DropboxClientConfig("LanriNorv2");
 
 		   // Create Dropbox API Operation instance (Operation Token ＆ Operation Config Info。
-		   dropbox_client = new DropboxClient(dropbox_troken, dropbox_config);
+		   dropbox_client = new DropboxClient(dropbox_token, dropbox_config);
 
 
 		   // Get Account info.
@@ -1698,40 +1698,40 @@ namespace lanriNor
                     // Matches a BOOK node with this id under any child of GETBOOKLST; only the
                     // first match is used.
                     string myXPath = string.Format(@"/GETBOOKLST/*/BOOK[@id=""{0}""]", bid);
-                    XPathNodeIterator xPN0 = xPathNav.Select(myXPath);
-                    xPN0.MoveNext();
-                    XPathNavigator xPN = xPN0.Current;
-                    XPathNavigator xPN1 = xPN.SelectSingleNode(@"TITLE");
-                    XPathNavigator xPN2 = xPN.SelectSingleNode(@"@id");
+                    XPathNodeIterator xpnIter = xPathNav.Select(myXPath);
+                    xpnIter.MoveNext();
+                    XPathNavigator xpnBook = xpnIter.Current;
+                    XPathNavigator xpnTitle = xpnBook.SelectSingleNode(@"TITLE");
+                    XPathNavigator xpnID = xpnBook.SelectSingleNode(@"@id");
                     // A BOOK node without lastUpdate throws here, and the method then returns
                     // null.
-                    DateTime tmstamp = xPN.SelectSingleNode("@lastUpdate").ValueAsDateTime; // PRP-271
-                    XPathNavigator xPN3 = xPN.SelectSingleNode(@"COVER_URL");
+                    DateTime tmstamp = xpnBook.SelectSingleNode("@lastUpdate").ValueAsDateTime; // PRP-271
+                    XPathNavigator xpnCover = xpnBook.SelectSingleNode(@"COVER_URL");
 
-                    if (null != xPN1)
+                    if (null != xpnTitle)
                     {
-                        url = xPN1.Value.ToString();
+                        url = xpnTitle.Value.ToString();
                     }
-                    if (null != xPN3)
+                    if (null != xpnCover)
                     {
                         url += "|";
-                        url += xPN3.Value.ToString();
+                        url += xpnCover.Value.ToString();
                     }
                     //
                     // Iterating PAGE
                     //
-                    foreach (XPathNavigator page in xPN.Select(@"PAGE"))
+                    foreach (XPathNavigator page in xpnBook.Select(@"PAGE"))
                     {
                         //
                         // Iterating VOICE
                         //
                         foreach (XPathNavigator vc in page.Select(@"VOICE"))
                         {
-                            XPathNavigator xPN4 = vc.SelectSingleNode(@"URL");
-                            if (null != xPN4)
+                            XPathNavigator xpnURL = vc.SelectSingleNode(@"URL");
+                            if (null != xpnURL)
                             {
                                 url += "|";
-                                url += xPN4.Value.ToString();
+                                url += xpnURL.Value.ToString();
                             }
                         }
                     }
@@ -1762,19 +1762,19 @@ namespace lanriNor
                 foreach (string bid in Downloaded_BookID)
                 {
                     string myXPath = string.Format(@"/GETBOOKLST/*/BOOK[@id=""{0}""]", bid);
-                    XPathNodeIterator xPN0 = xPathNav.Select(myXPath);
-                    xPN0.MoveNext();
-                    XPathNavigator xPN = xPN0.Current;
-                    XPathNavigator xPN1 = xPN.SelectSingleNode(@"TITLE");
-                    XPathNavigator xPN2 = xPN.SelectSingleNode(@"@id");
-                    DateTime tmstamp = xPN.SelectSingleNode("@lastUpdate").ValueAsDateTime; // PRP-271
-                    XPathNavigator xPN3 = xPN.SelectSingleNode(@"COVER_URL");
-                    XPathNavigator xPN5 = xPN.SelectSingleNode(@"OPTIONS");
+                    XPathNodeIterator xpnIter = xPathNav.Select(myXPath);
+                    xpnIter.MoveNext();
+                    XPathNavigator xpnBook = xpnIter.Current;
+                    XPathNavigator xpnTitle = xpnBook.SelectSingleNode(@"TITLE");
+                    XPathNavigator xpnID = xpnBook.SelectSingleNode(@"@id");
+                    DateTime tmstamp = xpnBook.SelectSingleNode("@lastUpdate").ValueAsDateTime; // PRP-271
+                    XPathNavigator xpnCover = xpnBook.SelectSingleNode(@"COVER_URL");
+                    XPathNavigator xpnOptions = xpnBook.SelectSingleNode(@"OPTIONS");
 
                     //
                     // Replicate Book 
                     //
-                    Book myBook = this.m_bs.Find(xPN1.Value.ToString());
+                    Book myBook = this.m_bs.Find(xpnTitle.Value.ToString());
                     // A local book with the same title is removed and rebuilt from the server
                     // data. The overwrite was confirmed in butServerDownload_Click.
                     if (null != myBook)
@@ -1784,11 +1784,11 @@ namespace lanriNor
 
                     string bkcover = null;
 
-                    if (null != xPN3)
+                    if (null != xpnCover)
                     {
                         // cachedFolder is joined to the file name with no separator, so it must
                         // end with one. The cover is used only if its file was downloaded.
-                        bkcover = cachedFolder + System.IO.Path.GetFileName(xPN3.Value.ToString());
+                        bkcover = cachedFolder + System.IO.Path.GetFileName(xpnCover.Value.ToString());
                         if (!File.Exists(bkcover))
                         {
                             bkcover = null;
@@ -1798,27 +1798,27 @@ namespace lanriNor
                     //
                     // Recreate the Book 
                     //
-                    this.m_bs.Add(xPN1.Value.ToString(),bkcover);
-                    myBook = this.m_bs.Find(xPN1.Value.ToString());
+                    this.m_bs.Add(xpnTitle.Value.ToString(),bkcover);
+                    myBook = this.m_bs.Find(xpnTitle.Value.ToString());
                     //
                     // Options
                     //
-                    if (null != xPN5)
+                    if (null != xpnOptions)
                     {
                         // Flags are read by substring from the OPTIONS text written in
                         // butUploadBook_Click.
-                        myBook.IsPublisher = xPN5.ToString().Contains("CS");
-                        myBook.CanMorphing = xPN5.ToString().Contains("VM");
-                        myBook.IsAutoStickerNum = xPN5.ToString().Contains("AS");
+                        myBook.IsPublisher = xpnOptions.ToString().Contains("CS");
+                        myBook.CanMorphing = xpnOptions.ToString().Contains("VM");
+                        myBook.IsAutoStickerNum = xpnOptions.ToString().Contains("AS");
                         if (myBook.IsAutoStickerNum)
                         {
                             try
                             {
                                 // The auto-sticker start is whatever follows the first ':'.
-                                string[] sortion = xPN5.ToString().Split(':');
-                                if(sortion.Length >1)
+                                string[] optionParts = xpnOptions.ToString().Split(':');
+                                if(optionParts.Length >1)
                                 {
-                                    myBook.AutoStickerFrom = sortion[1];
+                                    myBook.AutoStickerFrom = optionParts[1];
                                 }
                             }
                             catch
@@ -1832,60 +1832,60 @@ namespace lanriNor
 					//
 					// Iterating PAGE
 					//
-					int idxPALLDND = 0; 
-                    foreach (XPathNavigator page in xPN.Select(@"PAGE"))
+					int pageIndex = 0; 
+                    foreach (XPathNavigator page in xpnBook.Select(@"PAGE"))
                     {
                         // The page index comes from the pageind attribute and is used directly as
                         // a 0-based index into Pages. Lower indices pad the book with empty pages.
-                        idxPALLDND = page.SelectSingleNode("@pageind").ValueAsInt;
+                        pageIndex = page.SelectSingleNode("@pageind").ValueAsInt;
                         //
                         // Create Page
                         //
-                        if (idxPALLDND >= myBook.MAXPAGES)
+                        if (pageIndex >= myBook.MAXPAGES)
                         {
                             // The first page at or beyond MAXPAGES ends the page loop, so any
                             // later PAGE nodes are dropped as well.
                             break;
                         }
-                        while (idxPALLDND >= myBook.TotalPage)
+                        while (pageIndex >= myBook.TotalPage)
                         {
                             myBook.AddPage();
                         }
 						//
 						// Iterating VOICE
 						//
-						int idxSALLDND = 0;
+						int sectionIndex = 0;
                         foreach (XPathNavigator vc in page.Select(@"VOICE"))
                         {
-                            idxSALLDND = vc.SelectSingleNode(@"@section").ValueAsInt;
+                            sectionIndex = vc.SelectSingleNode(@"@section").ValueAsInt;
                             //
                             // Create Voice
                             //
-                            if (idxSALLDND >= 26)
+                            if (sectionIndex >= 26)
                             {
                                 // A page holds at most 26 sections. The first section index of 26
                                 // or more ends the voice loop for this page.
                                 break;
                             }
-                            while (idxSALLDND >= myBook.Pages[idxPALLDND].Sections.Count())
+                            while (sectionIndex >= myBook.Pages[pageIndex].Sections.Count())
                             {
-                                myBook.Pages[idxPALLDND].Add();
+                                myBook.Pages[pageIndex].Add();
                             }
 
-                            XPathNavigator xPN4 = vc.SelectSingleNode(@"LENGTH");
-                            XPathNavigator xPN7 = vc.SelectSingleNode(@"STICKER");
-                            XPathNavigator xPN6 = vc.SelectSingleNode(@"URL");
-                            String a18FileName = System.IO.Path.GetFileName(xPN6.Value.ToString());
+                            XPathNavigator xpnLength = vc.SelectSingleNode(@"LENGTH");
+                            XPathNavigator xpnSticker = vc.SelectSingleNode(@"STICKER");
+                            XPathNavigator xpnURL = vc.SelectSingleNode(@"URL");
+                            String a18FileName = System.IO.Path.GetFileName(xpnURL.Value.ToString());
                             // A voice is filled in only when its file was downloaded into
                             // cachedFolder. Otherwise the section stays empty.
                             if (System.IO.File.Exists(cachedFolder + a18FileName))
                             {
-                                myBook.Pages[idxPALLDND].Sections[idxSALLDND].SetWavFile(cachedFolder + a18FileName, false);
-                                myBook.Pages[idxPALLDND].Sections[idxSALLDND].SetVoiceLength = xPN4.ValueAsInt;
-                                myBook.Pages[idxPALLDND].Sections[idxSALLDND].SetLastUpdate = tmstamp;
-                                if (null != xPN7)
+                                myBook.Pages[pageIndex].Sections[sectionIndex].SetWavFile(cachedFolder + a18FileName, false);
+                                myBook.Pages[pageIndex].Sections[sectionIndex].SetVoiceLength = xpnLength.ValueAsInt;
+                                myBook.Pages[pageIndex].Sections[sectionIndex].SetLastUpdate = tmstamp;
+                                if (null != xpnSticker)
                                 {
-                                    myBook.Pages[idxPALLDND].Sections[idxSALLDND].StickerNumber = xPN7.ToString();
+                                    myBook.Pages[pageIndex].Sections[sectionIndex].StickerNumber = xpnSticker.ToString();
                                 }
                             }
                         }
@@ -2126,21 +2126,21 @@ namespace lanriNor
             // Each entry reads "title|bookID|page|section|length|path", with an optional seventh
             // field for the sticker number, as built in butUploadBook_Click. The indices below
             // depend on that order and on no field holding a '|'.
-            string[] fn = m_UploadFiles[m_numFileUploaded].Split(new char[] { '|' });
-            dlgPro.SetTitle(fn[0]);
+            string[] fields = m_UploadFiles[m_numFileUploaded].Split(new char[] { '|' });
+            dlgPro.SetTitle(fields[0]);
             // Only one book is locked at a time. When the queue reaches a voice of another book,
             // the previous book is unlocked before the new one is locked. Entries of one book are
             // queued next to each other, so each book is locked once. "0" means no book is locked.
-            if (m_LockedBookID != fn[1])
+            if (m_LockedBookID != fields[1])
             {
                 if (m_LockedBookID != "0")
                 {
                     serProtocol.SetLock(m_LockedBookID, false, "");
                 }
-                m_LockedBookID = fn[1];
+                m_LockedBookID = fields[1];
                 serProtocol.SetLock(m_LockedBookID, true, null);
             }
-            serProtocol.UploadVoice(fn[1], fn[2], fn[3], Convert.ToInt32(fn[4]), fn[5], (fn.Length == 7) ? fn[6] : null);
+            serProtocol.UploadVoice(fields[1], fields[2], fields[3], Convert.ToInt32(fields[4]), fields[5], (fields.Length == 7) ? fields[6] : null);
             dlgPro.Show();
         }
         
@@ -2216,7 +2216,7 @@ namespace lanriNor
             }
 
             // Only the signed-in user's own books open the share dialog.
-            if (!(bBook.BookOwer as Buddy).IsMySelf)
+            if (!(bBook.BookOwner as Buddy).IsMySelf)
             {
                 return;
             }
@@ -2370,9 +2370,9 @@ namespace lanriNor
                         {
                             bUpdated = serProtocol.UpdateCustomerDisplayName(uInfo.Displayname);
                         }
-                        if (bUpdated && myBuddy.BuddyImage.CompareTo(uInfo.Himg) != 0)
+                        if (bUpdated && myBuddy.BuddyImage.CompareTo(uInfo.HeadImage) != 0)
                         {
-                            bUpdated = serProtocol.UploadCustomerHeadImage(uInfo.Himg);
+                            bUpdated = serProtocol.UploadCustomerHeadImage(uInfo.HeadImage);
                         }
                         if (bUpdated)
                         {
@@ -2463,7 +2463,7 @@ namespace lanriNor
                 {
                     if (di.VolumeLabel.Length == 0)
                     {
-                        di.VolumeLabel = GlobalVar.DefaultVolumnName;
+                        di.VolumeLabel = GlobalVar.DefaultVolumeName;
                     }
                 }
                 else
@@ -2541,13 +2541,13 @@ namespace lanriNor
                     {
                        
                         BuddyBook[] myBooks = GetServerSelectedListBox();
-                        string MyBookID = "";
+                        string bookTitles = "";
                         foreach (BuddyBook ab in myBooks ?? new BuddyBook[0])
                         {
-                            MyBookID += ab.BookTitle;
-                            MyBookID += "\n";
+                            bookTitles += ab.BookTitle;
+                            bookTitles += "\n";
                         }
-                        this.MyComputerTip_Text.Text = String.Format(Properties.Resources.MSG_DL_TO_PC, MyBookID);
+                        this.MyComputerTip_Text.Text = String.Format(Properties.Resources.MSG_DL_TO_PC, bookTitles);
                         this.MyComputerTip.IsOpen = true;
                     }
                     Point pos = e.GetPosition(MyComputerListBox);
@@ -2579,14 +2579,14 @@ namespace lanriNor
                 {
                     if (!this.MyBookImportTip.IsOpen)
                     {
-                        string BookID = "";
+                        string bookTitles = "";
                         BookOnDevice[] myBooks = GetMyDeviceSel();
                         foreach (BookOnDevice ab in myBooks ?? new BookOnDevice[0])
                         {
-                            BookID += ab.BookTitle + "\n";
+                            bookTitles += ab.BookTitle + "\n";
                         }
-                        BookID += Properties.Resources.MSG_IMPORT_TO_PC;
-                        this.MyBookImportTip_Text.Text = BookID;
+                        bookTitles += Properties.Resources.MSG_IMPORT_TO_PC;
+                        this.MyBookImportTip_Text.Text = bookTitles;
                         this.MyBookImportTip.IsOpen = true;
                     }
                     Point pos = e.GetPosition(MyComputerListBox);
@@ -2689,13 +2689,13 @@ namespace lanriNor
                     if (!this.MyServerTip.IsOpen)
                     {
                         Book[] myBooks = GetMyComputerSel();
-                        string MyBookID = "";
+                        string bookTitles = "";
                         foreach (Book ab in myBooks ?? new Book[0])
                         {
-                            MyBookID += ab.BookTitle + "\n";
+                            bookTitles += ab.BookTitle + "\n";
                         }
-                        MyBookID += Properties.Resources.MSG_UL_TO_SERV;
-                        MyServerTip_Text.Text = MyBookID;
+                        bookTitles += Properties.Resources.MSG_UL_TO_SERV;
+                        MyServerTip_Text.Text = bookTitles;
                         MyServerTip.IsOpen = true;
                     }
                     Point pos = e.GetPosition(MyServerListBox);
@@ -2776,13 +2776,13 @@ namespace lanriNor
                     if (!this.MyDeviceTip.IsOpen)
                     {
                         Book[] myBooks = GetMyComputerSel();
-                        string MyBookID = "";
+                        string bookTitles = "";
                         foreach (Book ab in myBooks ?? new Book[0])
                         {
-                            MyBookID += ab.BookTitle + "\n";
+                            bookTitles += ab.BookTitle + "\n";
                         }
-                        MyBookID += Properties.Resources.MSG_TX_TO_DEVICE;
-                        this.MyDeviceTip_Text.Text = MyBookID;
+                        bookTitles += Properties.Resources.MSG_TX_TO_DEVICE;
+                        this.MyDeviceTip_Text.Text = bookTitles;
                         this.MyDeviceTip.IsOpen = true;
                     }
                     Point pos = e.GetPosition(MyDeviceList);
@@ -2930,9 +2930,9 @@ namespace lanriNor
             // Imports the selected pen books into the local shelf, rebuilding each book page by
             // page from its A18 files. An error on a single file is ignored and that section stays
             // empty.
-            bool bBIMPORT = false;
-            string BookID = "";
-            List<BookOnDevice> Downloaded_BookID = new List<BookOnDevice>();
+            bool bImported = false;
+            string importedTitles = "";
+            List<BookOnDevice> importBooks = new List<BookOnDevice>();
             List<string> File2Copy = new List<string>();
             BookOnDevice[] myBooks = GetMyDeviceSel();
             if (null == myBooks)
@@ -2958,7 +2958,7 @@ namespace lanriNor
                 }
                 else
                 {
-                    Downloaded_BookID.Add(ab);
+                    importBooks.Add(ab);
 
                     foreach (A16Info ain in ab.A16Files)
                     {
@@ -2969,8 +2969,8 @@ namespace lanriNor
 
             // Sizes are measured before copying so progress can be shown in bytes. Missing or
             // unreadable files count as 0.
-            List<long> fsz = new List<long>();
-            long orisz = 0L;
+            List<long> fileSizes = new List<long>();
+            long totalSize = 0L;
             foreach (string fl in File2Copy)
             {
                 try
@@ -2978,21 +2978,21 @@ namespace lanriNor
                     FileInfo info = new FileInfo(fl);
                     if (info.Exists)
                     {    
-                        fsz.Add(info.Length);
-                        orisz += info.Length;
+                        fileSizes.Add(info.Length);
+                        totalSize += info.Length;
                     }
                     else
                     {
-                        fsz.Add(0);
+                        fileSizes.Add(0);
                     }
                 }
                 catch
                 {
-                    fsz.Add(0);
+                    fileSizes.Add(0);
                 }
             }
-            long est_time = orisz / GlobalVar.DEVICE_BITRATEPERSEC;
-            long curysz = 0L;
+            long est_time = totalSize / GlobalVar.DEVICE_BITRATEPERSEC;
+            long copiedSize = 0L;
             DlgProgress dlgBImport = new DlgProgress();
             dlgBImport.Owner = this;
             dlgBImport.SetIcon(Properties.JaldeTiaREM.IMPORTICON);
@@ -3001,22 +3001,22 @@ namespace lanriNor
             dlgBImport.SetCaption(Properties.Resources.TXT_IMPORTING);
             dlgBImport.Show();
 
-            int jj = 0;
+            int fileIndex = 0;
             //
             // Copy the files & rebuild the book.
             //
-            foreach (BookOnDevice ab in Downloaded_BookID)
+            foreach (BookOnDevice ab in importBooks)
             {
-                bBIMPORT = true;
+                bImported = true;
                 // The cover is read from the pen's root, where FileProcess wrote it.
                 m_bs.Add(ab.BookTitle, this.connectedUsbDevice.Name + @"\" + ab.BookImage);
-                if (string.IsNullOrEmpty(BookID))
+                if (string.IsNullOrEmpty(importedTitles))
                 {
-                    BookID = ab.BookTitle;
+                    importedTitles = ab.BookTitle;
                 }
                 else
                 {
-                    BookID = BookID + ", " + ab.BookTitle;
+                    importedTitles = importedTitles + ", " + ab.BookTitle;
                 }
                 Book myBook = m_bs.Find(ab.BookTitle);
                 foreach (A16Info ain in ab.A16Files)
@@ -3053,22 +3053,22 @@ namespace lanriNor
                             // book comes from the last such file.
                             myBook.CanMorphing = stnum.Contains("y");
 
-                            // fsz holds one size per entry of File2Copy, in the same
-                            // book-then-file order as this loop; jj moves on only for files that
-                            // exist.
-                            if (jj < fsz.Count)
+                            // fileSizes holds one size per entry of File2Copy, in the same
+                            // book-then-file order as this loop; fileIndex moves on only for files
+                            // that exist.
+                            if (fileIndex < fileSizes.Count)
                             {
-                                curysz += fsz[jj++];
+                                copiedSize += fileSizes[fileIndex++];
                             }
                             // Percentage of bytes done, and seconds left as remaining bytes
                             // divided by GlobalVar.DEVICE_BITRATEPERSEC with integer division.
                             // With a rate of 100000 and 2,500,000 bytes remaining, 25 seconds
                             // would be shown.
-                            double cp = (curysz * 100.0) / (double)orisz;
-                            long ss = (orisz - curysz) / GlobalVar.DEVICE_BITRATEPERSEC;
-                            string est_msg = String.Format(Properties.Resources.MSG_EST_TIME, ss);
+                            double percent = (copiedSize * 100.0) / (double)totalSize;
+                            long secondsLeft = (totalSize - copiedSize) / GlobalVar.DEVICE_BITRATEPERSEC;
+                            string est_msg = String.Format(Properties.Resources.MSG_EST_TIME, secondsLeft);
                             dlgBImport.SetTitle(est_msg);
-                            dlgBImport.SetProgress((int)cp);
+                            dlgBImport.SetProgress((int)percent);
                             // The copy loop runs on the UI thread. DoEvents lets the progress
                             // dialog repaint between files.
                             System.Windows.Forms.Application.DoEvents();
@@ -3083,11 +3083,11 @@ namespace lanriNor
             Mouse.OverrideCursor = null;
 
             // The shelf is saved and the list refreshed only if at least one book was imported.
-            if (bBIMPORT)
+            if (bImported)
             {
                 this.m_bs.Save2XML(this.m_bookshelfFile);
                 RefreshMyComputerList();
-                string successMessage = string.Format(Properties.Resources.MSG_BOOK_IMPORTED, BookID);
+                string successMessage = string.Format(Properties.Resources.MSG_BOOK_IMPORTED, importedTitles);
                 MessageBox.Show(this, successMessage, Properties.Resources.TXT_COMPLETED, MessageBoxButton.OK, MessageBoxImage.Information);
             }
         }
@@ -3108,9 +3108,9 @@ namespace lanriNor
                     if (info.LastWriteTime.ToShortDateString().CompareTo(date_str) == 0)
                     {
                         StreamReader rd = new StreamReader(info.OpenRead());
-                        string str1 = rd.ReadLine();
+                        string serial = rd.ReadLine();
                         rd.Close();
-                        MessageBox.Show(String.Format(Properties.Resources.MSG_SERIAL_NUM, str1), this.connectedUsbDevice.Volume, MessageBoxButton.OK, MessageBoxImage.Information);
+                        MessageBox.Show(String.Format(Properties.Resources.MSG_SERIAL_NUM, serial), this.connectedUsbDevice.Volume, MessageBoxButton.OK, MessageBoxImage.Information);
                     }
                 }
                 catch
@@ -3145,11 +3145,11 @@ namespace lanriNor
             mySubMenu.Height = 64;
 
             Image buddyImage = new Image();
-            Binding BinddyImage = new Binding("BuddyImage");
-            BinddyImage.Source = myBuddy;
-            BinddyImage.Converter = new ImagePathConverter();
-            BinddyImage.Mode = BindingMode.Default;
-            buddyImage.SetBinding(Image.SourceProperty, BinddyImage);
+            Binding bindImage = new Binding("BuddyImage");
+            bindImage.Source = myBuddy;
+            bindImage.Converter = new ImagePathConverter();
+            bindImage.Mode = BindingMode.Default;
+            buddyImage.SetBinding(Image.SourceProperty, bindImage);
             buddyImage.Height = 58;
             buddyImage.Width = 58;
             buddyImage.HorizontalAlignment = HorizontalAlignment.Left;
@@ -3159,16 +3159,16 @@ namespace lanriNor
             Canvas.SetLeft(buddyImage, 2);
             Canvas.SetTop(buddyImage, 3);
 
-            TextBlock myTB1 = new TextBlock();
-            myTB1.FontWeight = FontWeights.Bold;
-            myTB1.Width = 164;
-            Binding Binddy001 = new Binding("BuddyDisplayName");
-            Binddy001.Source = myBuddy;
-            myTB1.SetBinding(TextBlock.TextProperty, Binddy001);
+            TextBlock displayNameText = new TextBlock();
+            displayNameText.FontWeight = FontWeights.Bold;
+            displayNameText.Width = 164;
+            Binding bindDisplayName = new Binding("BuddyDisplayName");
+            bindDisplayName.Source = myBuddy;
+            displayNameText.SetBinding(TextBlock.TextProperty, bindDisplayName);
 
-            mySubMenu.Children.Add(myTB1);
-            Canvas.SetLeft(myTB1, 64);
-            Canvas.SetTop(myTB1, 3);
+            mySubMenu.Children.Add(displayNameText);
+            Canvas.SetLeft(displayNameText, 64);
+            Canvas.SetTop(displayNameText, 3);
 
             // Next, craft out our line.
             XmlTextReader xamlText = new XmlTextReader(new StringReader(@"<Path xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml' xmlns:sdk='http://schemas.microsoft.com/winfx/2006/xaml/presentation/sdk' Data='M60,19 L228,19' Fill='#FFF4F4F5' Height='1' Canvas.Left='62' Stretch='Fill' Stroke='Black' Canvas.Top='19' UseLayoutRounding='False' Width='150'/>"));
@@ -3176,17 +3176,17 @@ namespace lanriNor
             mySubMenu.Children.Add(xamlUIElement);
 
             // Back to the regular stuff.
-            TextBlock myTB2 = new TextBlock();
-            myTB2.FontWeight = FontWeights.Bold;
-            myTB2.Width = 164;
-            myTB2.Height = 36;
-            Binding Binddy002 = new Binding("BuddyBooksInfo");
-            Binddy002.Source = myBuddy;
-            myTB2.SetBinding(TextBlock.TextProperty, Binddy002);
+            TextBlock booksInfoText = new TextBlock();
+            booksInfoText.FontWeight = FontWeights.Bold;
+            booksInfoText.Width = 164;
+            booksInfoText.Height = 36;
+            Binding bindBooksInfo = new Binding("BuddyBooksInfo");
+            bindBooksInfo.Source = myBuddy;
+            booksInfoText.SetBinding(TextBlock.TextProperty, bindBooksInfo);
 
-            mySubMenu.Children.Add(myTB2);
-            Canvas.SetLeft(myTB2, 64);
-            Canvas.SetTop(myTB2, 22);
+            mySubMenu.Children.Add(booksInfoText);
+            Canvas.SetLeft(booksInfoText, 64);
+            Canvas.SetTop(booksInfoText, 22);
             //
 
             Button butUserInfo = new Button();
@@ -3195,9 +3195,9 @@ namespace lanriNor
             butUserInfo.Width = 32;
             butUserInfo.Height = 32;
             // I_AM is bound into Tag; butUserInfo_Click reads it back as a Buddy.
-            Binding Binddy003 = new Binding("I_AM");
-            Binddy003.Source = myBuddy;
-            butUserInfo.SetBinding(Button.TagProperty, Binddy003);
+            Binding bindMe = new Binding("I_AM");
+            bindMe.Source = myBuddy;
+            butUserInfo.SetBinding(Button.TagProperty, bindMe);
 
             mySubMenu.Children.Add(butUserInfo);
             Canvas.SetLeft(butUserInfo, 195);
@@ -3212,30 +3212,30 @@ namespace lanriNor
             exBuddyInfo.HorizontalAlignment = HorizontalAlignment.Left;
             exBuddyInfo.IsExpanded = true;
 
-            Grid mygrd = new Grid();
-            mygrd.ColumnDefinitions.Add(new ColumnDefinition() { Width = new GridLength(20) });
-            mygrd.ColumnDefinitions.Add(new ColumnDefinition() { Width = new GridLength(1, GridUnitType.Star) });
+            Grid grid = new Grid();
+            grid.ColumnDefinitions.Add(new ColumnDefinition() { Width = new GridLength(20) });
+            grid.ColumnDefinitions.Add(new ColumnDefinition() { Width = new GridLength(1, GridUnitType.Star) });
             //
             xamlText = new XmlTextReader(new StringReader(@"<ListBox  xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml' xmlns:sdk='http://schemas.microsoft.com/winfx/2006/xaml/presentation/sdk' x:Name='BuddyBookList' BorderThickness='0' BorderBrush='Transparent' Grid.Column='1' SelectionMode='Extended' Background='Transparent'   VerticalAlignment='Top' ScrollViewer.CanContentScroll='True' ItemTemplate='{DynamicResource MyBuddyBookTemplate}' Template='{StaticResource NoScroll}' ><ListBox.Resources><SolidColorBrush x:Key='{x:Static SystemColors.HighlightBrushKey}' Color='#FFAA4A9B' /></ListBox.Resources></ListBox>"));
             xamlUIElement = (UIElement)XamlReader.Load(xamlText);
-            ListBox myBook = (ListBox)xamlUIElement;
+            ListBox bookList = (ListBox)xamlUIElement;
 			// Each selection change records this list in MyServerBuddyPanel.Tag for
 			// GetServerSelectedListBox.
-			myBook.SelectionChanged += new SelectionChangedEventHandler(lb_SelectionChanged);
-			myBook.MouseDoubleClick += new MouseButtonEventHandler(BuddyBookList_MouseDoubleClick);
-            myBook.AllowDrop = true;
-            myBook.DragOver += new DragEventHandler(MyServerListBox_DragOver);
-            myBook.DragLeave += new DragEventHandler(MyServerListBox_DragLeave);
-            myBook.Drop += new DragEventHandler(MyServerListBox_Drop);
-            myBook.MouseMove += new MouseEventHandler(MyServerListBox_MouseMove);
+			bookList.SelectionChanged += new SelectionChangedEventHandler(lb_SelectionChanged);
+			bookList.MouseDoubleClick += new MouseButtonEventHandler(BuddyBookList_MouseDoubleClick);
+            bookList.AllowDrop = true;
+            bookList.DragOver += new DragEventHandler(MyServerListBox_DragOver);
+            bookList.DragLeave += new DragEventHandler(MyServerListBox_DragLeave);
+            bookList.Drop += new DragEventHandler(MyServerListBox_Drop);
+            bookList.MouseMove += new MouseEventHandler(MyServerListBox_MouseMove);
 
-            Binding Binddy43 = new Binding("BuddyBooks");
-            Binddy43.Source = myBuddy;
-            myBook.SetBinding(ItemsControl.ItemsSourceProperty, Binddy43);
+            Binding bindBooks = new Binding("BuddyBooks");
+            bindBooks.Source = myBuddy;
+            bookList.SetBinding(ItemsControl.ItemsSourceProperty, bindBooks);
             //
-            mygrd.Children.Add(myBook);
+            grid.Children.Add(bookList);
             //
-            exBuddyInfo.Content = mygrd;
+            exBuddyInfo.Content = grid;
             //
             MyServerBuddyPanel.Children.Add(exBuddyInfo);
             

@@ -106,7 +106,7 @@ namespace lanriNor.Tests
             BuddyBook book = Assert.Single(me.BuddyBooks);
             Assert.Equal("Animals", book.BookTitle);
             Assert.Equal(Convert.ToInt32(id), book.BookID);
-            Assert.Same(me, book.BookOwer);
+            Assert.Same(me, book.BookOwner);
             Assert.Equal("00:00:02", book.TotalLengthToString);
 
             // What PrepareDownloadList and Join2BookShelf read.

@@ -14,7 +14,7 @@ namespace lanriNor.dropbox
         /// <summary>
         /// Set just before the window closes; stays null if the window closes without a token.
         /// </summary>
-        public string AccesssToken;
+        public string AccessToken;
 
         public dropbox_login()
         {
@@ -48,7 +48,7 @@ namespace lanriNor.dropbox
         /// </summary>
         private void GetFiles()
         {
-            AccesssToken = Properties.Settings.Default.DP_ACCESS_TOKEN;
+            AccessToken = Properties.Settings.Default.DP_ACCESS_TOKEN;
             this.Close();
         }
 
@@ -61,7 +61,7 @@ namespace lanriNor.dropbox
             try
             {
                 var token = DropboxOAuth2Helper.ParseTokenFragment(e.Uri);
-                AccesssToken = token.AccessToken;
+                AccessToken = token.AccessToken;
             }
             catch (ArgumentException)
             {
@@ -81,12 +81,12 @@ namespace lanriNor.dropbox
                 try
                 {
                     var token = DropboxOAuth2Helper.ParseTokenFragment(e.Uri);
-                    AccesssToken = token.AccessToken;
+                    AccessToken = token.AccessToken;
                 }
                 catch (ArgumentException)
                 {
                 }
-                AccesssToken = codeInput.value;
+                AccessToken = codeInput.value;
 
                 this.Close();
             }

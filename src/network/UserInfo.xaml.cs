@@ -18,7 +18,7 @@ namespace lanriNor.network
     public partial class UserInfo : Window
     {
         public Buddy MyBuddy;
-        public string Himg;
+        public string HeadImage;
         public string Displayname;
         public string Password = "";
 		
@@ -44,7 +44,7 @@ namespace lanriNor.network
                 return;
 
             // Image
-            Himg = MyBuddy.BuddyImage;
+            HeadImage = MyBuddy.BuddyImage;
 
             // RENAME DISPLAYNAME
             Displayname = MyBuddy.BuddyDisplayName;
@@ -57,7 +57,7 @@ namespace lanriNor.network
             BitmapImage src = new BitmapImage();
             src.BeginInit();
             src.CacheOption = BitmapCacheOption.OnLoad;
-            src.UriSource = new Uri(Himg, UriKind.RelativeOrAbsolute);
+            src.UriSource = new Uri(HeadImage, UriKind.RelativeOrAbsolute);
             src.EndInit();
 
             // Image
@@ -120,10 +120,10 @@ namespace lanriNor.network
                     ofd.FileName = jpg_file;
                 }
 
-                Himg = ofd.FileName;
+                HeadImage = ofd.FileName;
                 try
                 {
-                    System.Drawing.Bitmap bmp = ImageResize.getResizedImage(Himg, 182, 268);
+                    System.Drawing.Bitmap bmp = ImageResize.getResizedImage(HeadImage, 182, 268);
                     // Save as temp file
                     String temp_img = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetRandomFileName());
                     temp_img = System.IO.Path.ChangeExtension(temp_img, "jpg");
@@ -131,13 +131,13 @@ namespace lanriNor.network
                     bmp.Save(temp_img, System.Drawing.Imaging.ImageFormat.Jpeg);
                     bmp.Dispose();
 
-                    Himg = temp_img;
+                    HeadImage = temp_img;
 
                     // Display Image;
                     BitmapImage src = new BitmapImage();
                     src.BeginInit();
                     src.CacheOption = BitmapCacheOption.OnLoad;
-                    src.UriSource = new Uri(Himg, UriKind.RelativeOrAbsolute);
+                    src.UriSource = new Uri(HeadImage, UriKind.RelativeOrAbsolute);
                     src.EndInit();
 
                     // Image
@@ -191,7 +191,7 @@ namespace lanriNor.network
                 changed = true;
 
             // change image
-            if (MyBuddy.BuddyImage.CompareTo(Himg) != 0)
+            if (MyBuddy.BuddyImage.CompareTo(HeadImage) != 0)
                 changed = true;
 
             if (changed)
