@@ -128,7 +128,7 @@ namespace lanriNor
 
         public Protocol()
         {
-            System.Net.ServicePointManager.ServerCertificateValidationCallback = (System.Net.Security.RemoteCertificateValidationCallback)CheckValidationResult;
+            System.Net.ServicePointManager.ServerCertificateValidationCallback = CheckValidationResult;
         }
 
         private bool CheckValidationResult(object sender, System.Security.Cryptography.X509Certificates.X509Certificate certificate, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors errors)
@@ -140,8 +140,6 @@ namespace lanriNor
         { 
             string md5pwd = GetMd5Hash(MD5.Create(), password);
             string param = String.Format("action=NEWREG&username={0}&password={1}&email={2}", WebUtility.UrlEncode(username), md5pwd, WebUtility.UrlEncode(email));
-            byte[] bytes = System.Text.Encoding.ASCII.GetBytes(param);
-            
             string strResult = PostMessage(param);
 
             lastResult = strResult;
@@ -155,7 +153,6 @@ namespace lanriNor
             string md5pwd = GetMd5Hash(MD5.Create(), password);
             param += String.Format("&password={0}", md5pwd);
 
-            byte[] bytes = System.Text.Encoding.ASCII.GetBytes(param);
             string strResult = PostMessage(param);
             lastResult = strResult;
 
@@ -168,7 +165,6 @@ namespace lanriNor
 
             param += String.Format("&dispname={0}", WebUtility.UrlEncode(DisplayName));
 
-            byte[] bytes = System.Text.Encoding.ASCII.GetBytes(param);
             string strResult = PostMessage(param);
             lastResult = strResult;
 
@@ -358,8 +354,6 @@ namespace lanriNor
             }
 
             string param = String.Format("action=LOGOUT");
-            byte[] bytes = System.Text.Encoding.ASCII.GetBytes(param);
-
             string strResult = PostMessage(param);
 
             lastResult = strResult;
@@ -543,8 +537,7 @@ namespace lanriNor
                 nvc.Add("sticker", sticker);
             }
 
-            long datalength = HttpUploadFileAsync(url, fileName, "file", "audio/wav", nvc);
-            return datalength;
+            return HttpUploadFileAsync(url, fileName, "file", "audio/wav", nvc);
         }
 
         public bool RemoveVoice(string strVoiceID)

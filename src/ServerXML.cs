@@ -9,9 +9,7 @@ namespace lanriNor
     {
         public static int GetBookID(String BookTitle, string xmlfile, string owner = "MYSELF")
         {
-            int id = -1;
-
-            return id;
+            return -1;
         }
 
         public static int[] GetVoicesID(String BookTitle, string xmlfile, string owner = "MYSELF")

@@ -230,7 +230,7 @@ namespace lanriNor
                         String webText = sr.ReadToEnd();
                         // A reply that contains "404" or "error" anywhere in its text counts as
                         // not ready, and nothing is shown.
-                        bool ready = (webText.Contains("404")||webText.Contains("error")) ? false : true;
+                        bool ready = !(webText.Contains("404")||webText.Contains("error"));
                         if (ready)
                         {
                             Uri cUri = e.UserState as Uri;
@@ -282,8 +282,7 @@ namespace lanriNor
                     Directory.CreateDirectory(help_folder);
                     if (File.Exists(GlobalVar.HelpZipFile))
                     {
-                        ZipFile zipFile = null;
-                        using (zipFile = new ZipFile(GlobalVar.HelpZipFile))
+                        using (ZipFile zipFile = new ZipFile(GlobalVar.HelpZipFile))
                         {
                             zipFile.ExtractAll(help_folder, ExtractExistingFileAction.OverwriteSilently);
                         }
@@ -340,7 +339,7 @@ namespace lanriNor
                     using (StreamReader stream = new StreamReader(m_webChecker.OpenRead(GlobalVar.ADV_URL)))
                     {
                         string webText = stream.ReadToEnd();
-                        IsWebReady = (webText.Contains("404")||webText.Contains("error")) ? false : true;
+                        IsWebReady = !(webText.Contains("404")||webText.Contains("error"));
                     }
                 }
             }
@@ -561,7 +560,7 @@ namespace lanriNor
             {
                 using (StreamReader sr = new StreamReader(version_file))
                 {
-                    if (sr.ReadToEnd().Contains(version.ToString()))
+                    if (sr.ReadToEnd().Contains(version))
                         last_cfg = false;
                     sr.Close();
                 }
@@ -720,7 +719,7 @@ namespace lanriNor
                     string index = help_folder + "\\" + GlobalVar.HelpIndexFile;
                     if (File.Exists(index))
                     {
-                        Process.Start(new ProcessStartInfo("iexplore.exe", index) { UseShellExecute = true });
+                        Process.Start(new ProcessStartInfo(GlobalVar.IE_EXE, index) { UseShellExecute = true });
                         break;
                     }
                     else if (cc > 1)
@@ -905,7 +904,7 @@ namespace lanriNor
                 // visited. Each checked book needs its own confirmation, with No as the default.
                 for (int n = Books.Count - 1; n >= 0; --n)
                 {
-                    Book ab = (Book)Books[n];
+                    Book ab = Books[n];
                     if (ab.IsChecked)
                     {
                         if (MessageBox.Show(String.Format(Properties.Resources.MSG_CONFIRM_TO_REMOVE, ab.BookTitle), Properties.Resources.TXT_WARNING, MessageBoxButton.YesNo, MessageBoxImage.Exclamation, MessageBoxResult.No) == MessageBoxResult.Yes)
@@ -1011,8 +1010,7 @@ namespace lanriNor
 							string msg = this.DeviceBList.GetBookTitle(sn);
 							if (!string.IsNullOrEmpty(msg) && ab.BookTitle.CompareTo(msg) != 0)
 							{
-								string err_msg2 = String.Format(Properties.Resources.ERR_EXISTED_BOOK.Replace("\\n", "\n"), sn, msg);
-								err_msg += err_msg2;
+								err_msg += String.Format(Properties.Resources.ERR_EXISTED_BOOK.Replace("\\n", "\n"), sn, msg);
 							}
                         }
 
@@ -1025,7 +1023,7 @@ namespace lanriNor
 					bSendBook = true;
                     // Sum of the A18 file sizes of the books that passed the checks, compared with
                     // the pen's free space below.
-                    nSize += (long)(ab.GetA180FileSize());
+                    nSize += ab.GetA180FileSize();
                     fp.Books.Add(ab);
                 }//
             }
@@ -1043,7 +1041,7 @@ namespace lanriNor
             DriveInfo di = new DriveInfo(connectedUsbDevice.Name);
             // The transfer must fit in 90% of the pen's free space. With 1,000,000,000 bytes free,
             // up to 900,000,000 bytes of book audio is accepted.
-            if (nSize > (double)(di.AvailableFreeSpace) * 0.9)
+            if (nSize > di.AvailableFreeSpace * 0.9)
             {
                 MessageBox.Show(Properties.Resources.ERR_NO_SPACE, Properties.Resources.TXT_ERROR, MessageBoxButton.OK, MessageBoxImage.Hand);
                 return;
@@ -1160,9 +1158,6 @@ namespace lanriNor
 				return;
 			}
 
-            string[] SelectedFiles = null;
-            string[] AllFiles = null;
-
             List<string> tmpFilelist = new List<string>();
             List<string> allFilelist = new List<string>();
             foreach (A16Record a16Rec in A16Records)
@@ -1176,12 +1171,10 @@ namespace lanriNor
                 }
                 allFilelist.Add(filePath);
             }
-            SelectedFiles = tmpFilelist.ToArray();
-            AllFiles = allFilelist.ToArray();
             BkRestore bkres = new BkRestore();
             bkres.Device_Path = this.connectedUsbDevice.Name;
-            bkres.FileList = SelectedFiles;
-            bkres.AllFileList = AllFiles;
+            bkres.FileList = tmpFilelist.ToArray();
+            bkres.AllFileList = allFilelist.ToArray();
             this.GrayWindows(true);
             bkres.Owner = this;
             bkres.ShowDialog();
@@ -1210,7 +1203,7 @@ namespace lanriNor
             }
             // Selected pen books are gathered first, so the enumeration of DeviceBooks is complete
             // before DeleteBook runs.
-            List<object> itemsToRemove = new List<object>();
+            List<BookOnDevice> itemsToRemove = new List<BookOnDevice>();
             foreach (BookOnDevice bk in DeviceBooks)
             {
                 if (bk.BookSelected.GetValueOrDefault())
@@ -1220,9 +1213,8 @@ namespace lanriNor
                 }
             }
 
-            foreach (object item in itemsToRemove)
+            foreach (BookOnDevice abookOnDevice in itemsToRemove)
             {
-                BookOnDevice abookOnDevice = item as BookOnDevice;
                 if (MessageBox.Show(String.Format(Properties.Resources.MSG_CONFIRM_REMOVE_BOOK, abookOnDevice.BookTitle), Properties.Resources.TXT_QUE, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
                 {
                     DeviceBList.DeleteBook(abookOnDevice.BookTitle, this.connectedUsbDevice.Name);
@@ -1276,7 +1268,7 @@ namespace lanriNor
                         Mouse.OverrideCursor = null;
                         myLogUI = new LoginBox(true);
                         // Remember is pre-ticked when a stored username exists.
-                        myLogUI.IsRemembered = (!string.IsNullOrEmpty(GlobalVar.Username)) ? true : false;
+                        myLogUI.IsRemembered = !string.IsNullOrEmpty(GlobalVar.Username);
                         myLogUI.User = szUsername;
                         myLogUI.Password = szPassword;
                         myLogUI.ErrorMsg = szError;
@@ -1702,7 +1694,6 @@ namespace lanriNor
                     xpnIter.MoveNext();
                     XPathNavigator xpnBook = xpnIter.Current;
                     XPathNavigator xpnTitle = xpnBook.SelectSingleNode(@"TITLE");
-                    XPathNavigator xpnID = xpnBook.SelectSingleNode(@"@id");
                     // A BOOK node without lastUpdate throws here, and the method then returns
                     // null.
                     DateTime tmstamp = xpnBook.SelectSingleNode("@lastUpdate").ValueAsDateTime; // PRP-271
@@ -1710,12 +1701,12 @@ namespace lanriNor
 
                     if (null != xpnTitle)
                     {
-                        url = xpnTitle.Value.ToString();
+                        url = xpnTitle.Value;
                     }
                     if (null != xpnCover)
                     {
                         url += "|";
-                        url += xpnCover.Value.ToString();
+                        url += xpnCover.Value;
                     }
                     //
                     // Iterating PAGE
@@ -1731,7 +1722,7 @@ namespace lanriNor
                             if (null != xpnURL)
                             {
                                 url += "|";
-                                url += xpnURL.Value.ToString();
+                                url += xpnURL.Value;
                             }
                         }
                     }
@@ -1753,7 +1744,6 @@ namespace lanriNor
         /// </summary>
         private void Join2BookShelf(String[] Downloaded_BookID,string cachedFolder)
         {
-            List<String> URLs = new List<string>();
             try
             {
                 XPathDocument xPathDoc = new XPathDocument(this.xmltempfile);
@@ -1766,7 +1756,6 @@ namespace lanriNor
                     xpnIter.MoveNext();
                     XPathNavigator xpnBook = xpnIter.Current;
                     XPathNavigator xpnTitle = xpnBook.SelectSingleNode(@"TITLE");
-                    XPathNavigator xpnID = xpnBook.SelectSingleNode(@"@id");
                     DateTime tmstamp = xpnBook.SelectSingleNode("@lastUpdate").ValueAsDateTime; // PRP-271
                     XPathNavigator xpnCover = xpnBook.SelectSingleNode(@"COVER_URL");
                     XPathNavigator xpnOptions = xpnBook.SelectSingleNode(@"OPTIONS");
@@ -1774,7 +1763,7 @@ namespace lanriNor
                     //
                     // Replicate Book 
                     //
-                    Book myBook = this.m_bs.Find(xpnTitle.Value.ToString());
+                    Book myBook = this.m_bs.Find(xpnTitle.Value);
                     // A local book with the same title is removed and rebuilt from the server
                     // data. The overwrite was confirmed in butServerDownload_Click.
                     if (null != myBook)
@@ -1788,7 +1777,7 @@ namespace lanriNor
                     {
                         // cachedFolder is joined to the file name with no separator, so it must
                         // end with one. The cover is used only if its file was downloaded.
-                        bkcover = cachedFolder + System.IO.Path.GetFileName(xpnCover.Value.ToString());
+                        bkcover = cachedFolder + System.IO.Path.GetFileName(xpnCover.Value);
                         if (!File.Exists(bkcover))
                         {
                             bkcover = null;
@@ -1798,8 +1787,8 @@ namespace lanriNor
                     //
                     // Recreate the Book 
                     //
-                    this.m_bs.Add(xpnTitle.Value.ToString(),bkcover);
-                    myBook = this.m_bs.Find(xpnTitle.Value.ToString());
+                    this.m_bs.Add(xpnTitle.Value,bkcover);
+                    myBook = this.m_bs.Find(xpnTitle.Value);
                     //
                     // Options
                     //
@@ -1861,7 +1850,7 @@ namespace lanriNor
                             //
                             // Create Voice
                             //
-                            if (sectionIndex >= 26)
+                            if (sectionIndex >= Page.MAXSECTION)
                             {
                                 // A page holds at most 26 sections. The first section index of 26
                                 // or more ends the voice loop for this page.
@@ -1875,7 +1864,7 @@ namespace lanriNor
                             XPathNavigator xpnLength = vc.SelectSingleNode(@"LENGTH");
                             XPathNavigator xpnSticker = vc.SelectSingleNode(@"STICKER");
                             XPathNavigator xpnURL = vc.SelectSingleNode(@"URL");
-                            String a18FileName = System.IO.Path.GetFileName(xpnURL.Value.ToString());
+                            String a18FileName = System.IO.Path.GetFileName(xpnURL.Value);
                             // A voice is filled in only when its file was downloaded into
                             // cachedFolder. Otherwise the section stays empty.
                             if (System.IO.File.Exists(cachedFolder + a18FileName))
@@ -2216,7 +2205,7 @@ namespace lanriNor
             }
 
             // Only the signed-in user's own books open the share dialog.
-            if (!(bBook.BookOwner as Buddy).IsMySelf)
+            if (!bBook.BookOwner.IsMySelf)
             {
                 return;
             }
@@ -2842,7 +2831,7 @@ namespace lanriNor
                 // Start returns -3 for a zero-length recording and other negative values when the
                 // file cannot be played.
                 int errcode = this.m_a18player.Start(myRecord.FilePath);
-                if (errcode == (int)-3)
+                if (errcode == -3)
                 {
                     MessageBox.Show(Properties.Resources.ERR_ZERO_LEN, Properties.Resources.TXT_ERROR, MessageBoxButton.OK, MessageBoxImage.Hand);
                 }
@@ -2991,7 +2980,6 @@ namespace lanriNor
                     fileSizes.Add(0);
                 }
             }
-            long est_time = totalSize / GlobalVar.DEVICE_BITRATEPERSEC;
             long copiedSize = 0L;
             DlgProgress dlgBImport = new DlgProgress();
             dlgBImport.Owner = this;
@@ -3034,7 +3022,7 @@ namespace lanriNor
                         // Section letter to index: 'a' is 0, 'z' is 25 and '-' is 26. A character
                         // outside this string gives -1. The loop then adds nothing, Sections[-1]
                         // throws and the file is skipped by the catch below.
-                        int S = "abcdefghijklmnopqrstuvwxyz-".IndexOf(ain.Section);
+                        int S = SECTION_NAME.SNAME.IndexOf(ain.Section);
                         while (S >= myBook.Pages[P].Sections.Count())
                         {
                             myBook.Pages[P].Add();

@@ -31,7 +31,7 @@ namespace lanriNor.network
         {
             get
             {
-                return UserNamebox.Text.ToString();
+                return UserNamebox.Text;
             }
             set
             {
@@ -43,7 +43,7 @@ namespace lanriNor.network
         {
             get
             {
-                return PassWordbox.Password.ToString();
+                return PassWordbox.Password;
             }
             set
             {
@@ -130,7 +130,7 @@ namespace lanriNor.network
 		{
 			try
 			{
-                Process.Start(new ProcessStartInfo("iexplore.exe", e.Uri.AbsoluteUri) { UseShellExecute = true });
+                Process.Start(new ProcessStartInfo(GlobalVar.IE_EXE, e.Uri.AbsoluteUri) { UseShellExecute = true });
 			}
 			catch (Exception ex)
 			{

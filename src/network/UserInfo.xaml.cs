@@ -71,12 +71,7 @@ namespace lanriNor.network
 
             Microsoft.Win32.OpenFileDialog ofd = new Microsoft.Win32.OpenFileDialog();
 
-            ofd.Filter = "Image file (*.jpg,*.bmp,*.png,*.tif)|*.jpg;*.bmp;*.png;*.tif";
-            ofd.Filter += "|JPEG file (*.jpg,*.jpeg)|*.jpg;*.jpeg";
-            ofd.Filter += "|Bitmap file (*.bmp)|*.bmp";
-            ofd.Filter += "|PNG file (*.png)|*.png";
-            ofd.Filter += "|TIFF file (*.tif,*.tiff)|*.tif;*.tiff";
-            ofd.Filter += "|PDF file (*.pdf)|*.pdf";
+            ofd.Filter = ImageResize.SUPPORTED_FILE_FILTER;
 
 
             if (ofd.ShowDialog() == true)
