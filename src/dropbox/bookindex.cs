@@ -20,7 +20,7 @@ namespace lanriNor.dropbox
             return null;
         }
 
-        public Boolean InportFromJson(String jfile)
+        public Boolean ImportFromJson(String jfile)
         {
             return false;
         }
