@@ -395,12 +395,12 @@ public class Book : INotifyPropertyChanged
     }
     public int GetNumberOfWavFile()
     {
-        int BGWavNum = 0;
+        int wavNum = 0;
         foreach (Page p in this.Pages)
         {
-            BGWavNum += p.GetNumberOfWavFile();
+            wavNum += p.GetNumberOfWavFile();
         }
-        return BGWavNum;
+        return wavNum;
     }
 
     /// <summary>

@@ -134,19 +134,19 @@ namespace lanriNor.control
 
                         String sWav = sSection.GetWavFullPath();
                         String sA16 = null;
-                        /// Wav to A16 File
+                        // Wav to A16 File
                         if (!IsEncrypted)
                             sA16 = A16Convertor.Wav2A18(sWav, sSection.StickerNumber, DestFolder, 16000, sBook.CanMorphing);
                         else
                         {
-                            /// Wav to Temp to A16 File
+                            // Wav to Temp to A16 File
                             String sTmp = System.IO.Path.GetTempPath();
                             // When encrypted, the conversion goes to the temp folder first. The
                             // destination is the same file name in DestFolder, joined with a
                             // backslash as for the cover.
                             sA16 = A16Convertor.Wav2A18(sWav, sSection.StickerNumber, sTmp, 16000, sBook.CanMorphing);
                             String sTA16 = DestFolder + @"\" + System.IO.Path.GetFileName(sA16);
-                            /// Temp Encrypt to A16                           
+                            // Temp Encrypt to A16
                             if (A16Convertor.DRMFile(sA16, sTA16, DestFolder + @"\sn.txt") == 0)
                             {
                                 // The temp file is removed only when DRMFile returns 0. Any other
