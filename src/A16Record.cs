@@ -77,7 +77,6 @@ namespace lanriNor
             get
             {
                 long fsize = 0;
-                double fsizeinKB;
 
                 try
                 {
@@ -90,24 +89,8 @@ namespace lanriNor
 
                 }
 
-                // Example: 1536 bytes gives "1.50KB", 3145728 gives "3.00MB" and 1024 gives
-                // "1024B". A missing or unreadable file shows as "0B".
-                if (fsize > 1024)
-                {
-                    fsizeinKB = fsize / 1024.0;
-                    if (fsizeinKB > 1024)
-                    {
-                        fsizeinKB = fsizeinKB / 1024;
-                        return String.Format("{0}MB", fsizeinKB.ToString("F02"));
-                    }
-                    else
-                        return String.Format("{0}KB", fsizeinKB.ToString("F02"));
-
-                }
-                else
-                {
-                    return String.Format("{0}B", fsize);
-                }
+                // A missing or unreadable file shows as "0B".
+                return DiskSize.ToString(fsize);
             }
         }
 

@@ -627,26 +627,11 @@ public class Book : INotifyPropertyChanged
         }
     }
 
-    /// <summary>
-    /// Units step by 1024 with two decimals: 1536 bytes gives "1.50KB". Exactly 1024 stays "1024B"
-    /// because the test is strictly greater.
-    /// </summary>
     public String TotalFileSizeToString
     {
         get
         {
-            long totalSize = TotalFileSize;
-            if (totalSize > 1024)
-            {
-                double kbsz = totalSize / 1024.0;
-                if (kbsz > 1024)
-                {
-                    kbsz /= 1024;
-                    return String.Format("{0}MB", kbsz.ToString("F02"));
-                }
-                return String.Format("{0}KB", kbsz.ToString("F02"));
-            }
-            return String.Format("{0}B", totalSize);
+            return DiskSize.ToString(TotalFileSize);
         }
     }
     /// <summary>
