@@ -485,17 +485,7 @@ namespace lanriNor
             WaveStream ws = new WaveFileReader(strFile);
             try
             {
-                if (ws.WaveFormat.Encoding != WaveFormatEncoding.Pcm)
-                {
-                    ws = WaveFormatConversionStream.CreatePcmStream(ws);
-                    ws = new BlockAlignReductionStream(ws);
-                }
-                if (ws.WaveFormat.BitsPerSample != 16)
-                {
-                    var format = new WaveFormat(ws.WaveFormat.SampleRate,
-                                                16, ws.WaveFormat.Channels);
-                    ws = new WaveFormatConversionStream(format, ws);
-                }
+                ConvertToPcm16(ref ws);
 
                 nLength = (int)Math.Round(ws.TotalTime.TotalSeconds, 0, MidpointRounding.AwayFromZero);
             }
@@ -505,6 +495,25 @@ namespace lanriNor
             }
 
             return nLength;
+        }
+
+        /// <summary>
+        /// Brings a WAV stream to 16-bit PCM. Each step is stored in ws at once, so a caller that
+        /// closes ws after a failed step closes the whole chain built so far.
+        /// </summary>
+        private static void ConvertToPcm16(ref WaveStream ws)
+        {
+            if (ws.WaveFormat.Encoding != WaveFormatEncoding.Pcm)
+            {
+                ws = WaveFormatConversionStream.CreatePcmStream(ws);
+                ws = new BlockAlignReductionStream(ws);
+            }
+            if (ws.WaveFormat.BitsPerSample != 16)
+            {
+                var format = new WaveFormat(ws.WaveFormat.SampleRate,
+                                            16, ws.WaveFormat.Channels);
+                ws = new WaveFormatConversionStream(format, ws);
+            }
         }
 
         public DateTime SetLastUpdate
@@ -902,18 +911,7 @@ namespace lanriNor
                 else
                 {
                     ws = new WaveFileReader(strPathName);
-
-                    if (ws.WaveFormat.Encoding != WaveFormatEncoding.Pcm)
-                    {
-                        ws = WaveFormatConversionStream.CreatePcmStream(ws);
-                        ws = new BlockAlignReductionStream(ws);
-                    }
-                    if (ws.WaveFormat.BitsPerSample != 16)
-                    {
-                        var format = new WaveFormat(ws.WaveFormat.SampleRate,
-                                                    16, ws.WaveFormat.Channels);
-                        ws = new WaveFormatConversionStream(format, ws);
-                    }
+                    ConvertToPcm16(ref ws);
 
                     channelStream = new WaveChannel32(ws);
                     waveOutDevice = new WaveOut();
