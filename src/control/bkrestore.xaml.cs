@@ -100,21 +100,8 @@ namespace lanriNor.control
                 else
                     zip.AddFiles(FileList, "");
 
-                pbText.Text = "";
-                pbar.Value = 0.0;
-                lbStatus.Items.Clear();
-                lbStatus.Items.Add(string.Format("{0}: {1}", Properties.Resources.MSG_BACKUP_START, sf.FileName));
-
                 //執行壓縮程序
-                bg_worker = new BackgroundWorker();
-                bg_worker.WorkerReportsProgress = true;
-                bg_worker.WorkerSupportsCancellation = true;
-                bg_worker.RunWorkerCompleted += bg_worker_RunWorkerCompleted;
-                bg_worker.ProgressChanged += bg_worker_ProgressChanged;
-                bg_worker.DoWork += bg_worker_DoWork;
-                // The archive goes to DoWork as the worker argument; DoWork reads it from
-                // e.Argument, not the field.
-                bg_worker.RunWorkerAsync(zip);
+                StartWorker(Properties.Resources.MSG_BACKUP_START, sf.FileName);
             }
         }
 
@@ -137,22 +124,33 @@ namespace lanriNor.control
                 zip = new ZipFile(openFileDialog.FileName);
                 BackupButton.IsEnabled = RestoreButton.IsEnabled = false;
 
-                pbText.Text = "";
-                pbar.Value = 0.0;
-                lbStatus.Items.Clear();
-                lbStatus.Items.Add(string.Format("{0}: {1}", Properties.Resources.MSG_RESTORE_START, openFileDialog.FileName));
-
                 zip.ExtractProgress += zip_ExtractProgress;
                 zip.TempFileFolder = Path.GetTempPath();
 
-                bg_worker = new BackgroundWorker();
-                bg_worker.WorkerReportsProgress = true;
-                bg_worker.WorkerSupportsCancellation = true;
-                bg_worker.ProgressChanged += bg_worker_ProgressChanged;
-                bg_worker.RunWorkerCompleted += bg_worker_RunWorkerCompleted;
-                bg_worker.DoWork += bg_worker_DoWork;
-                bg_worker.RunWorkerAsync(zip);
+                StartWorker(Properties.Resources.MSG_RESTORE_START, openFileDialog.FileName);
             }
+        }
+
+        /// <summary>
+        /// Clears the progress, lists the start line and runs the backup or restore of zip on a
+        /// new worker.
+        /// </summary>
+        private void StartWorker(string startMessage, string fileName)
+        {
+            pbText.Text = "";
+            pbar.Value = 0.0;
+            lbStatus.Items.Clear();
+            lbStatus.Items.Add(string.Format("{0}: {1}", startMessage, fileName));
+
+            bg_worker = new BackgroundWorker();
+            bg_worker.WorkerReportsProgress = true;
+            bg_worker.WorkerSupportsCancellation = true;
+            bg_worker.ProgressChanged += bg_worker_ProgressChanged;
+            bg_worker.RunWorkerCompleted += bg_worker_RunWorkerCompleted;
+            bg_worker.DoWork += bg_worker_DoWork;
+            // The archive goes to DoWork as the worker argument; DoWork reads it from
+            // e.Argument, not the field.
+            bg_worker.RunWorkerAsync(zip);
         }
 
         /// <summary>
